@@ -1,0 +1,3 @@
+namespace Conductor.Model;
+
+public enum SchematicForm { Line, Turnout }

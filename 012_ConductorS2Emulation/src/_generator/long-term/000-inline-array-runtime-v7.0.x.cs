@@ -1,0 +1,10 @@
+using System.Threading.Channels;
+
+namespace Conductor.S2.Emulation;
+
+public enum PortalReportStyle
+{
+    Both,
+    EventsOnly,
+    WebSocketOnly
+}

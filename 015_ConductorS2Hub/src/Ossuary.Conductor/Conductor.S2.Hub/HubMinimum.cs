@@ -1,0 +1,3 @@
+namespace Conductor.S2.Hub;
+
+public sealed record HubMinimum(int Version, int BetaBuild);
