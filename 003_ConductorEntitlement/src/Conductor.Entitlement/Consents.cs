@@ -141,6 +141,32 @@ public sealed class Consents
     /// <summary>True when the analytics choice came from a prior notice consent.</summary>
     public bool CarriedForward { get; private set; }
 
+    /// <summary>
+    /// Reads the decisions from consent.json. Without one, a prior notice consent
+    /// (beta-consent.json) carries its analytics choice forward, unacknowledged;
+    /// the old record is left where it is.
+    /// </summary>
+    public Consents Load()
+    {
+        if (TryRead<ConsentRecord>(_path) is { } record)
+        {
+            Backup = record.Backup ?? true;
+            Analytics = record.Analytics ?? false;
+            Reports = record.Reports ?? true;
+            CloudBackup = record.CloudBackup ?? true;
+            Acknowledged = record.Acknowledged ?? false;
+            CarriedForward = false;
+        }
+        else if (TryRead<LegacyRecord>(_legacyPath) is { } legacy)
+        {
+            Analytics = legacy.Accepted;
+            Acknowledged = false;
+            CarriedForward = true;
+        }
+
+        return this;
+    }
+
     public void Save(bool backup, bool analytics, bool reports, bool cloudBackup)
     {
         Backup = backup;

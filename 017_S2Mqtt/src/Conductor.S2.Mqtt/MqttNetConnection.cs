@@ -1,5 +1,4 @@
 using MQTTnet;
-using MQTTnet.Client;
 
 namespace Conductor.S2.Mqtt;
 
@@ -10,7 +9,7 @@ namespace Conductor.S2.Mqtt;
 /// </summary>
 public sealed class MqttNetConnection : IMqttConnection
 {
-    private readonly IMqttClient _client = new MqttFactory().CreateMqttClient();
+    private readonly IMqttClient _client = new MqttClientFactory().CreateMqttClient();
     private bool _wasConnected;
 
     public event Action<MqttDelivery>? MessageReceived;
@@ -41,6 +40,7 @@ public sealed class MqttNetConnection : IMqttConnection
         var options = new MqttClientOptionsBuilder()
             .WithTcpServer(host, port)
             .WithClientId(clientId)
+            .WithProtocolVersion(MQTTnet.Formatter.MqttProtocolVersion.V311)
             .WithCleanSession()
             .WithTimeout(TimeSpan.FromSeconds(10))
             .Build();
