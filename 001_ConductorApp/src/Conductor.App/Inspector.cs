@@ -232,16 +232,16 @@ public static class Inspector
         definition.Form switch
         {
             PieceForm.Flex => piece.Flex is { IsStraight: true } ? "Flex, straight" : "Flex, curved",
-            PieceForm.Points => definition.Code + " turnout",
+            PieceForm.Turnout => definition.Code + " turnout",
             PieceForm.Curve => definition.Code + " curve",
             _ => definition.Code + " straight",
         };
 
     private static string Aspects(SignalKind kind) => kind switch
     {
-        SignalKind.ColourLight2 => "2 aspect colour light",
-        SignalKind.ColourLight3 => "3 aspect colour light",
-        SignalKind.ColourLight4 => "4 aspect colour light",
+        SignalKind.TwoAspect => "2 aspect colour light",
+        SignalKind.ThreeAspect => "3 aspect colour light",
+        SignalKind.FourAspect => "4 aspect colour light",
         SignalKind.Semaphore => "semaphore",
         _ => kind.ToString(),
     };

@@ -129,18 +129,18 @@ public static class Templates
         var builder = new PlanBuilder(library, into);
         var count = Math.Clamp(roads, 2, 8);
 
-        var first = builder.Place("ST-240", at, local: false);
+        var first = builder.Place("ST-240", at, mirrored: false);
         var road = new PortRef(first, 1);
-        builder.Run(new PortRef(first, 2), "ST-200", RoadStraights, local: false);
+        builder.Run(new PortRef(first, 2), "ST-200", RoadStraights, mirrored: false);
         for (var i = 2; i < count; i++)
         {
             var toward = i % 2 == 0 ? "ST-241" : "ST-240";
-            var next = builder.Attach(road, toward, local: false, 0);
-            builder.Run(new PortRef(next, 2), "ST-200", RoadStraights, local: false);
+            var next = builder.Attach(road, toward, mirrored: false, 0);
+            builder.Run(new PortRef(next, 2), "ST-200", RoadStraights, mirrored: false);
             road = new PortRef(next, 1);
         }
 
-        builder.Run(road, "ST-200", RoadStraights, local: false);
+        builder.Run(road, "ST-200", RoadStraights, mirrored: false);
         return builder.Plan;
     }
 
@@ -152,13 +152,13 @@ public static class Templates
     {
         var builder = new PlanBuilder(library, into);
 
-        var heading = builder.Place("ST-240", at, local: false);
-        var forward = builder.Run(new PortRef(heading, 1), "ST-200", 4, local: false);
-        var exit = builder.Attach(forward, "ST-240", local: true, from: 1);
+        var heading = builder.Place("ST-240", at, mirrored: false);
+        var forward = builder.Run(new PortRef(heading, 1), "ST-200", 4, mirrored: false);
+        var exit = builder.Attach(forward, "ST-240", mirrored: true, usingPort: 1);
 
-        var second = builder.Attach(new PortRef(heading, 2), "ST-225", local: true, from: 0);
-        var loop = builder.Run(new PortRef(second, 1), "ST-200", 2, local: false);
-        var back = builder.Attach(loop, "ST-225", local: true, from: 0);
+        var second = builder.Attach(new PortRef(heading, 2), "ST-225", mirrored: true, usingPort: 0);
+        var loop = builder.Run(new PortRef(second, 1), "ST-200", 2, mirrored: false);
+        var back = builder.Attach(loop, "ST-225", mirrored: true, usingPort: 0);
 
         builder.Join(new PortRef(back, 1), new PortRef(exit, 2));
         return builder.Plan;
@@ -172,10 +172,10 @@ public static class Templates
     {
         var builder = new PlanBuilder(library, into);
 
-        var first = builder.Place("ST-240", at, local: false);
-        var second = builder.Attach(new PortRef(first, 2), "ST-240", local: true, from: 2);
-        builder.Run(new PortRef(first, 1), "ST-200", 2, local: false);
-        builder.Run(new PortRef(second, 1), "ST-200", 2, local: false);
+        var first = builder.Place("ST-240", at, mirrored: false);
+        var second = builder.Attach(new PortRef(first, 2), "ST-240", mirrored: true, usingPort: 2);
+        builder.Run(new PortRef(first, 1), "ST-200", 2, mirrored: false);
+        builder.Run(new PortRef(second, 1), "ST-200", 2, mirrored: false);
 
         return builder.Plan;
     }
@@ -191,18 +191,18 @@ public static class Templates
         var count = Math.Clamp(platforms, 2, 6);
         var step = buffered ? TerminusStraights : RoadStraights;
 
-        var first = builder.Place("ST-241", at, local: false);
+        var first = builder.Place("ST-241", at, mirrored: false);
         var platform = new PortRef(first, 1);
-        builder.Run(new PortRef(first, 2), "ST-200", step, local: false);
+        builder.Run(new PortRef(first, 2), "ST-200", step, mirrored: false);
 
         for (var i = 2; i < count; i++)
         {
-            var next = builder.Attach(platform, "ST-241", local: false, 0);
-            builder.Run(new PortRef(next, 2), "ST-200", step, local: false);
+            var next = builder.Attach(platform, "ST-241", mirrored: false, 0);
+            builder.Run(new PortRef(next, 2), "ST-200", step, mirrored: false);
             platform = new PortRef(next, 1);
         }
 
-        builder.Run(platform, "ST-200", buffered ? step : ThroughStraights, local: false);
+        builder.Run(platform, "ST-200", buffered ? step : ThroughStraights, mirrored: false);
         return builder.Plan;
     }
 

@@ -143,7 +143,7 @@ public static class FitToLibrary
     }
 
     /// <summary>Covers one run, choosing at each point along it the catalogue piece - left- or
-    /// right-handed, for a <see cref="PieceForm.Standard"/> one - whose end comes closest to the drawn
+    /// right-handed, for a <see cref="PieceForm.Curve"/> one - whose end comes closest to the drawn
     /// run, and moving on from where that piece's lead-out ends, until no piece fits. Whatever is left
     /// over is covered by a fresh drawn run.</summary>
     /// <param name="piece">The flex piece to cover.</param>
@@ -236,7 +236,7 @@ public static class FitToLibrary
 
         foreach (var definition in library.Pieces)
         {
-            if (definition.Form == PieceForm.Special)
+            if (definition.Form == PieceForm.Turnout)
             {
                 continue;
             }
@@ -248,7 +248,7 @@ public static class FitToLibrary
             }
 
             // only a standard piece has a right-handed version of itself at all.
-            var mirrors = definition.Form == PieceForm.Standard ? new[] { false, true } : new[] { false };
+            var mirrors = definition.Form == PieceForm.Curve ? new[] { false, true } : new[] { false };
 
             foreach (var mirrored in mirrors)
             {

@@ -483,6 +483,10 @@ public sealed record LayoutPlan
         return signal is null ? this : With(signals: Signals.Remove(signal));
     }
 
+    /// <summary>The same plan with the next ids to be given out set, so a loader can lay pieces, signals and boards back under their saved ids.</summary>
+    public LayoutPlan NumberedFrom(int? nextId = null, int? nextSignalId = null, int? nextBoardId = null) =>
+        With(nextId: nextId, nextSignalId: nextSignalId, nextBoardId: nextBoardId);
+
     // ------------------------------------------------------------ internal
 
     LayoutPlan With(

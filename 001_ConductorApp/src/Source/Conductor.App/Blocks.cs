@@ -77,8 +77,7 @@ public static class BlockDivide
         if (joints.Count < blocks - 1)
         {
             return new BlockPlan(null, Array.Empty<BlockCut>(),
-                FormattableString.Invariant($"{blocks} blocks needs {blocks - 1} cuts and this run has only {joints.Count} joint{(joints.Count == 1 ? "" : "s")} to cut at. " +
-                $"Lay more pieces, or ask for {joints.Count + 1} blocks."));
+                FormattableString.Invariant($"{blocks} blocks needs {blocks - 1} cuts and this run has only {joints.Count} joint{(joints.Count == 1 ? "" : "s")} to cut at. Lay more pieces, or ask for {joints.Count + 1} blocks."));
         }
 
         var cuts = new List<BlockCut>(blocks - 1);

@@ -492,7 +492,7 @@ public sealed class PlaceSchematicCommand : IPlanCommand
         _mirrored = mirrored;
         _joinTo = joinTo;
         _newPiecePort = newPiecePort;
-        Name = string.Create(CultureInfo.InvariantCulture, $"Draw {(_spec.Form == SchematicForm.TurnoutNoGeometry ? "a junction" : "a line")}, {_spec.LengthMm:0} mm");
+        Name = string.Create(CultureInfo.InvariantCulture, $"Draw {(_spec.Form == SchematicForm.Turnout ? "a junction" : "a line")}, {_spec.LengthMm:0} mm");
     }
 
     public string Name { get; }
