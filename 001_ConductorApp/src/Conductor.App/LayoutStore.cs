@@ -143,7 +143,7 @@ public static class LayoutStore
 
         foreach (var marker in document.Markers)
         {
-            session.Railway.AddMarker(marker.Where);
+            session.Railway.AddMarker(marker.Where, marker.Armed);
         }
 
         foreach (var train in document.Trains)

@@ -199,11 +199,14 @@ public sealed class SimulatedRailway : ITickTarget, ITurnoutSelection
         return AddTrain(edge.Id, distance, forward);
     }
 
-    /// <summary>Adds a stop marker. Returns its id, or -1 when there is no room.</summary>
-    public int AddMarker(TrackPosition where)
+    /// <summary>Adds a stop marker, armed unless told otherwise. Returns its id, or -1 when there is no room.</summary>
+    public int AddMarker(TrackPosition where, bool armed = true)
     {
         if (Graph.Locate(where) is not var (edge, distance, _)) return -1;
-        return ToggleMarker(edge.Id, distance, 0);
+        int id = ToggleMarker(edge.Id, distance, 0);
+        for (int i = 0; i < _markers.Length; i++)
+            if (_markers[i].Active && _markers[i].Id == id) _markers[i].Armed = armed;
+        return id;
     }
 
     public void SetTurnout(PieceId turnout, int road)
