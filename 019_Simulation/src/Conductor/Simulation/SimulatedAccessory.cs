@@ -22,7 +22,7 @@ internal sealed class SimulatedAccessory : IAccessory
 
         this.Id = id;
         this.DisplayName = displayName;
-        this.State = DeviceState.Available;
+        this.State = DeviceState.Online;
     }
 
     /// <inheritdoc />
@@ -33,7 +33,7 @@ internal sealed class SimulatedAccessory : IAccessory
 
     /// <inheritdoc />
     public DeviceCapabilities Capabilities =>
-        DeviceCapabilities.Accessory | DeviceCapabilities.LockType;
+        DeviceCapabilities.Accessory | DeviceCapabilities.SlowActionFeedback;
 
     /// <inheritdoc />
     public DeviceState State { get; private set; }

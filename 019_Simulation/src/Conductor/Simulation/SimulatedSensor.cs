@@ -14,10 +14,10 @@ internal sealed class SimulatedSensor : ISensor
     public string DisplayName { get; }
 
     /// <inheritdoc />
-    public DeviceCapabilities Capabilities => DeviceCapabilities.Sensor;
+    public DeviceCapabilities Capabilities => DeviceCapabilities.Sensing;
 
     /// <inheritdoc />
-    public DeviceState State => DeviceState.Available;
+    public DeviceState State => DeviceState.Online;
 
     /// <inheritdoc />
     public bool IsActive { get; private set; }

@@ -32,7 +32,7 @@ internal sealed class SimulatedThrottle : IThrottle
     public DeviceCapabilities Capabilities => DeviceCapabilities.Traction;
 
     /// <inheritdoc />
-    public DeviceState State => DeviceState.Available;
+    public DeviceState State => DeviceState.Online;
 
     /// <inheritdoc />
     public double Speed { get; private set; }

@@ -31,9 +31,9 @@ public sealed class SimulationDriver : IDriver
     /// <inheritdoc />
     public DeviceCapabilities Capabilities =>
         DeviceCapabilities.Accessory
-        | DeviceCapabilities.LockType
+        | DeviceCapabilities.SlowActionFeedback
         | DeviceCapabilities.Traction
-        | DeviceCapabilities.Sensor;
+        | DeviceCapabilities.Sensing;
 
     /// <inheritdoc />
     public IReadOnlyCollection<IDevice> Devices => this._devices;
