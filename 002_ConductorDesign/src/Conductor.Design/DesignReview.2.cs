@@ -123,8 +123,8 @@ public static class DesignReview
                 IssueSeverity.Warning,
                 Text($"{item.DefinitionCode} climbs at {gradient.OneIn}, steeper than the ",
                     $"1 in {1000.0 / options.MaximumPerMille:0} this scale takes with a train behind it."),
-                at: item.At.Origin,
-                piece: item.Id,
+                Where: item.At.Origin,
+                Piece: item.Id,
                 item.Id.ToString()));
         }
     }
@@ -140,9 +140,9 @@ public static class DesignReview
                 IssueSeverity.Error,
                 Text($"Track crosses track with {crossing.ClearanceMm:0} mm between them. ",
                     $"This scale needs about {options.ClearanceMm:0} mm railhead to underside, so nothing will get through."),
-                at: crossing.Where,
-                piece: crossing.Over,
-                subject: $"{crossing.Over}/{crossing.Under}"));
+                Where: crossing.Where,
+                Piece: crossing.Over,
+                Key: $"{crossing.Over}/{crossing.Under}"));
         }
     }
 
@@ -168,9 +168,9 @@ public static class DesignReview
                 IssueSeverity.Warning,
                 Text($"{definition.Code} curves at {definition.RadiusMm:0} mm radius, tighter than the ",
                     $"{options.MinimumRadiusMm:0} mm minimum set for this layout."),
-                at: item.At.Origin,
-                piece: item.Id,
-                subject: item.Id.ToString()));
+                Where: item.At.Origin,
+                Piece: item.Id,
+                Key: item.Id.ToString()));
         }
     }
 
@@ -183,7 +183,7 @@ public static class DesignReview
                 continue;
             }
 
-            var severe = measured.Level == StrainLevel.TiedDown;
+            var severe = measured.Level == StrainLevel.Major;
             found.Add(new DesignIssue(
                 "GEO-STRAIN",
                 IssueClass.Geometric,
@@ -196,8 +196,8 @@ public static class DesignReview
                         $"{measured.AngleDegrees:0.0} deg out — within fishplate slack, ",
                         $"but it will need persuading."),
                 JointPoint(plan, library, measured.Joint),
-                piece: measured.Joint.A.Piece,
-                subject: measured.Joint.ToString()));
+                Piece: measured.Joint.A.Piece,
+                Key: measured.Joint.ToString()));
         }
     }
 
@@ -218,7 +218,7 @@ public static class DesignReview
             var first = TrackLibraryPieces.DefinitionFor(library, a);
             var second = TrackLibraryPieces.DefinitionFor(library, b);
             if (first is null || second is null
-                || first.Form != PieceForm.Curved || second.Form != PieceForm.Curved)
+                || first.Form != PieceForm.Curve || second.Form != PieceForm.Curve)
             {
                 continue;
             }
@@ -235,9 +235,9 @@ public static class DesignReview
                 IssueSeverity.Warning,
                 Text($"{first.Code} and {second.Code} curve opposite ways with no straight between them. ",
                     $"Long stock will lurch here and close-coupled stock can buffer-lock."),
-                at: JointPoint(plan, library, joint),
-                piece: joint.A.Piece,
-                subject: joint.ToString()));
+                Where: JointPoint(plan, library, joint),
+                Piece: joint.A.Piece,
+                Key: joint.ToString()));
         }
     }
 
@@ -260,9 +260,9 @@ public static class DesignReview
                         $"ends in mid-air. A point that leads nowhere is either unfinished or a trap.")
                     : Text($"Track ends at {port}. Nothing here stops a train — a buffer stop ",
                         $"belongs at the end of a siding."),
-                at: pose.Position,
-                piece: port.Piece,
-                subject: port.ToString()));
+                Where: pose.Position,
+                Piece: port.Piece,
+                Key: port.ToString()));
         }
     }
 
@@ -284,8 +284,8 @@ public static class DesignReview
                     $"{(turned ? "The angle is what is wrong, and nudging cannot turn a piece" : "Nudge it shut")}",
                     $" - drag the piece onto the other end and it will mate exactly."),
                 at,
-                piece: miss.A.Piece,
-                subject: $"{miss.A}~{miss.B}"));
+                Piece: miss.A.Piece,
+                Key: $"{miss.A}~{miss.B}"));
         }
     }
 
@@ -318,9 +318,9 @@ public static class DesignReview
                 IssueSeverity.Warning,
                 Text($"{island.Count} {(island.Count == 1 ? "piece is" : "pieces are")} not connected to the ",
                     $"rest of the layout. No train can reach this track."),
-                at: null,
-                piece: island[0],
-                subject: island[0].ToString()));
+                Where: null,
+                Piece: island[0],
+                Key: island[0].ToString()));
         }
     }
 
@@ -338,9 +338,9 @@ public static class DesignReview
                     : Text($"A reverse loop closes at joint {conflict.Joint} with both rails running ",
                         $"through. The outside rail meets the inside rail: this is a dead short. ",
                         $"Cut both rails at each end of the loop and fit a reverser."),
-                at: JointPoint(plan, library, conflict.Joint),
-                piece: conflict.Joint.A.Piece,
-                subject: conflict.Joint.ToString()));
+                Where: JointPoint(plan, library, conflict.Joint),
+                Piece: conflict.Joint.A.Piece,
+                Key: conflict.Joint.ToString()));
         }
     }
 
@@ -365,9 +365,9 @@ public static class DesignReview
                 IssueSeverity.Warning,
                 Text($"Joint {joint} is cut in the {RailSides.Label(side)} only. Detection that reads both rails ",
                     $"needs both cut, or current finds its way round the boundary."),
-                at: JointPoint(plan, library, joint),
-                piece: joint.A.Piece,
-                subject: joint.ToString()));
+                Where: JointPoint(plan, library, joint),
+                Piece: joint.A.Piece,
+                Key: joint.ToString()));
         }
     }
 
@@ -389,9 +389,9 @@ public static class DesignReview
                 IssueSeverity.Note,
                 Text($"The whole layout is one section, because no rails are cut. Nothing can be ",
                     $"detected separately until there is a boundary — press B on a joint to put one in."),
-                at: null,
-                piece: PieceId.None,
-                subject: "layout"));
+                Where: null,
+                Piece: PieceId.None,
+                Key: "layout"));
             return;
         }
 
@@ -413,9 +413,9 @@ public static class DesignReview
                 IssueSeverity.Warning,
                 Text($"Section {block.Id} holds {block.LongestRunMm:0} mm in one run, and the longest train ",
                     $"is {options.LongestTrainMm:0} mm. A train shut in here will stand over the boundary."),
-                at: null,
-                piece: block.Pieces.Length > 0 ? block.Pieces[0] : PieceId.None,
-                subject: block.Id.ToString()));
+                Where: null,
+                Piece: block.Pieces.Length > 0 ? block.Pieces[0] : PieceId.None,
+                Key: block.Id.ToString()));
         }
     }
 
@@ -440,9 +440,9 @@ public static class DesignReview
                     IssueSeverity.Warning,
                     Text($"Signal {signal.ShortLabel} stands on track the graph does not carry, so nothing ",
                         $"can ever read it."),
-                    at: host.At.Origin,
-                    piece: host.Id,
-                    subject: signal.Id.ToString()));
+                    Where: host.At.Origin,
+                    Piece: host.Id,
+                    Key: signal.Id.ToString()));
                 continue;
             }
 
@@ -461,9 +461,9 @@ public static class DesignReview
                 IssueSeverity.Warning,
                 Text($"Signal {signal.ShortLabel} faces the very end of its own section of track. ",
                     $"Turn it round, or move it back, or it protects nothing."),
-                at: graph.PointAt(edge, offset).Item1,
-                piece: host.Id,
-                subject: signal.Id.ToString()));
+                Where: graph.PointAt(edge, offset).Item1,
+                Piece: host.Id,
+                Key: signal.Id.ToString()));
         }
     }
 

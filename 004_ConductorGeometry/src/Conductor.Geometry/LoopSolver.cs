@@ -238,7 +238,7 @@ public static class LoopSolver
         var deviation = double.MaxValue;
         foreach (var piece in library.Pieces)
         {
-            if (piece.Form != PieceForm.Fixed)
+            if (piece.Form != PieceForm.Straight)
             {
                 continue;
             }

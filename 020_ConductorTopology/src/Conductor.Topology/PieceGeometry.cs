@@ -77,3 +77,30 @@ public sealed class TrackGeometryCache
         }
     }
 }
+
+/// <summary>A placed piece's roads in layout coordinates — one for a plain piece, main and diverging for a
+/// turnout, each from the entry port — and their lengths along the drawn line.</summary>
+public sealed class PieceGeometry
+{
+    public PieceGeometry(PlacedPiece piece, PieceDefinition definition)
+    {
+        ArgumentNullException.ThrowIfNull(piece);
+        ArgumentNullException.ThrowIfNull(definition);
+        Piece = piece;
+        Definition = definition;
+        Roads = PieceShapes.Roads(definition, piece.At, piece.Mirrored);
+        RoadLengthMm = [.. Roads.Select(road => Polyline.Length(road))];
+    }
+
+    /// <summary>The placed piece this was made from.</summary>
+    public PlacedPiece Piece { get; }
+
+    /// <summary>The definition the piece resolves to.</summary>
+    public PieceDefinition Definition { get; }
+
+    /// <summary>Each road's polyline, from the entry port to its exit port.</summary>
+    public IReadOnlyList<Point2[]> Roads { get; }
+
+    /// <summary>Each road's length, in millimetres.</summary>
+    public IReadOnlyList<double> RoadLengthMm { get; }
+}
