@@ -118,10 +118,10 @@ public sealed class KernelStatistics
     }
 
     /// <summary>The overrun below which fraction <paramref name="q"/> of ticks started, in ms.</summary>
-    public double OverrunPercentileMs(double q) => Percentile(_overrun, q);
+    public double OverrunPercentileMs(double q) => Percentile(_overrun, q, WorstOverrunMs);
 
     /// <summary>The work time within which fraction <paramref name="q"/> of ticks finished, in ms.</summary>
-    public double WorkPercentileMs(double q) => Percentile(_work, q);
+    public double WorkPercentileMs(double q) => Percentile(_work, q, WorstWorkMs);
 
     public override string ToString() => string.Format(CultureInfo.InvariantCulture,
         "ticks {0:N0}  missed {1:N0}  overrun p50 {2:0.000} ms  p99 {3:0.000} ms  p99.9 {4:0.000} ms  max {5:0.000} ms",
@@ -129,7 +129,7 @@ public sealed class KernelStatistics
 
     private static int Bucket(double ms) => (int)Math.Clamp(ms / BucketMs, 0, 99_999);
 
-    private double Percentile(long[] histogram, double q)
+    private double Percentile(long[] histogram, double q, double worst)
     {
         lock (_gate)
         {
@@ -137,7 +137,7 @@ public sealed class KernelStatistics
             for (int i = 0; i < histogram.Length; i++)
             {
                 seen += histogram[i];
-                if (seen >= wanted && seen > 0) return (i + 1) * BucketMs;
+                if (seen >= wanted && seen > 0) return Math.Min((i + 1) * BucketMs, worst);
             }
             return 0;
         }
