@@ -1,0 +1,85 @@
+namespace Conductor.Tests;
+
+using Conductor.App;
+using Conductor.Geometry;
+using Conductor.Model;
+using Conductor.Movement;
+
+public sealed class LayoutTests
+{
+	private static readonly TrackLibrary Library = TrackLibrary.SetrackOO;
+	private static readonly PieceId P2 = new(2), P3 = new(3), P33 = new(33);
+
+	private static PlanSession Loop() => new(Library, SampleLayouts.PassingLoop(Library).Plan);
+
+	/// <summary>Each family of plan commands, each built on the plan as it stands, and what the plan shows after them.</summary>
+	public static TheoryData<string> Families => ["pieces", "joints", "signals", "drawn", "boards", "heights"];
+
+	private static (Func<LayoutPlan, IPlanCommand>[] Steps, Func<LayoutPlan, bool> Done) Family(string family) => family switch
+	{
+		"pieces" => ([
+			p => new MovePiecesCommand([P2], new Point2(10, 0), "nudge"),
+			p => new RotatePiecesCommand([P2], p.Find(P2)!.At.Origin, 0.1, "turn"),
+			p => new RemovePiecesCommand([P3])],
+			p => p.Find(P3) is null && p.Find(P2)!.At.HeadingRadians == 0.1 && p.Find(P2)!.At.Origin.X == 178),
+		"joints" => ([
+			p => new SeparateJointCommand(p.Joints.First(j => j.A.Piece == P3 || j.B.Piece == P3)),
+			p => new InsulateJointCommand(p.Joints.First(j => j.A.Piece == P2 || j.B.Piece == P2), RailSide.Left)],
+			p => p.Joints.Count(j => j.A.Piece == P3 || j.B.Piece == P3) == 1 && p.Insulations.Values.Single() == RailSide.Left),
+		"signals" => ([
+			p => new PlaceSignalCommand(new TrackPosition(P2, 0, 50, true), SignalKind.TwoAspect, "A"),
+			p => new PlaceSignalCommand(new TrackPosition(P3, 0, 50, true), SignalKind.TwoAspect, "B"),
+			p => new UpdateSignalCommand(p.Signals[0] with { Kind = SignalKind.Semaphore }, "semaphore"),
+			p => new RemoveSignalCommand(p.Signals[1].Id, "B")],
+			p => p.Signals is [{ Name: "A", Kind: SignalKind.Semaphore }]),
+		"drawn" => ([
+			p => new PlaceFlexCommand(FlexPath.Of(FlexSegment.Curving(300, 1 / 600.0)), new Placement(new Point2(0, -900), 0), false, null),
+			p => new ReshapeFlexCommand(P33, FlexPath.Of(FlexSegment.Straight(250))),
+			p => new PlaceSchematicCommand(SchematicSpec.Turnout(200), new Placement(new Point2(0, -1200), 0)),
+			p => new RespecifySchematicCommand(new PieceId(34), SchematicSpec.Turnout(250))],
+			p => p.Find(P33)?.Flex is { IsStraight: true } && p.Find(new PieceId(34))?.Schematic?.LengthMm == 250),
+		"boards" => ([
+			p => new PlaceBoardCommand("A", BoardShapes.Rectangle(new Point2(0, 0), 1200, 600)),
+			p => new PlaceBoardCommand("B", BoardShapes.Rectangle(new Point2(1210, 0), 1200, 600)),
+			p => new RenameBoardCommand(p.Boards[1].Id, "Station"),
+			p => new UnbondBoardCommand(p.Bonds.Single())],
+			p => p.Boards.Count == 2 && p.Boards[1].Name == "Station" && p.Bonds.IsEmpty),
+		_ => ([p => new SetPieceHeightCommand(P2, 30)], p => p.HeightAt(new PortRef(P2, 0)) == 30 && p.HeightAt(new PortRef(P2, 1)) == 30),
+	};
+
+	[Theory, MemberData(nameof(Families))]
+	public void EachFamilyOfPlanCommandsLandsOnTheHistoryAndIsUndoneAndRedone(string family)
+	{
+		using var session = Loop();
+		var (steps, done) = Family(family);
+		var open = session.Plan;
+		foreach (var step in steps) session.Apply(step(session.Plan));
+		var edited = session.Plan;
+
+		Assert.True(done(edited));
+		Assert.Equal(steps.Length, session.Depth);
+		while (session.Undo()) { }
+		Assert.Same(open, session.Plan);
+		Assert.False(done(session.Plan));
+		while (session.Redo()) { }
+		Assert.Same(edited, session.Plan);
+	}
+
+	[Fact]
+	public void ANewCommandAfterAnUndoForksTheHistoryAndTheRailwayGetsTheNewGraph()
+	{
+		using var session = Loop();
+		session.Apply(new RemovePiecesCommand([P2]));
+		session.Apply(new RemovePiecesCommand([P3]));
+		session.Undo();
+		session.Apply(new SetPieceHeightCommand(P3, 10));
+
+		Assert.False(session.Redo());
+		Assert.Equal([(0, 0L, 32), (1, 1L, 31), (2, 3L, 31)], session.History.Select(h => (h.Depth, h.Sequence, h.PieceCount)));
+		Assert.Equal("Raise piece P3 to 10 mm", session.History[^1].Name);
+		Assert.True(session.Railway.ConfigurePending);
+		new Conductor.Runtime.KernelLoop(session.Railway, new()).RunFlatOut(1);
+		Assert.Same(session.Graph, session.Railway.Graph);
+		Assert.DoesNotContain(session.Graph.Edges, e => e.Spans.Any(s => s.Road.Piece == P2));
+	}
+}
