@@ -82,4 +82,45 @@ public sealed class LayoutTests
 		Assert.Same(session.Graph, session.Railway.Graph);
 		Assert.DoesNotContain(session.Graph.Edges, e => e.Spans.Any(s => s.Road.Piece == P2));
 	}
+
+	/// <summary>Two straights apart, a drawn straight run, a ten-straight line: the plans the offers are asked about.</summary>
+	private static LayoutPlan Pieces()
+	{
+		var builder = new PlanBuilder(Library);
+		builder.Place(SampleLayouts.Straight, Placement.Default);
+		builder.Place(SampleLayouts.Straight, new Placement(new Point2(700, 150), 0));
+		builder.Place(SampleLayouts.Curve, new Placement(new Point2(0, 600), 0));
+		return builder.Plan.AddFlex(FlexPath.Of(FlexSegment.Straight(336)), new Placement(new Point2(0, -600), 0)).Plan;
+	}
+
+	[Theory]
+	[InlineData("EndJoin", "560 mm of flex", "the same end")]
+	[InlineData("FitToLibrary", "2 pieces, no flex left over", "already a catalogue part")]
+	[InlineData("StraightToPoints", "left hand - ST-241", "Pick a straight")]
+	[InlineData("BlockDivide", "3 blocks along 1680 mm", "only 9 joints")]
+	[InlineData("ShapeToTrack", "8 runs of flex", "too small")]
+	[InlineData("Templates", "Fiddle yard, 3 roads: 20 pieces", "nothing in that template")]
+	public void EachOfferGivesACommandOnGoodInputAndAReasonOnARefusedOne(string offer, string says, string refuses)
+	{
+		var plan = Pieces();
+		var line = SampleLayouts.Line(Library, 10).Plan;
+		(IPlanCommand? Command, string Explanation) good, refused;
+		(good, refused, plan) = offer switch
+		{
+			"EndJoin" => (Pair(EndJoin.Between(plan, Library, new(new(1), 1), new(new(2), 0))), Pair(EndJoin.Between(plan, Library, new(new(1), 1), new(new(1), 1))), plan),
+			"FitToLibrary" => (Pair(FitToLibrary.Fit(plan, Library, new(4))), Pair(FitToLibrary.Fit(plan, Library, new(1))), plan),
+			"StraightToPoints" => (Pair(StraightToPoints.Swap(plan, Library, new(1), PointsArrangement.FacingLeft)), Pair(StraightToPoints.Swap(plan, Library, new(3), PointsArrangement.FacingLeft)), plan),
+			"BlockDivide" => (Pair(BlockDivide.Plan(line, Library, new(1), new(10), 3)), Pair(BlockDivide.Plan(line, Library, new(1), new(10), 20)), line),
+			"ShapeToTrack" => (Pair(ShapeToTrack.Lay(TrackShape.Circle, new(0, 0), new(1500, 1500), Library)), Pair(ShapeToTrack.Lay(TrackShape.Circle, new(0, 0), new(100, 100), Library)), plan),
+			_ => (Pair(Templates.Offer(plan, Library, Templates.Gallery[0], new(new(0, 2000), 0))), Pair(Templates.Offer(plan, Library, new((TemplateKind)99, 1, "None", ""), Placement.Default)), plan),
+		};
+
+		Assert.Contains(says, good.Explanation);
+		Assert.Null(refused.Command);
+		Assert.Contains(refuses, refused.Explanation);
+		using var session = new PlanSession(Library, plan);
+		Assert.NotSame(plan, session.Apply(good.Command!));
+	}
+
+	private static (IPlanCommand?, string) Pair(dynamic offer) => (offer.Command, offer.Explanation);
 }
