@@ -123,4 +123,55 @@ public sealed class LayoutTests
 	}
 
 	private static (IPlanCommand?, string) Pair(dynamic offer) => (offer.Command, offer.Explanation);
+
+	[Fact]
+	public void TheInspectorReadsOutTheLayoutAPieceASignalAndAJoint()
+	{
+		var plan = SampleLayouts.PassingLoop(Library).Plan.AddSignal(new TrackPosition(P2, 0, 50, true), SignalKind.ThreeAspect, "Home").Plan;
+		string Read(PlanSelection selection) => string.Join("; ", Inspector.Of(plan, Library, selection) is var v
+			? v.Rows.Select(r => $"{r.Label}={r.Value}{(r.IsWarning ? "!" : "")}").Prepend(v.Title) : []);
+
+		Assert.StartsWith("Layout; Pieces=32; Of which flex=0; Track=", Read(new([], [])));
+		Assert.Contains("Open ends=0;", Read(new([], [])));
+		Assert.StartsWith("ST-240 turnout; ", Read(new([new PieceId(1)], [])));
+		Assert.Contains("3 aspect colour light", Read(new([], [plan.Signals[0].Id])));
+		Assert.Contains("Insulated=None", Read(new([], [], plan.Joints.First())));
+	}
+
+	[Fact]
+	public void SaveAndOpenBringBackTheLayoutWithItsPieceIdsAndTheSession()
+	{
+		using var session = Loop();
+		session.Apply(new RemovePiecesCommand([P3]));
+		session.Apply(new InsulateJointCommand(session.Plan.Joints.First(), RailSide.Both));
+		session.Apply(new PlaceSignalCommand(new TrackPosition(P2, 0, 50, true), SignalKind.Shunt, "Dock"));
+		session.Apply(new PlaceFlexCommand(FlexPath.Of(FlexSegment.Curving(300, 1 / 600.0)), new Placement(new Point2(0, -900), 0)));
+		session.Apply(new PlaceBoardCommand("A", BoardShapes.Rectangle(new Point2(0, 0), 1200, 600)));
+		session.Apply(new SetPieceHeightCommand(P2, 12));
+		var kernel = new Conductor.Runtime.KernelLoop(session.Railway, new());
+		kernel.RunFlatOut(1);
+		session.Railway.SetTurnout(new PieceId(1), 1);
+		session.Railway.AddMarker(new TrackPosition(new PieceId(4), 0, 80, true), armed: false);
+		session.Railway.AddTrain(new TrackPosition(new PieceId(5), 0, 20, true));
+		session.Dismissals = Conductor.Design.IssueDismissals.Empty.Dismiss("TOP-ISLAND:P33", "a test track");
+		kernel.RunFlatOut(1);
+
+		string path = Path.Combine(Path.GetTempPath(), $"conductor-{Guid.NewGuid():N}.layout");
+		LayoutStore.Save(session, path);
+		using var opened = LayoutStore.Open(path, Library);
+		File.Delete(path);
+		new Conductor.Runtime.KernelLoop(opened.Railway, new()).RunFlatOut(1);
+
+		Assert.Equal(session.Plan.Pieces, opened.Plan.Pieces);
+		Assert.Equal(session.Plan.Joints.OrderBy(j => j.ToString()), opened.Plan.Joints.OrderBy(j => j.ToString()));
+		Assert.Equal(session.Plan.Insulations, opened.Plan.Insulations);
+		Assert.Equal(session.Plan.Signals, opened.Plan.Signals);
+		Assert.Equal(session.Plan.Boards.Single().Outline.AsEnumerable(), opened.Plan.Boards.Single().Outline);
+		Assert.Equal(12, opened.Plan.HeightAt(new PortRef(P2, 1)));
+		var (was, now) = (session.Snapshot, opened.Snapshot);
+		Assert.Equal((was.TrainCount, was.Trains[0].Where), (now.TrainCount, now.Trains[0].Where));
+		Assert.Equal((1, false), (now.MarkerCount, now.Markers[0].Armed));
+		Assert.Equal(1, opened.Railway.SelectedRoad(new PieceId(1)));
+		Assert.Equal("a test track", opened.Dismissals.All.Single().Reason);
+	}
 }
