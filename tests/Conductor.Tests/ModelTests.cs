@@ -1,0 +1,101 @@
+using System.Collections.Immutable;
+using Conductor.Model;
+
+namespace Conductor.Tests;
+
+public sealed class ModelTests
+{
+	static (LayoutPlan Plan, PieceId A, PieceId B) TwoJoined()
+	{
+		var (plan, a) = LayoutPlan.Empty.Add("ST-200", Placement.Default);
+		(plan, var b) = plan.Add("ST-240", Placement.Default);
+		return (plan.Join(new PortRef(b, 0), new PortRef(a, 1)), a, b);
+	}
+
+	[Fact]
+	public void JoinedPortsFollowJoiningSeparatingAndRemoving()
+	{
+		var (plan, a, b) = TwoJoined();
+		var joint = Joint.Between(new PortRef(a, 1), new PortRef(b, 0));
+
+		Assert.Equal(new PortRef(a, 1), joint.A);
+		Assert.Contains(joint, plan.Joints);
+		Assert.True(plan.IsPortJoined(new PortRef(b, 0)));
+		Assert.Equal("P1.1 - P2.0", joint.ToString());
+
+		var apart = plan.Separate(joint);
+		Assert.Empty(apart.Joints);
+		Assert.False(apart.IsPortJoined(new PortRef(a, 1)));
+		Assert.Same(apart, apart.Separate(joint));
+
+		var (signalled, _) = plan.Insulate(joint, RailSide.Left).AddSignal(new TrackPosition(b, 0, 10, true), SignalKind.TwoAspect, "home");
+		var removed = signalled.Remove(b);
+		Assert.Null(removed.Find(b));
+		Assert.Empty(removed.Joints);
+		Assert.Empty(removed.Insulations);
+		Assert.Empty(removed.Signals);
+		Assert.False(removed.IsPortJoined(new PortRef(a, 1)));
+		Assert.Equal(3, removed.Add("ST-200", Placement.Default).Piece.Value);
+	}
+
+	[Fact]
+	public void SwapCarriesJointsAndInsulationToTheMappedPorts()
+	{
+		var (plan, a, b) = TwoJoined();
+		plan = plan.Insulate(Joint.Between(new PortRef(a, 1), new PortRef(b, 0)), RailSide.Both);
+
+		var swapped = plan.Swap(b, "ST-241", Placement.Default, true, [1, 0, 2]);
+
+		var moved = Joint.Between(new PortRef(a, 1), new PortRef(b, 1));
+		Assert.Equal([moved], swapped.Joints);
+		Assert.Equal(RailSide.Both, swapped.InsulationAt(moved));
+		Assert.True(swapped.IsPortJoined(new PortRef(b, 1)));
+		Assert.False(swapped.IsPortJoined(new PortRef(b, 0)));
+		Assert.Equal("ST-241", swapped.Find(b)!.DefinitionCode);
+	}
+
+	[Fact]
+	public void FlexPathMeasuresTurnsAndMirrors()
+	{
+		var path = FlexPath.Of(FlexSegment.Straight(100), FlexSegment.Transition(200, 0, 1 / 400.0), FlexSegment.Curving(100, 1 / 400.0));
+
+		Assert.Equal(400, path.LengthMm, 9);
+		Assert.Equal(100 / 400.0 + 100 / 400.0, path.TurnRadians, 9);
+		Assert.Equal(400, path.MinimumRadiusMm, 9);
+		Assert.Equal(1 / 800.0, path.Segments[1].CurvatureAt(100), 12);
+		Assert.False(path.IsStraight);
+		Assert.Equal(double.PositiveInfinity, FlexPath.Of(FlexSegment.Straight(50)).MinimumRadiusMm);
+
+		var mirrored = path.Mirrored();
+		Assert.Equal(-path.TurnRadians, mirrored.TurnRadians, 9);
+		Assert.Equal(path, mirrored.Mirrored());
+		Assert.NotEqual(path, mirrored);
+
+		var (plan, id) = LayoutPlan.Empty.AddFlex(path, Placement.Default);
+		Assert.Same(plan, plan.Reshape(id, FlexPath.Of([.. path.Segments])));
+		Assert.True(plan.Reshape(id, mirrored).Find(id)!.IsFlex);
+		Assert.NotSame(plan, plan.Reshape(id, mirrored));
+	}
+
+	[Fact]
+	public void BondedBoardsMoveTogetherAndBondsGoWithTheirEdges()
+	{
+		ImmutableArray<Point2> square = [new(0, 0), new(100, 0), new(100, 100), new(0, 100)];
+		var (plan, a) = LayoutPlan.Empty.AddBoard("a", square);
+		(plan, var b) = plan.AddBoard("b", square);
+		(plan, var c) = plan.AddBoard("c", square);
+		(plan, var d) = plan.AddBoard("d", square);
+		plan = plan.Bond(new BoardEdge(b, 3), new BoardEdge(a, 1)).Bond(new BoardEdge(b, 1), new BoardEdge(c, 3));
+
+		Assert.Same(plan, plan.Bond(new BoardEdge(a, 0), new BoardEdge(a, 2)));
+		Assert.Equal(BoardBond.Between(new BoardEdge(a, 1), new BoardEdge(b, 3)), plan.Bonds.First(bond => bond.Touches(a)));
+
+		var moved = plan.MoveBoard(a, new Point2(10, 5));
+		Assert.Equal(new Point2(10, 5), moved.FindBoard(c)!.Outline[0]);
+		Assert.Equal(new Point2(0, 0), moved.FindBoard(d)!.Outline[0]);
+
+		var triangle = plan.ReshapeBoard(b, [new(0, 0), new(100, 0), new(50, 80)]);
+		Assert.Equal([BoardBond.Between(new BoardEdge(b, 1), new BoardEdge(c, 3))], triangle.Bonds);
+		Assert.Empty(plan.RemoveBoard(b).Bonds);
+	}
+}
