@@ -42,7 +42,8 @@ public sealed class ModelTests
 	public void SwapCarriesJointsAndInsulationToTheMappedPorts()
 	{
 		var (plan, a, b) = TwoJoined();
-		plan = plan.Insulate(Joint.Between(new PortRef(a, 1), new PortRef(b, 0)), RailSide.Both);
+		plan = plan.Insulate(Joint.Between(new PortRef(a, 1), new PortRef(b, 0)), RailSide.Both)
+			.SetHeight(new PortRef(a, 1), 10).SetHeight(new PortRef(b, 1), 50);
 
 		var swapped = plan.Swap(b, "ST-241", Placement.Default, true, [1, 0, 2]);
 
@@ -52,6 +53,7 @@ public sealed class ModelTests
 		Assert.True(swapped.IsPortJoined(new PortRef(b, 1)));
 		Assert.False(swapped.IsPortJoined(new PortRef(b, 0)));
 		Assert.Equal("ST-241", swapped.Find(b)!.DefinitionCode);
+		Assert.Equal([10.0, 50.0], [swapped.HeightAt(new PortRef(b, 1)), swapped.HeightAt(new PortRef(b, 0))]);
 	}
 
 	[Fact]

@@ -223,9 +223,14 @@ public sealed record LayoutPlan
             if (side != RailSide.None) insulations = insulations.SetItem(renewed, side);
         }
 
+        // Heights move with the joints they belong to, or a joint would have two ends at two heights.
+        var heights = Heights.RemoveRange(Heights.Keys.Where(port => port.Piece == id))
+            .SetItems(Heights.Where(height => height.Key.Piece == id)
+                .Select(height => KeyValuePair.Create(Remap(height.Key, id, portMap), height.Value)));
+
         var replacement = new PlacedPiece(id, definitionCode, at, mirrored);
         return With(pieces: Pieces.Replace(piece, replacement), joints: joints,
-            joinedPorts: joinedPorts, insulations: insulations);
+            joinedPorts: joinedPorts, insulations: insulations, heights: heights);
     }
 
     /// <summary>The port on the new piece corresponding to the one a joint named on the old.</summary>
