@@ -121,6 +121,25 @@ public sealed class GeometryTests
         Assert.True(StrainLevel.Major > StrainLevel.Minor && StrainLevel.Minor > StrainLevel.None);
     }
 
+    [Theory]
+    [InlineData(0, 0.0)]
+    [InlineData(30, 30.0)]
+    [InlineData(80, null)]
+    public void TrackCrossingTrackTooCloseIsAClearance(double heightMm, double? clearanceMm)
+    {
+        var (plan, under) = LayoutPlan.Empty.Add("ST-200", Placement.Default);
+        var (crossed, over) = plan.Add("ST-200", new Placement(new Point2(84, -84), Math.PI / 2));
+        plan = crossed.SetHeight(new PortRef(over, 0), heightMm).SetHeight(new PortRef(over, 1), heightMm);
+
+        var crossing = Levels.Clearances(plan, Lay.Library).SingleOrDefault();
+
+        Assert.Equal(clearanceMm, clearanceMm is null ? null : crossing.ClearanceMm);
+        if (clearanceMm is null) return;
+        Assert.True(crossing.Where.DistanceTo(new Point2(84, 0)) < 1e-9);
+        if (heightMm > 0) Assert.Equal((over, under), (crossing.Over, crossing.Under));
+        Assert.Equal(0, Levels.GradientOf(plan, Lay.Library, over).PerMille);
+    }
+
     [Fact]
     public void LoopSolverRefusesWhenBothEndsAreOneRun()
     {

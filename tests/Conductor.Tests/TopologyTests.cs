@@ -59,6 +59,26 @@ public sealed class TopologyTests
     }
 
     [Fact]
+    public void TurnoutsToeToToeShareOneNode()
+    {
+        var (plan, a) = LayoutPlan.Empty.Add("ST-240", Placement.Default);
+        var b = Lay.Attach(ref plan, new PortRef(a, 0), "ST-241");
+
+        var graph = TopologyBuilder.Build(plan, Lay.Library);
+
+        var node = graph.Nodes.Single(n => n.Kind == NodeKind.Turnout);
+        Assert.Equal([a, b], node.Turnouts.ToArray());
+        Assert.Equal(4, node.Faces.Length);
+        Assert.Equal(4, graph.Edges.Length);
+        Assert.Equal(3, graph.Onward(node, 0, new Selected(b, 1)));
+    }
+
+    private sealed record Selected(PieceId Turnout, int Road) : ITurnoutSelection
+    {
+        public int SelectedRoad(PieceId turnout) => turnout == Turnout ? Road : 0;
+    }
+
+    [Fact]
     public void InsulatedJointsCarveTheRingIntoBlocks()
     {
         var plan = Lay.Ring();
