@@ -15,6 +15,11 @@ public static class Program
 	private static readonly (string Name, string Usage, Func<string[], TextWriter, int> Run)[] Commands =
 	[
 		("--crash-test", "--crash-test", (_, console) => CrashHandler.InduceCrash(Version, console)),
+		("--register", "--register <email>", (a, console) => LicensingFlow.Register(a[0], Version, console)),
+		("--verify", "--verify <email> <code>", (a, console) => LicensingFlow.Verify(a[0], a[1], Version, console)),
+		("--refresh-key", "--refresh-key", (_, console) => LicensingFlow.Refresh(Version, console)),
+		("--report", "--report", (_, console) => LicensingFlow.Report(Version, console)),
+		("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(Version, console)),
 	];
 
 	public static int Main(string[] args) => Run(args, Console.Out);

@@ -30,9 +30,9 @@ public static class HardwareLicence
         if (!licensed)
         {
             return new HardwareStanding(
-                Showing: false,
-                Awaiting: LockedWaitingFor,
-                Sentence: LockedSentence(kind, registered, email),
+                Available: false,
+                WaitingFor: LockedWaitingFor,
+                HowToFix: LockedSentence(kind, registered, email),
                 Locked: true);
         }
 

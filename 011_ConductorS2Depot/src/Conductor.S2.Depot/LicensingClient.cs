@@ -182,7 +182,7 @@ public sealed class LicensingClient
 				OwnerKeyCodec.Explain(fault), CurrentKey());
 
 		bool changed = !string.Equals(previousKeyId, imported.Claims.KeyId, StringComparison.Ordinal);
-		return new KeyRefresh(changed ? KeyRefreshOutcome.EntitlementChanged : KeyRefreshOutcome.Confirmed,
+		return new KeyRefresh(changed ? KeyRefreshOutcome.Updated : KeyRefreshOutcome.Unchanged,
 			changed
 				? $"Beta access is active for {string.Join(", ", imported.Claims.Products)}."
 				: "Beta access confirmed - unchanged.",

@@ -48,6 +48,12 @@ public sealed class HttpLicensingTransport : ILicensingTransport, IDisposable
 	/// <remarks>Public so the path contract can be asserted in a test without opening a connection - and because every URL the app ever contacts is built here.</remarks>
 	public string UrlFor(string path) => _baseUrl + "/" + path.TrimStart('/');
 
+	/// <summary>The service at <see cref="DefaultBaseUrl"/>, unless the setting CONDUCTOR_LICENSING_URL names another base URL.</summary>
+	public HttpLicensingTransport()
+		: this(Environment.GetEnvironmentVariable("CONDUCTOR_LICENSING_URL") is { Length: > 0 } url ? url : DefaultBaseUrl)
+	{
+	}
+
 	/// <param name="baseUrl">The licensing namespace URL.</param>
 	public HttpLicensingTransport(string baseUrl) =>
 		_baseUrl = baseUrl.TrimEnd('/');

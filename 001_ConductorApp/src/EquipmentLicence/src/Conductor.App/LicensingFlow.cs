@@ -35,7 +35,7 @@ public static class LicensingFlow
         var client = LicensingClient.ForHome(transport, home, appVersion);
         var result = client.VerifyAsync(email, code, CancellationToken.None).GetAwaiter().GetResult();
         console.WriteLine(result.Message);
-        return result.Outcome is KeyRefreshOutcome.Rejected or KeyRefreshOutcome.Failed ? 1 : 0;
+        return result.Outcome is KeyRefreshOutcome.Rejected or KeyRefreshOutcome.Offline ? 1 : 0;
     }
 
     public static int Refresh(string appVersion, TextWriter console)
@@ -95,7 +95,7 @@ public static class LicensingFlow
         return 0;
     }
 
-    public static Consents LoadConsents() => new(ConductorHome.Resolve()).Load();
+    public static Consents LoadConsents() => new Consents(ConductorHome.Resolve()).Load();
 
     /// <summary>
     /// Points telemetry at the durable spool and switches it on or off by the machine's own
