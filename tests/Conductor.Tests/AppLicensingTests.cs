@@ -1,0 +1,74 @@
+namespace Conductor.Tests;
+
+using System.Net;
+using System.Net.Sockets;
+using Conductor.Entitlement;
+
+/// <summary>The licence commands against a licensing service nobody answers at.</summary>
+public sealed class AppLicensingTests : TempHome, IDisposable
+{
+	private readonly string? _savedUrl = Environment.GetEnvironmentVariable("CONDUCTOR_LICENSING_URL");
+
+	public AppLicensingTests()
+	{
+		var closed = new TcpListener(IPAddress.Loopback, 0);
+		closed.Start();
+		var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+		closed.Stop();
+		Environment.SetEnvironmentVariable("CONDUCTOR_LICENSING_URL", $"http://127.0.0.1:{port}/license");
+	}
+
+	public new void Dispose()
+	{
+		Environment.SetEnvironmentVariable("CONDUCTOR_LICENSING_URL", _savedUrl);
+		base.Dispose();
+	}
+
+	[Fact]
+	public void TheServiceUrlComesFromTheSetting()
+	{
+		using var transport = new Conductor.S2.Depot.HttpLicensingTransport();
+
+		Assert.Equal(Environment.GetEnvironmentVariable("CONDUCTOR_LICENSING_URL") + "/key", transport.UrlFor("key"));
+	}
+
+	[Theory]
+	[InlineData(1, "Could not reach the registration service", "--register", "me@example.org")]
+	[InlineData(1, "Could not reach the service to confirm the code", "--verify", "me@example.org", "123456")]
+	[InlineData(0, "Offline - your current access is unchanged.", "--refresh-key")]
+	public void UnreachableServiceGivesTheOfflineWording(int expected, string wording, params string[] args)
+	{
+		var (code, output) = Run(args);
+
+		Assert.Equal(expected, code);
+		Assert.Contains(wording, output);
+		Assert.False(new Registration(Path.Combine(Home, ".s2conductor")).Registered);
+	}
+
+	[Fact]
+	public void ReportKeepsTheRecordsWhenTheServiceIsUnreachable()
+	{
+		var home = Path.Combine(Home, ".s2conductor");
+		Directory.CreateDirectory(home);
+		new Consents(home).Save(backup: true, analytics: true, reports: true, cloudBackup: true);
+		new TelemetrySpool(home).Record("consent", "analytics-on");
+
+		var (code, output) = Run("--report");
+
+		Assert.Equal(1, code);
+		Assert.Contains("Offline - beta activity will be sent next time.", output);
+		Assert.Equal(1, new TelemetrySpool(home).Count());
+	}
+
+	[Fact]
+	public void LicenceStatusPrintsInstallRegistrationAndConsents()
+	{
+		var (code, output) = Run("--licence-status");
+
+		Assert.Equal(0, code);
+		var device = new DeviceIdentity(Path.Combine(Home, ".s2conductor")).Resolve("0.9.80");
+		Assert.Contains($"install {device.InstallId}", output);
+		Assert.Contains("not registered", output);
+		Assert.Contains("consents not yet answered", output);
+	}
+}

@@ -1,0 +1,94 @@
+namespace Conductor.Tests;
+
+using Conductor.App;
+using Conductor.Entitlement;
+using Conductor.S2.Depot;
+
+public sealed class DepotTests : TempHome
+{
+	/// <summary>A licensing service that gives one answer to every request.</summary>
+	private sealed class Service(int status, string body) : ILicensingTransport
+	{
+		public List<string> Paths { get; } = [];
+
+		public Task<LicensingResponse> PostJsonAsync(string path, string json, CancellationToken ct)
+		{
+			Paths.Add(path);
+			return Task.FromResult(new LicensingResponse(status, body));
+		}
+	}
+
+	private string KeyFile => Path.Combine(Home, "keys", "owner.key");
+
+	private LicensingClient Client(ILicensingTransport service) =>
+		new(service, new KeyStore(Home, new DpapiProtector(), () => "pc-1"), new TelemetrySpool(Home),
+			new DeviceIdentity(Home), new Registration(Home), "0.9.80");
+
+	[Fact]
+	public void AVerifiedCodeRecordsTheRegistration()
+	{
+		var result = Client(new Service(200, "{}")).VerifyAsync("me@example.org", " 123456 ", default).Result;
+
+		Assert.Equal(KeyRefreshOutcome.NoKeyYet, result.Outcome);
+		Assert.Equal("me@example.org", new Registration(Home).Email);
+	}
+
+	[Fact]
+	public void AServedKeyNotSignedByTheEmbeddedKeysIsRejectedAndNotStored()
+	{
+		var body = System.Text.Json.JsonSerializer.Serialize(new { key = EntitlementTests.ForeignKey() });
+
+		var result = Client(new Service(200, body)).RefreshKeyAsync(default).Result;
+
+		Assert.Equal(KeyRefreshOutcome.Rejected, result.Outcome);
+		Assert.False(File.Exists(KeyFile));
+	}
+
+	[Fact]
+	public void RevokedClearsTheHeldKey()
+	{
+		var client = Client(new Service(200, """{"revoked":true}"""));
+		File.WriteAllText(KeyFile, EntitlementTests.ForeignKey());
+
+		var result = client.RefreshKeyAsync(default).Result;
+
+		Assert.Equal(KeyRefreshOutcome.Revoked, result.Outcome);
+		Assert.False(File.Exists(KeyFile));
+	}
+
+	[Fact]
+	public void NotFoundOnKeyMeansNotRegistered()
+	{
+		var service = new Service(404, "");
+
+		var result = Client(service).RefreshKeyAsync(default).Result;
+
+		Assert.Equal(["key"], service.Paths);
+		Assert.Equal(KeyRefreshOutcome.NotRegistered, result.Outcome);
+	}
+
+	[Fact]
+	public void ASentReportClearsTheSpool()
+	{
+		new TelemetrySpool(Home).Record("consent", "analytics-on");
+		var service = new Service(200, "");
+
+		var result = Client(service).ReportAsync(default).Result;
+
+		Assert.Equal((true, 1), (result.Ok, result.Sent));
+		Assert.Equal(["telemetry"], service.Paths);
+		Assert.Equal(0, new TelemetrySpool(Home).Count());
+	}
+
+	[Fact]
+	public void TheGateRefusesChangesWithoutAValidKey()
+	{
+		var keys = Directory.CreateDirectory(Path.Combine(Home, ".s2conductor", "keys")).FullName;
+		File.WriteAllText(Path.Combine(keys, "owner.key"), EntitlementTests.ForeignKey());
+
+		var state = LicenceState.Load();
+
+		Assert.False(state.Change("throwing a point on the bench").Allowed);
+		Assert.False(state.Hardware(HardwareKind.CanAdaptor, attached: true).Available);
+	}
+}
