@@ -40,6 +40,14 @@ public static class Program
 			return 2;
 		}
 
-		return command.Run(args[1..], console);
+		try
+		{
+			return command.Run(args[1..], console);
+		}
+		catch (IndexOutOfRangeException)
+		{
+			console.WriteLine("usage: conductor-app " + command.Usage);
+			return 2;
+		}
 	}
 }
