@@ -15,6 +15,7 @@ public static class Program
 	private static readonly (string Name, string Usage, Func<string[], TextWriter, int> Run)[] Commands =
 	[
 		("--crash-test", "--crash-test", (_, console) => CrashHandler.InduceCrash(Version, console)),
+		("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
 	];
 
 	public static int Main(string[] args) => Run(args, Console.Out);
@@ -36,5 +37,36 @@ public static class Program
 		}
 
 		return command.Run(args[1..], console);
+	}
+
+	/// <summary><c>can-scope</c>: the emulated bench unless a port or a replay is named.</summary>
+	private static int CanScopeCommand(string[] args, TextWriter console)
+	{
+		var options = new CanScopeOptions();
+		for (var i = 0; i < args.Length; i++)
+		{
+			string Value() => ++i < args.Length ? args[i] : throw new ArgumentException(args[i - 1] + " needs a value");
+			options = args[i] switch
+			{
+				"--port" => options with { Port = Value() },
+				"--probe" => options with { Probe = true },
+				"--replay" => options with { ReplayPath = Value() },
+				"--trace" => options with { TracePath = Value() },
+				"--duration" => options with { Duration = TimeSpan.FromSeconds(double.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture)) },
+				"--boards" => options with { BenchBoards = int.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture) },
+				_ => throw new ArgumentException("unknown option " + args[i]),
+			};
+		}
+
+		try
+		{
+			CanScope.RunAsync(options, console).GetAwaiter().GetResult();
+			return 0;
+		}
+		catch (Exception ex) when (options.Port is not null && ex is IOException or UnauthorizedAccessException)
+		{
+			console.WriteLine($"can-scope: cannot open {options.Port}: {ex.Message}");
+			return 1;
+		}
 	}
 }

@@ -69,7 +69,7 @@ public static class RevealChecks
         }
 
         await using var adaptor = new UsbCanASerialAdaptor(portName);
-        await adaptor.OpenAsync(CanBusMode.Loopback, cancellationToken).ConfigureAwait(false);
+        await adaptor.OpenAsync(CanBusMode.ListenOnly, cancellationToken).ConfigureAwait(false);
 
         // The graph hands the kernel pieces and devices, not coordinates.
         var layout = SampleLayouts.PassingLoop(TrackLibrary.SetrackOO);

@@ -31,7 +31,7 @@ public static class CanScope
     {
         var duration = options.Duration ?? TimeSpan.FromSeconds(10);
         await using var adaptor = new UsbCanASerialAdaptor(options.Port!);
-        var mode = options.Probe ? CanBusMode.Active : CanBusMode.ListenOnly;
+        var mode = options.Probe ? CanBusMode.Normal : CanBusMode.ListenOnly;
 
         await adaptor.OpenAsync(mode, cancellationToken).ConfigureAwait(false);
         await console.WriteLineAsync(string.Create(CultureInfo.InvariantCulture,
@@ -72,7 +72,7 @@ public static class CanScope
         await bench.StartAsync(cancellationToken).ConfigureAwait(false);
 
         await using var adaptor = bus.CreateAdaptor();
-        await adaptor.OpenAsync(options.Probe ? CanBusMode.Active : CanBusMode.ListenOnly, cancellationToken)
+        await adaptor.OpenAsync(options.Probe ? CanBusMode.Normal : CanBusMode.ListenOnly, cancellationToken)
             .ConfigureAwait(false);
 
         await console.WriteLineAsync(string.Create(CultureInfo.InvariantCulture,

@@ -272,8 +272,8 @@ public sealed class FleetSession : IAsyncDisposable
     /// </remarks>
     private async Task<bool> ListenFirstAsync(string port, CancellationToken cancellationToken)
     {
-        await using var listen = _options.AdaptorFactory(CanBusMode.Listen, port);
-        await listen.OpenAsync(CanBusMode.Listen, cancellationToken).ConfigureAwait(false);
+        await using var listen = _options.AdaptorFactory(CanBusMode.ListenOnly, port);
+        await listen.OpenAsync(CanBusMode.ListenOnly, cancellationToken).ConfigureAwait(false);
         SetState(FleetSessionState.Listening, $"listening on {listen.Name}, saying nothing");
 
         var decoded = 0;

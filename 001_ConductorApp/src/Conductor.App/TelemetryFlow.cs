@@ -35,7 +35,7 @@ public static class TelemetryFlow
 
         CustodyCapability capability = CustodyCapability.Registration;
         if (consents.ReportsAllowed)
-            capability |= CustodyCapability.Reports;
+            capability |= CustodyCapability.Telemetry;
         return capability;
     }
 

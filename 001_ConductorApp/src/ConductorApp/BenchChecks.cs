@@ -119,7 +119,7 @@ public static class BenchChecks
         }
 
         await using var adaptor = new UsbCanASerialAdaptor(resolved);
-        await adaptor.OpenAsync(CanBusMode.Standard, cancellationToken).ConfigureAwait(false);
+        await adaptor.OpenAsync(CanBusMode.Normal, cancellationToken).ConfigureAwait(false);
 
         var transitions = new List<string>();
         bool inTransitSeen = false;

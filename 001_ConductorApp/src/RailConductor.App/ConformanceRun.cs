@@ -30,7 +30,7 @@ public static class ConformanceRun
 			if (port is not null)
 			{
 				adaptor = new UsbCanASerialAdaptor(port);
-				await adaptor.OpenAsync(CanBusMode.Listen, cancellationToken).ConfigureAwait(false);
+				await adaptor.OpenAsync(CanBusMode.ListenOnly, cancellationToken).ConfigureAwait(false);
 				witness = new LiveBusWitness(adaptor);
 			}
 

@@ -139,7 +139,7 @@ public sealed class EmulatedReplaceableBoard
 
     internal BoardPostResult Import(string body)
     {
-        if (Probe()) return new BoardPostResult(false, 0);
+        if (Probe()) return new BoardPostResult(false, 0, null);
         JsonObject top;
         try
         {
@@ -166,8 +166,8 @@ public sealed class EmulatedReplaceableBoard
 
     internal BoardPostResult Reboot()
     {
-        if (Probe()) return new BoardPostResult(false, 0);
-        if (!HasRebootDoor) return new BoardPostResult(true, 404);
+        if (Probe()) return new BoardPostResult(false, 0, null);
+        if (!HasRebootDoor) return new BoardPostResult(true, 404, null);
         _awayProbes = AwayProbes;
         _rebootPending = AwayProbes > 0;
         return new BoardPostResult(true, 200, "{\"result\":\"reboot\"}");

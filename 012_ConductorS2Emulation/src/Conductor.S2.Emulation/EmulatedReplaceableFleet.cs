@@ -44,12 +44,12 @@ public sealed class EmulatedReplaceableFleet : IBoardApi
     public Task<BoardPostResult> PostDetailedAsync(string ip, string path, string body, CancellationToken cancellationToken = default)
     {
         Posts.Add((ip, path));
-        if (!_byIp.TryGetValue(ip, out var board)) return Task.FromResult(new BoardPostResult(false, 0));
+        if (!_byIp.TryGetValue(ip, out var board)) return Task.FromResult(new BoardPostResult(false, 0, null));
         BoardPostResult result = path switch
         {
             "/api/settings/import" => board.Import(body),
             "/api/actions/reboot" => board.Reboot(),
-            _ => new BoardPostResult(true, 404),
+            _ => new BoardPostResult(true, 404, null),
         };
         return Task.FromResult(result);
     }

@@ -152,7 +152,7 @@ public sealed class BoardRegistrar
             .ConfigureAwait(false);
         if (complete is { Transported: true, StatusCode: >= 200 and < 300 })
         {
-            _fleet.MarkRegisteredByConsole(board.Key);
+            _fleet.MarkRegisteredByConsole(board.Key, promptCleared: true);
             return new BoardRegistrationResult(
                 board.Key, label, BoardRegistrationVerdict.Register, BoardRegistrationOutcome.Registered,
                 $"{label}: registered to {console.Email}.");
@@ -160,7 +160,7 @@ public sealed class BoardRegistrar
 
         // The cloud has accepted it, so its page stops asking at its next
         // check-in, but the board itself has not confirmed it yet.
-        _fleet.MarkRegisteredByConsole(board.Key, confirmedOnBoard: false);
+        _fleet.MarkRegisteredByConsole(board.Key, promptCleared: false);
         return new BoardRegistrationResult(
             board.Key, label, BoardRegistrationVerdict.Register, BoardRegistrationOutcome.RegisteredPromptPending,
             $"{label}: registered to {console.Email} - its page stops asking at its next check-in.");

@@ -54,11 +54,3 @@ public enum BoardRegistrationOutcome
     /// <summary>This firmware predates the endpoint; register it on its own page.</summary>
     NotSupported,
 }
-
-/// <summary>What one board's attempt to finish its registration did.</summary>
-public sealed record BoardRegistrationResult(
-    string Key,
-    string Label,
-    BoardRegistrationVerdict Verdict,
-    BoardRegistrationOutcome Outcome,
-    string Note);

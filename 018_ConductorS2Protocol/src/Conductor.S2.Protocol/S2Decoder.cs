@@ -33,12 +33,12 @@ public static class S2Decoder
             S2MessageType.Control => DecodeControl(frame),
             S2MessageType.Announce => new Announce(
                 ProductId: frame[1],
-                FirmwareMajor: frame[2],
-                FirmwareMinor: frame[3],
-                Model: frame[4],
-                OemHigh: frame[5],
-                OemLow: frame[6],
-                Flags: frame[7]),
+                Ip0: frame[2],
+                Ip1: frame[3],
+                Ip2: frame[4],
+                Ip3: frame[5],
+                FirmwareMajor: frame[6],
+                Trailing: frame[7]),
             _ => new UnknownMessage(frame[0]),
         };
     }

@@ -6,11 +6,13 @@ namespace Conductor.S2.Protocol;
 public abstract record S2Message;
 
 /// <summary>A type-9 announce; <see cref="HasIp"/> tells a station with an IP address from a CAN-only one.</summary>
-public sealed partial record Announce(byte ProductId, byte FirmwareMajor, byte FirmwareMinor,
-    byte Model, byte OemHigh, byte OemLow, byte Flags) : S2Message
+public sealed partial record Announce(byte ProductId, byte Ip0, byte Ip1, byte Ip2, byte Ip3,
+    byte FirmwareMajor, byte Trailing) : S2Message
 {
     /// <summary>Whether the announce carries an IP address.</summary>
     public bool HasIp => IpText != "0.0.0.0";
+
+    public string IpText => $"{Ip0}.{Ip1}.{Ip2}.{Ip3}";
 }
 
 /// <summary>Type-1 vPort write: bytes 1-2 the vPort (high, low), byte 3 the state, 4-6 rgb, 7 background.</summary>

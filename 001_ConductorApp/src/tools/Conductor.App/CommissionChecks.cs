@@ -81,7 +81,7 @@ public static class CommissionChecks
         }
 
         await using var adaptor = new UsbCanASerialAdaptor(endpoint);
-        await adaptor.OpenAsync(CanBusMode.Port1MbpsCan20Ext, cancellationToken).ConfigureAwait(false);
+        await adaptor.OpenAsync(CanBusMode.ListenOnly, cancellationToken).ConfigureAwait(false);
 
         var layout = SampleLayouts.PassingLoop(TrackLibrary.SetrackOO);
         using var plan = new PlanSession(TrackLibrary.SetrackOO, layout.Plan, null);

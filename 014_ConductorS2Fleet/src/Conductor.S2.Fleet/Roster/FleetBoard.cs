@@ -13,6 +13,9 @@ public sealed class FleetBoard
     /// with a real CAN id.</summary>
     public const uint SurrogateKeyBase = 0x4000_0000;
 
+    /// <summary>The CAN id of a board never seen on CAN: 0 names no board.</summary>
+    public const uint UnknownCanId = 0;
+
     internal FleetBoard(uint key, uint canId)
     {
         Key = key;

@@ -5,15 +5,10 @@ namespace Conductor.S2.Protocol;
 /// <summary>
 /// One credential frame, by its index.
 /// </summary>
-public sealed record CredentialV4Chunk(byte Index) : S2Message
+public sealed partial record CredentialV4Chunk
 {
     public bool IsHeader => Index == 0;
 }
-
-/// <summary>
-/// One fragment of a panel's system name, by its step.
-/// </summary>
-public sealed record SiteIdentityChunk(byte Step) : S2Message;
 
 /// <summary>
 /// Builds the frames that give a board Wi-Fi credentials.

@@ -36,7 +36,7 @@ public static class FloodFrames
         data[6] = (byte)sequence;
         data[7] = 0;
         data[7] = Xor(data);
-        var frame = CanFrame.Create(0x7FF, data, extended: false, remoteRequest: false);
+        var frame = CanFrame.Create(0x7FF, data, extended: false, remote: false);
 
         // If this ever throws the wire classifies these bytes as state - and with no
         // board there is nothing else that would say so.
