@@ -5,7 +5,7 @@ namespace Conductor.App;
 
 /// <summary>
 /// The trace <c>can-scope --trace</c> records and <see cref="ReplayAdaptor"/> plays back: one frame a
-/// line, <c>seconds id format data</c>, e.g. <c>0.512345 0D6 S 09 05 C0 A8 01 28 1B 00</c>, where the
+/// line, <c>seconds id format data</c>, e.g. <c>0.512345 0D6 S 0905C0A801281B00</c>, where the
 /// format is S (standard) or X (extended), with R after it for a remote frame.
 /// </summary>
 public static class CanTrace

@@ -1,0 +1,38 @@
+namespace Conductor.Tests;
+
+public sealed class AppCanScopeTests : TempHome
+{
+	[Fact]
+	public void BenchModeHearsTheBoardsAnswerTheProbe()
+	{
+		var (code, output) = Run("can-scope", "--probe", "--duration", "2", "--boards", "3");
+
+		Assert.Equal(0, code);
+		Assert.Contains("TX counter        1", output);
+		Assert.Contains("boards heard (3)", output);
+		Assert.Matches(@"214\s+Servo-8 Driver\s+27  192\.168\.1\.40\s+\+\d+\.\d ms", output);
+	}
+
+	[Fact]
+	public void ATraceWrittenByOneRunIsReplayedByAnother()
+	{
+		var trace = Path.Combine(Home, "bench.trace");
+		var (_, recorded) = Run("can-scope", "--duration", "2", "--boards", "4", "--trace", trace);
+		var (code, replayed) = Run("can-scope", "--replay", trace);
+
+		static string[] Frames(string output) => [.. output.Split('\n').Where(l => l.StartsWith('+'))];
+		Assert.Equal(0, code);
+		Assert.NotEmpty(Frames(recorded));
+		Assert.Equal(Frames(recorded), Frames(replayed));
+		Assert.Contains("boards heard (4)", replayed);
+	}
+
+	[Fact]
+	public void APortThatCannotBeOpenedIsSaidSo()
+	{
+		var (code, output) = Run("can-scope", "--port", "/dev/no-such-adaptor");
+
+		Assert.Equal(1, code);
+		Assert.Contains("can-scope: cannot open /dev/no-such-adaptor", output);
+	}
+}
