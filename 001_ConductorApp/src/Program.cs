@@ -43,19 +43,27 @@ public static class Program
 	private static int CanScopeCommand(string[] args, TextWriter console)
 	{
 		var options = new CanScopeOptions();
-		for (var i = 0; i < args.Length; i++)
+		try
 		{
-			string Value() => ++i < args.Length ? args[i] : throw new ArgumentException(args[i - 1] + " needs a value");
-			options = args[i] switch
+			for (var i = 0; i < args.Length; i++)
 			{
-				"--port" => options with { Port = Value() },
-				"--probe" => options with { Probe = true },
-				"--replay" => options with { ReplayPath = Value() },
-				"--trace" => options with { TracePath = Value() },
-				"--duration" => options with { Duration = TimeSpan.FromSeconds(double.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture)) },
-				"--boards" => options with { BenchBoards = int.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture) },
-				_ => throw new ArgumentException("unknown option " + args[i]),
-			};
+				string Value() => ++i < args.Length ? args[i] : throw new FormatException(args[i - 1] + " needs a value");
+				options = args[i] switch
+				{
+					"--port" => options with { Port = Value() },
+					"--probe" => options with { Probe = true },
+					"--replay" => options with { ReplayPath = Value() },
+					"--trace" => options with { TracePath = Value() },
+					"--duration" => options with { Duration = TimeSpan.FromSeconds(double.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture)) },
+					"--boards" => options with { BenchBoards = int.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture) },
+					_ => throw new FormatException("unknown option " + args[i]),
+				};
+			}
+		}
+		catch (FormatException ex)
+		{
+			console.WriteLine("can-scope: " + ex.Message + Environment.NewLine + "usage: conductor-app " + Commands.Single(c => c.Name == "can-scope").Usage);
+			return 2;
 		}
 
 		try
