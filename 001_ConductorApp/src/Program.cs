@@ -20,6 +20,7 @@ public static class Program
 		("--refresh-key", "--refresh-key", (_, console) => LicensingFlow.Refresh(Version, console)),
 		("--report", "--report", (_, console) => LicensingFlow.Report(Version, console)),
 		("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(Version, console)),
+		("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
 	];
 
 	public static int Main(string[] args) => Run(args, Console.Out);
@@ -48,6 +49,45 @@ public static class Program
 		{
 			console.WriteLine("usage: conductor-app " + command.Usage);
 			return 2;
+		}
+	}
+
+	/// <summary><c>can-scope</c>: the emulated bench unless a port or a replay is named.</summary>
+	private static int CanScopeCommand(string[] args, TextWriter console)
+	{
+		var options = new CanScopeOptions();
+		try
+		{
+			for (var i = 0; i < args.Length; i++)
+			{
+				string Value() => ++i < args.Length ? args[i] : throw new FormatException(args[i - 1] + " needs a value");
+				options = args[i] switch
+				{
+					"--port" => options with { Port = Value() },
+					"--probe" => options with { Probe = true },
+					"--replay" => options with { ReplayPath = Value() },
+					"--trace" => options with { TracePath = Value() },
+					"--duration" => options with { Duration = TimeSpan.FromSeconds(double.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture)) },
+					"--boards" => options with { BenchBoards = int.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture) },
+					_ => throw new FormatException("unknown option " + args[i]),
+				};
+			}
+		}
+		catch (FormatException ex)
+		{
+			console.WriteLine("can-scope: " + ex.Message + Environment.NewLine + "usage: conductor-app " + Commands.Single(c => c.Name == "can-scope").Usage);
+			return 2;
+		}
+
+		try
+		{
+			CanScope.RunAsync(options, console).GetAwaiter().GetResult();
+			return 0;
+		}
+		catch (Exception ex) when (options.Port is not null && ex is IOException or UnauthorizedAccessException)
+		{
+			console.WriteLine($"can-scope: cannot open {options.Port}: {ex.Message}");
+			return 1;
 		}
 	}
 }
