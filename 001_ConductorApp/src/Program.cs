@@ -28,8 +28,14 @@ public static class Program
 		}),
 		("--owner-key", "--owner-key", (_, console) => OwnerKeyFlow.Status(console)),
 		("--mint-key", "--mint-key --customer <name> --email <address> --products <a,b> --channels <stable,beta> [--expires <yyyy-mm-dd>] --serial <n> --key-file <signing-key.pem> --out <owner.key>",
-			(a, console) => OwnerKeyFlow.Mint(Option(a, "--customer") ?? "", Option(a, "--email") ?? "", Option(a, "--products") ?? "", Option(a, "--channels") ?? "",
-				Option(a, "--expires"), Option(a, "--serial") ?? "1", Option(a, "--key-file") ?? "S2-Conductor/licensing/mp-owner-signing-key.pem", Option(a, "--out") ?? "owner.key", console)),
+			(a, console) => OwnerKeyFlow.Mint(Required(a, "--customer"), Required(a, "--email"), Required(a, "--products"), Required(a, "--channels"),
+				Option(a, "--expires"), Required(a, "--serial"), Required(a, "--key-file"), Required(a, "--out"), console)),
+		("--register", "--register <email>", (a, console) => LicensingFlow.Register(a[0], Version, console)),
+		("--verify", "--verify <email> <code>", (a, console) => LicensingFlow.Verify(a[0], a[1], Version, console)),
+		("--refresh-key", "--refresh-key", (_, console) => LicensingFlow.Refresh(Version, console)),
+		("--report", "--report", (_, console) => LicensingFlow.Report(Version, console)),
+		("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(Version, console)),
+		("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
 	];
 
 	public static int Main(string[] args) => Run(args, Console.Out);
@@ -40,6 +46,9 @@ public static class Program
 		int at = Array.IndexOf(args, flag);
 		return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
 	}
+
+	/// <summary>The value after <paramref name="flag"/>; a missing one is a missing argument, answered with the usage.</summary>
+	private static string Required(string[] args, string flag) => Option(args, flag) ?? throw new IndexOutOfRangeException(flag);
 
 	/// <summary>Runs one command line against <paramref name="console"/> and returns its exit code.</summary>
 	public static int Run(string[] args, TextWriter console)
@@ -57,6 +66,53 @@ public static class Program
 			return 2;
 		}
 
-		return command.Run(args[1..], console);
+		try
+		{
+			return command.Run(args[1..], console);
+		}
+		catch (IndexOutOfRangeException)
+		{
+			console.WriteLine("usage: conductor-app " + command.Usage);
+			return 2;
+		}
+	}
+
+	/// <summary><c>can-scope</c>: the emulated bench unless a port or a replay is named.</summary>
+	private static int CanScopeCommand(string[] args, TextWriter console)
+	{
+		var options = new CanScopeOptions();
+		try
+		{
+			for (var i = 0; i < args.Length; i++)
+			{
+				string Value() => ++i < args.Length ? args[i] : throw new FormatException(args[i - 1] + " needs a value");
+				options = args[i] switch
+				{
+					"--port" => options with { Port = Value() },
+					"--probe" => options with { Probe = true },
+					"--replay" => options with { ReplayPath = Value() },
+					"--trace" => options with { TracePath = Value() },
+					"--duration" => options with { Duration = TimeSpan.FromSeconds(double.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture)) },
+					"--boards" => options with { BenchBoards = int.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture) },
+					_ => throw new FormatException("unknown option " + args[i]),
+				};
+			}
+		}
+		catch (FormatException ex)
+		{
+			console.WriteLine("can-scope: " + ex.Message + Environment.NewLine + "usage: conductor-app " + Commands.Single(c => c.Name == "can-scope").Usage);
+			return 2;
+		}
+
+		try
+		{
+			CanScope.RunAsync(options, console).GetAwaiter().GetResult();
+			return 0;
+		}
+		catch (Exception ex) when (options.Port is not null && ex is IOException or UnauthorizedAccessException)
+		{
+			console.WriteLine($"can-scope: cannot open {options.Port}: {ex.Message}");
+			return 1;
+		}
 	}
 }
