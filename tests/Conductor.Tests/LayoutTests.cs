@@ -152,13 +152,13 @@ public sealed class LayoutTests
 		kernel.RunFlatOut(1);
 		session.Railway.SetTurnout(new PieceId(1), 1);
 		session.Railway.AddMarker(new TrackPosition(new PieceId(4), 0, 80, true), armed: false);
-		session.Railway.AddTrain(new TrackPosition(new PieceId(5), 0, 20, true));
+		session.Railway.AddTrain(new TrackPosition(new PieceId(20), 0, 20, true));
 		session.Dismissals = Conductor.Design.IssueDismissals.Empty.Dismiss("TOP-ISLAND:P33", "a test track");
 		kernel.RunFlatOut(1);
 
 		string path = Path.Combine(Path.GetTempPath(), $"conductor-{Guid.NewGuid():N}.layout");
 		LayoutStore.Save(session, path);
-		using var opened = LayoutStore.Open(path, Library);
+		using var opened = LayoutStore.Open(path, Library, new RailwayOptions { TrainLengthMm = 600 });
 		File.Delete(path);
 		new Conductor.Runtime.KernelLoop(opened.Railway, new()).RunFlatOut(1);
 
@@ -169,7 +169,7 @@ public sealed class LayoutTests
 		Assert.Equal(session.Plan.Boards.Single().Outline.AsEnumerable(), opened.Plan.Boards.Single().Outline);
 		Assert.Equal(12, opened.Plan.HeightAt(new PortRef(P2, 1)));
 		var (was, now) = (session.Snapshot, opened.Snapshot);
-		Assert.Equal((was.TrainCount, was.Trains[0].Where), (now.TrainCount, now.Trains[0].Where));
+		Assert.Equal((was.TrainCount, was.Trains[0].Where, was.Trains[0].BodyCount), (now.TrainCount, now.Trains[0].Where, now.Trains[0].BodyCount));
 		Assert.Equal((1, false), (now.MarkerCount, now.Markers[0].Armed));
 		Assert.Equal(1, opened.Railway.SelectedRoad(new PieceId(1)));
 		Assert.Equal("a test track", opened.Dismissals.All.Single().Reason);

@@ -148,7 +148,7 @@ public static class LayoutStore
 
         foreach (var train in document.Trains)
         {
-            session.Railway.AddTrain(train.Where);
+            session.Railway.AddTrain(train.Where, train.LengthMm);
         }
 
         return session;

@@ -192,11 +192,14 @@ public sealed class SimulatedRailway : ITickTarget, ITurnoutSelection
         return -1;
     }
 
-    /// <summary>Puts a train at a signed <see cref="TrackPosition"/>.</summary>
-    public int AddTrain(TrackPosition where)
+    /// <summary>Puts a train at a signed <see cref="TrackPosition"/>, of the options' length unless told otherwise.</summary>
+    public int AddTrain(TrackPosition where, double? lengthMm = null)
     {
         if (Graph.Locate(where) is not var (edge, distance, forward)) return -1;
-        return AddTrain(edge.Id, distance, forward);
+        int id = AddTrain(edge.Id, distance, forward);
+        for (int i = 0; i < _trains.Length; i++)
+            if (_trains[i].Active && _trains[i].Id == id) _trains[i].LengthMm = lengthMm ?? Options.TrainLengthMm;
+        return id;
     }
 
     /// <summary>Adds a stop marker, armed unless told otherwise. Returns its id, or -1 when there is no room.</summary>
