@@ -133,7 +133,7 @@ public sealed class GeometryTests
 
         var crossing = Levels.Clearances(plan, Lay.Library).SingleOrDefault();
 
-        Assert.Equal(clearanceMm, clearanceMm is null ? null : crossing.ClearanceMm);
+        Assert.Equal(clearanceMm, crossing == default ? null : crossing.ClearanceMm);
         if (clearanceMm is null) return;
         Assert.True(crossing.Where.DistanceTo(new Point2(84, 0)) < 1e-9);
         if (heightMm > 0) Assert.Equal((over, under), (crossing.Over, crossing.Under));
@@ -145,7 +145,7 @@ public sealed class GeometryTests
     {
         var solution = LoopSolver.Solve(Lay.Ring(15, closed: false), Lay.Library);
 
-        Assert.False(solution.Possible);
+        Assert.Null(solution.Move);
         Assert.Empty(solution.Moved);
         Assert.Contains("The angle is the real problem", solution.Explanation);
     }
