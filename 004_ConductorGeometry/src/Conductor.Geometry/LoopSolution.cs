@@ -8,8 +8,4 @@ namespace Conductor.Geometry;
 /// move and the <paramref name="Explanation"/> of why not. Never applied here.
 /// </summary>
 public sealed record LoopSolution(PortRef A, PortRef C, double GapMm, double AngleDegrees,
-    RigidMove? Move, IReadOnlyList<PieceId> Moved, string Explanation)
-{
-    /// <summary>Whether there is a move to make.</summary>
-    public bool Possible => Move is not null;
-}
+    RigidMove? Move, IReadOnlyList<PieceId> Moved, string Explanation);
