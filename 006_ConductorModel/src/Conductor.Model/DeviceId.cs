@@ -3,8 +3,6 @@ namespace Conductor.Model;
 /// <summary>Identity of a hardware device, written <c>driver:kind:number</c> (<c>sim:turnout:1</c>).</summary>
 public readonly record struct DeviceId(string Value)
 {
-    public static DeviceId None => new(string.Empty);
-
     /// <summary>Reads an id; every colon-separated part must be present.</summary>
     public static DeviceId Parse(string text)
     {

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Globalization;
 
 namespace Conductor.Model;
 
@@ -61,8 +60,4 @@ public sealed record FlexPath
         foreach (var segment in Segments) hash.Add(segment);
         return hash.ToHashCode();
     }
-
-    public override string ToString() => IsStraight
-        ? string.Create(CultureInfo.InvariantCulture, $"flex  {LengthMm:0} mm straight")
-        : string.Create(CultureInfo.InvariantCulture, $"flex  {LengthMm:0} mm, R{MinimumRadiusMm:0}");
 }
