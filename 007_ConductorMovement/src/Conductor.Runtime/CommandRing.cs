@@ -16,8 +16,6 @@ public sealed class CommandRing<T>
         _items = new T[capacity];
     }
 
-    public int Capacity => _items.Length;
-
     /// <summary>Queues an item; false when the ring is full and the item was not queued.</summary>
     public bool TryEnqueue(T item)
     {
