@@ -17,7 +17,7 @@ public sealed class AppCanScopeTests : TempHome
 	public void ATraceWrittenByOneRunIsReplayedByAnother()
 	{
 		var trace = Path.Combine(Home, "bench.trace");
-		var (_, recorded) = Run("can-scope", "--duration", "2", "--boards", "4", "--trace", trace);
+		var (_, recorded) = Run("can-scope", "--probe", "--duration", "2", "--boards", "4", "--trace", trace);
 		var (code, replayed) = Run("can-scope", "--replay", trace);
 
 		static string[] Frames(string output) => [.. output.Split('\n').Where(l => l.StartsWith('+'))];
