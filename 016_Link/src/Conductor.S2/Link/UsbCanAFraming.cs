@@ -144,8 +144,8 @@ public static class UsbCanAPorts
         }
         foreach (var tty in Directory.EnumerateDirectories(ttys).Order())
         {
-            // The USB device directory, holding idVendor and idProduct, sits above the interface.
-            var device = Path.Combine(tty, "device", "..");
+            // device is the ttyUSB port; the USB device directory, holding idVendor and idProduct, sits above its interface.
+            var device = Path.Combine(tty, "device", "..", "..");
             if (ReadId(device, "idVendor") == "1a86" && ReadId(device, "idProduct") == "7523")
             {
                 return "/dev/" + Path.GetFileName(tty);
