@@ -92,8 +92,8 @@ public static class Program
 					"--probe" => options with { Probe = true },
 					"--replay" => options with { ReplayPath = Value() },
 					"--trace" => options with { TracePath = Value() },
-					"--duration" => options with { Duration = TimeSpan.FromSeconds(double.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture)) },
-					"--boards" => options with { BenchBoards = int.Parse(Value(), System.Globalization.CultureInfo.InvariantCulture) },
+					"--duration" => options with { Duration = TimeSpan.FromSeconds(double.Parse(Value(), CultureInfo.InvariantCulture)) },
+					"--boards" => options with { BenchBoards = int.Parse(Value(), CultureInfo.InvariantCulture) },
 					_ => throw new FormatException("unknown option " + args[i]),
 				};
 			}
