@@ -6,11 +6,11 @@ namespace Conductor.App;
 /// </summary>
 public static class ConductorHome
 {
-	/// <summary>The folder, created when absent.</summary>
-	public static string Resolve()
-	{
-		var home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".s2conductor");
-		Directory.CreateDirectory(home);
-		return home;
-	}
+    /// <summary>The folder, created when absent.</summary>
+    public static string Resolve()
+    {
+        var home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".s2conductor");
+        Directory.CreateDirectory(home);
+        return home;
+    }
 }

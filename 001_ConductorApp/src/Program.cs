@@ -1,7 +1,7 @@
 namespace Conductor.App;
 
 using System.Globalization;
-using System.Reflection;
+using Conductor.Updates;
 
 /// <summary>
 /// The conductor-app command line: installs the crash handler, then hands
@@ -9,110 +9,106 @@ using System.Reflection;
 /// </summary>
 public static class Program
 {
-	/// <summary>The build's version, from Directory.Build.props.</summary>
-	public static string Version { get; } =
-		typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "0.0.0";
+    private static readonly (string Name, string Usage, Func<string[], TextWriter, int> Run)[] Commands =
+    [
+        ("--crash-test", "--crash-test", (_, console) => CrashHandler.InduceCrash(AppVersion.Current, console)),
+        ("jitter-spike", "jitter-spike [--trains 30] [--interval 25] [--duration 60] [--load off|gc|cpu|extreme]", (a, console) =>
+        {
+            var report = JitterSpike.Run(new JitterSpikeOptions(
+                int.Parse(Option(a, "--trains") ?? "30", CultureInfo.InvariantCulture),
+                double.Parse(Option(a, "--interval") ?? "25", CultureInfo.InvariantCulture),
+                TimeSpan.FromSeconds(double.Parse(Option(a, "--duration") ?? "60", CultureInfo.InvariantCulture)),
+                Enum.Parse<SpikeLoad>(Option(a, "--load") ?? "gc", ignoreCase: true)), console.WriteLine);
+            console.WriteLine(report);
+            return report.BudgetMet ? 0 : 1;
+        }),
+        ("--owner-key", "--owner-key", (_, console) => OwnerKeyFlow.Status(console)),
+        ("--mint-key", "--mint-key --customer <name> --email <address> --products <a,b> --channels <stable,beta> [--expires <yyyy-mm-dd>] --serial <n> --key-file <signing-key.pem> --out <owner.key>",
+            (a, console) => OwnerKeyFlow.Mint(Required(a, "--customer"), Required(a, "--email"), Required(a, "--products"), Required(a, "--channels"),
+                Option(a, "--expires"), Required(a, "--serial"), Required(a, "--key-file"), Required(a, "--out"), console)),
+        ("--register", "--register <email>", (a, console) => LicensingFlow.Register(a[0], AppVersion.Current, console)),
+        ("--verify", "--verify <email> <code>", (a, console) => LicensingFlow.Verify(a[0], a[1], AppVersion.Current, console)),
+        ("--refresh-key", "--refresh-key", (_, console) => LicensingFlow.Refresh(AppVersion.Current, console)),
+        ("--report", "--report", (_, console) => LicensingFlow.Report(AppVersion.Current, console)),
+        ("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(AppVersion.Current, console)),
+        ("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
+    ];
 
-	private static readonly (string Name, string Usage, Func<string[], TextWriter, int> Run)[] Commands =
-	[
-		("--crash-test", "--crash-test", (_, console) => CrashHandler.InduceCrash(Version, console)),
-		("jitter-spike", "jitter-spike [--trains 30] [--interval 25] [--duration 60] [--load off|gc|cpu|extreme]", (a, console) =>
-		{
-			var report = JitterSpike.Run(new JitterSpikeOptions(
-				int.Parse(Option(a, "--trains") ?? "30", CultureInfo.InvariantCulture),
-				double.Parse(Option(a, "--interval") ?? "25", CultureInfo.InvariantCulture),
-				TimeSpan.FromSeconds(double.Parse(Option(a, "--duration") ?? "60", CultureInfo.InvariantCulture)),
-				Enum.Parse<SpikeLoad>(Option(a, "--load") ?? "gc", ignoreCase: true)), console.WriteLine);
-			console.WriteLine(report);
-			return report.BudgetMet ? 0 : 1;
-		}),
-		("--owner-key", "--owner-key", (_, console) => OwnerKeyFlow.Status(console)),
-		("--mint-key", "--mint-key --customer <name> --email <address> --products <a,b> --channels <stable,beta> [--expires <yyyy-mm-dd>] --serial <n> --key-file <signing-key.pem> --out <owner.key>",
-			(a, console) => OwnerKeyFlow.Mint(Required(a, "--customer"), Required(a, "--email"), Required(a, "--products"), Required(a, "--channels"),
-				Option(a, "--expires"), Required(a, "--serial"), Required(a, "--key-file"), Required(a, "--out"), console)),
-		("--register", "--register <email>", (a, console) => LicensingFlow.Register(a[0], Version, console)),
-		("--verify", "--verify <email> <code>", (a, console) => LicensingFlow.Verify(a[0], a[1], Version, console)),
-		("--refresh-key", "--refresh-key", (_, console) => LicensingFlow.Refresh(Version, console)),
-		("--report", "--report", (_, console) => LicensingFlow.Report(Version, console)),
-		("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(Version, console)),
-		("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
-	];
+    public static int Main(string[] args) => Run(args, Console.Out);
 
-	public static int Main(string[] args) => Run(args, Console.Out);
+    /// <summary>The value after <paramref name="flag"/> on the command line, or null when it is not given.</summary>
+    private static string? Option(string[] args, string flag)
+    {
+        int at = Array.IndexOf(args, flag);
+        return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
+    }
 
-	/// <summary>The value after <paramref name="flag"/> on the command line, or null when it is not given.</summary>
-	private static string? Option(string[] args, string flag)
-	{
-		int at = Array.IndexOf(args, flag);
-		return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
-	}
+    /// <summary>The value after <paramref name="flag"/>; a missing one is a missing argument, answered with the usage.</summary>
+    private static string Required(string[] args, string flag) => Option(args, flag) ?? throw new IndexOutOfRangeException(flag);
 
-	/// <summary>The value after <paramref name="flag"/>; a missing one is a missing argument, answered with the usage.</summary>
-	private static string Required(string[] args, string flag) => Option(args, flag) ?? throw new IndexOutOfRangeException(flag);
+    /// <summary>Runs one command line against <paramref name="console"/> and returns its exit code.</summary>
+    public static int Run(string[] args, TextWriter console)
+    {
+        CrashHandler.Install(AppVersion.Current);
+        var command = args.Length > 0 ? Commands.FirstOrDefault(c => c.Name == args[0]) : default;
+        if (command.Run is null)
+        {
+            console.WriteLine("conductor-app " + AppVersion.Current + " - commands:");
+            foreach (var c in Commands)
+            {
+                console.WriteLine("  conductor-app " + c.Usage);
+            }
 
-	/// <summary>Runs one command line against <paramref name="console"/> and returns its exit code.</summary>
-	public static int Run(string[] args, TextWriter console)
-	{
-		CrashHandler.Install(Version);
-		var command = args.Length > 0 ? Commands.FirstOrDefault(c => c.Name == args[0]) : default;
-		if (command.Run is null)
-		{
-			console.WriteLine("conductor-app " + Version + " - commands:");
-			foreach (var c in Commands)
-			{
-				console.WriteLine("  conductor-app " + c.Usage);
-			}
+            return 2;
+        }
 
-			return 2;
-		}
+        try
+        {
+            return command.Run(args[1..], console);
+        }
+        catch (IndexOutOfRangeException)
+        {
+            console.WriteLine("usage: conductor-app " + command.Usage);
+            return 2;
+        }
+    }
 
-		try
-		{
-			return command.Run(args[1..], console);
-		}
-		catch (IndexOutOfRangeException)
-		{
-			console.WriteLine("usage: conductor-app " + command.Usage);
-			return 2;
-		}
-	}
+    /// <summary><c>can-scope</c>: the emulated bench unless a port or a replay is named.</summary>
+    private static int CanScopeCommand(string[] args, TextWriter console)
+    {
+        var options = new CanScopeOptions();
+        try
+        {
+            for (var i = 0; i < args.Length; i++)
+            {
+                string Value() => ++i < args.Length ? args[i] : throw new FormatException(args[i - 1] + " needs a value");
+                options = args[i] switch
+                {
+                    "--port" => options with { Port = Value() },
+                    "--probe" => options with { Probe = true },
+                    "--replay" => options with { ReplayPath = Value() },
+                    "--trace" => options with { TracePath = Value() },
+                    "--duration" => options with { Duration = TimeSpan.FromSeconds(double.Parse(Value(), CultureInfo.InvariantCulture)) },
+                    "--boards" => options with { BenchBoards = int.Parse(Value(), CultureInfo.InvariantCulture) },
+                    _ => throw new FormatException("unknown option " + args[i]),
+                };
+            }
+        }
+        catch (FormatException ex)
+        {
+            console.WriteLine("can-scope: " + ex.Message + Environment.NewLine + "usage: conductor-app " + Commands.Single(c => c.Name == "can-scope").Usage);
+            return 2;
+        }
 
-	/// <summary><c>can-scope</c>: the emulated bench unless a port or a replay is named.</summary>
-	private static int CanScopeCommand(string[] args, TextWriter console)
-	{
-		var options = new CanScopeOptions();
-		try
-		{
-			for (var i = 0; i < args.Length; i++)
-			{
-				string Value() => ++i < args.Length ? args[i] : throw new FormatException(args[i - 1] + " needs a value");
-				options = args[i] switch
-				{
-					"--port" => options with { Port = Value() },
-					"--probe" => options with { Probe = true },
-					"--replay" => options with { ReplayPath = Value() },
-					"--trace" => options with { TracePath = Value() },
-					"--duration" => options with { Duration = TimeSpan.FromSeconds(double.Parse(Value(), CultureInfo.InvariantCulture)) },
-					"--boards" => options with { BenchBoards = int.Parse(Value(), CultureInfo.InvariantCulture) },
-					_ => throw new FormatException("unknown option " + args[i]),
-				};
-			}
-		}
-		catch (FormatException ex)
-		{
-			console.WriteLine("can-scope: " + ex.Message + Environment.NewLine + "usage: conductor-app " + Commands.Single(c => c.Name == "can-scope").Usage);
-			return 2;
-		}
-
-		try
-		{
-			CanScope.RunAsync(options, console).GetAwaiter().GetResult();
-			return 0;
-		}
-		catch (Exception ex) when (options.Port is not null && ex is IOException or UnauthorizedAccessException)
-		{
-			console.WriteLine($"can-scope: cannot open {options.Port}: {ex.Message}");
-			return 1;
-		}
-	}
+        try
+        {
+            CanScope.RunAsync(options, console).GetAwaiter().GetResult();
+            return 0;
+        }
+        catch (Exception ex) when (options.Port is not null && ex is IOException or UnauthorizedAccessException)
+        {
+            console.WriteLine($"can-scope: cannot open {options.Port}: {ex.Message}");
+            return 1;
+        }
+    }
 }
