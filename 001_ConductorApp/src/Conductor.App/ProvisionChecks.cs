@@ -39,7 +39,7 @@ public static class ProvisionChecks
         }).ConfigureAwait(false);
 
         await using var board = new EmulatedPortalBoard(["HomeNet", "NextDoorRouter-5g"], network.Password,
-            "192.168.0.212", PortalReportStyle.Reply);
+            "192.168.0.212", PortalReportStyle.WebSocketOnly);
         var wlan = new ScriptedWlanConsole("HomeNet", [new SeenNetwork("serv8-4a1b2c", true)]);
         var sentences = new List<string>();
         var joined = default(OnboardingResult);
@@ -66,7 +66,7 @@ public static class ProvisionChecks
         await Check("a board that reports only on its event stream is joined just the same", async () =>
         {
             await using var older = new EmulatedPortalBoard(["HomeNet"], network.Password, "192.168.0.102",
-                PortalReportStyle.EventStream);
+                PortalReportStyle.EventsOnly);
             var wlanOld = new ScriptedWlanConsole("HomeNet", []);
             var result = await BoardOnboarding.RunAsync(wlanOld, new WebSocketPortalDialer(), "serv8-32de8c", network,
                     _ => { }, older.Host, pacing with { JoinTimeout = TimeSpan.FromSeconds(5) }, cancellationToken)
@@ -78,7 +78,7 @@ public static class ProvisionChecks
         await Check("a wrong password is told honestly, nothing reboots, the PC still goes home", async () =>
         {
             await using var strict = new EmulatedPortalBoard(["HomeNet"], "the-real-password", "192.168.0.213",
-                PortalReportStyle.Reply);
+                PortalReportStyle.WebSocketOnly);
             var wlan2 = new ScriptedWlanConsole("HomeNet", []);
             var result = await BoardOnboarding.RunAsync(wlan2, new WebSocketPortalDialer(), "panel-64ee04",
                     new WifiNetwork { Ssid = "HomeNet", Password = "wrong" }, _ => { }, strict.Host, pacing,
