@@ -3,9 +3,18 @@ namespace Conductor.Tests;
 using Conductor.App;
 using Conductor.S2.Emulation;
 
-public sealed class OnboardingTests
+public sealed class OnboardingTests : TempHome
 {
 	private static readonly OnboardingPacing Quick = new() { DialDelay = TimeSpan.FromMilliseconds(100), JoinTimeout = TimeSpan.FromSeconds(3) };
+
+	[Fact]
+	public void ProvisionCheckPasses()
+	{
+		var (code, output) = Run("provision-check");
+
+		Assert.Equal(0, code);
+		Assert.Equal(8, output.Split('\n').Count(l => l.Contains("[ OK ]")));
+	}
 
 	[Theory]
 	[InlineData(PortalReportStyle.WebSocketOnly)]
