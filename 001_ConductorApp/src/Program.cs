@@ -32,6 +32,7 @@ public static class Program
         ("--report", "--report", (_, console) => LicensingFlow.Report(AppVersion.Current, console)),
         ("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(AppVersion.Current, console)),
         ("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
+        ("loss-test", "loss-test --port-a <port> --port-b <port> [--ramp-top N] [--dwell S] [--soak S] [--skip-probe] [--report <file>]", LossTestCommand),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);
@@ -108,6 +109,40 @@ public static class Program
         catch (Exception ex) when (options.Port is not null && ex is IOException or UnauthorizedAccessException)
         {
             console.WriteLine($"can-scope: cannot open {options.Port}: {ex.Message}");
+            return 1;
+        }
+    }
+
+    /// <summary><c>loss-test</c>: both ports are required; the other options keep their defaults unless given.</summary>
+    private static int LossTestCommand(string[] args, TextWriter console)
+    {
+        var options = new LossTestOptions
+        {
+            PortA = Required(args, "--port-a"),
+            PortB = Required(args, "--port-b"),
+            SkipProbe = args.Contains("--skip-probe"),
+            ReportPath = Option(args, "--report"),
+        };
+        if (Option(args, "--ramp-top") is { } top)
+        {
+            options = options with { RampTop = int.Parse(top, CultureInfo.InvariantCulture) };
+        }
+        if (Option(args, "--dwell") is { } dwell)
+        {
+            options = options with { DwellSeconds = double.Parse(dwell, CultureInfo.InvariantCulture) };
+        }
+        if (Option(args, "--soak") is { } soak)
+        {
+            options = options with { SoakSeconds = double.Parse(soak, CultureInfo.InvariantCulture) };
+        }
+
+        try
+        {
+            return LossTest.RunAsync(options, console).GetAwaiter().GetResult();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            console.WriteLine($"loss-test: cannot open the adaptors: {ex.Message}");
             return 1;
         }
     }

@@ -13,7 +13,7 @@ public sealed class LossLedger
 {
     private long _highest;                       // nothing arrived yet
 
-    public LossLedger(uint firstExpected = 0) => _highest = firstExpected - 1;      // held as a long, so starting from zero never wraps
+    public LossLedger(uint firstExpected = 0) => _highest = (long)firstExpected - 1;      // held as a long, so starting from zero never wraps
 
     public long Received { get; private set; }
     public long Missing { get; private set; }
