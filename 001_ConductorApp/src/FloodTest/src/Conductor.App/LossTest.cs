@@ -93,15 +93,15 @@ public static class LossTest
             using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             var reading = ReadAsync(ledger, stop.Token);
 
-            long sent = 0;
+            long sent = 0, total = (long)(rate * seconds);
             var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
+            while (sent < total)
             {
-                for (var due = (long)(clock.Elapsed.TotalSeconds * rate); sent < due; sent++)
+                await Task.Delay(1, cancellationToken).ConfigureAwait(false);
+                for (var due = Math.Min(total, (long)(clock.Elapsed.TotalSeconds * rate)); sent < due; sent++)
                 {
                     await b.WriteAsync(FloodFrames.Create(_next++), cancellationToken).ConfigureAwait(false);
                 }
-                await Task.Delay(1, cancellationToken).ConfigureAwait(false);
             }
             var elapsed = clock.Elapsed.TotalSeconds;
             for (var wait = Stopwatch.StartNew(); ledger.Received < sent && wait.Elapsed < Tail;)
@@ -113,7 +113,7 @@ public static class LossTest
 
             var after = Errors();
             var (received, _, duplicates, outOfOrder) = ledger.Snapshot();
-            OtherTraffic += outOfOrder;
+            OtherTraffic += outOfOrder;     // frames at the wrong sequence, beside those that are no flood frame
             var stage = new LossStageResult
             {
                 Kind = kind,
