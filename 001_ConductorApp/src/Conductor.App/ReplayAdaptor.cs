@@ -12,11 +12,22 @@ public sealed class ReplayAdaptor(string path) : AdaptorBase
 
     protected override ValueTask OnOpenAsync(CanBusMode mode, CancellationToken cancellationToken)
     {
-        foreach (var frame in CanTrace.Read(path))
+        // Fed as the reader drains, so a trace longer than the receive channel still plays whole.
+        _ = Task.Run(async () =>
         {
-            Deliver(frame);
-        }
-        CompleteReceive();
+            try
+            {
+                foreach (var frame in CanTrace.Read(path))
+                {
+                    await DeliverAsync(frame).ConfigureAwait(false);
+                }
+                CompleteReceive();
+            }
+            catch (Exception ex)
+            {
+                CompleteReceive(ex);
+            }
+        }, CancellationToken.None);
         return ValueTask.CompletedTask;
     }
 

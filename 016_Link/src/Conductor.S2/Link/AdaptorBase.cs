@@ -9,13 +9,12 @@ namespace Conductor.S2.Link;
 public abstract class AdaptorBase : ICanAdaptor
 {
     /// <summary>Frames held for a slow reader before further ones are counted as overflows.</summary>
-    public const int ReceiveCapacity = 65_536;
+    private const int ReceiveCapacity = 65_536;
 
     private readonly Channel<TimestampedFrame> _frames = Channel.CreateBounded<TimestampedFrame>(
         new BoundedChannelOptions(ReceiveCapacity) { FullMode = BoundedChannelFullMode.Wait });
 
     private long _transmitted, _received, _framingErrors, _driverErrors, _overflows;
-    private bool _open;
 
     public abstract string Name { get; }
 
@@ -28,21 +27,12 @@ public abstract class AdaptorBase : ICanAdaptor
 
     public async ValueTask OpenAsync(CanBusMode mode, CancellationToken cancellationToken = default)
     {
-        if (_open)
-        {
-            throw new InvalidOperationException($"{Name} is already open.");
-        }
         Mode = mode;
         await OnOpenAsync(mode, cancellationToken).ConfigureAwait(false);
-        _open = true;
     }
 
     public async ValueTask WriteAsync(CanFrame frame, CancellationToken cancellationToken = default)
     {
-        if (!_open)
-        {
-            throw new InvalidOperationException($"{Name} is not open.");
-        }
         if (Mode == CanBusMode.ListenOnly)
         {
             throw new InvalidOperationException($"{Name} is listen-only: nothing is transmitted.");
@@ -77,10 +67,17 @@ public abstract class AdaptorBase : ICanAdaptor
         }
     }
 
+    /// <summary>Hands a frame to the reader, waiting while the reader is that far behind.</summary>
+    protected async ValueTask DeliverAsync(TimestampedFrame frame)
+    {
+        await _frames.Writer.WriteAsync(frame).ConfigureAwait(false);
+        Interlocked.Increment(ref _received);
+    }
+
     protected void CountFramingError() => Interlocked.Increment(ref _framingErrors);
 
     protected void CountDriverError() => Interlocked.Increment(ref _driverErrors);
 
-    /// <summary>No more frames will arrive: the reader sees the channel end.</summary>
-    protected void CompleteReceive() => _frames.Writer.TryComplete();
+    /// <summary>No more frames will arrive: the reader sees the channel end, or the error that ended it.</summary>
+    protected void CompleteReceive(Exception? error = null) => _frames.Writer.TryComplete(error);
 }

@@ -27,14 +27,6 @@ public readonly record struct CanFrame
     /// <summary>A frame of the payload's length; the identifier must fit the chosen format.</summary>
     public static CanFrame Create(uint id, ReadOnlySpan<byte> payload, bool remote = false, bool extended = false)
     {
-        if (payload.Length > 8)
-        {
-            throw new ArgumentException($"A CAN frame carries at most 8 bytes, not {payload.Length}.", nameof(payload));
-        }
-        if (id > (extended ? 0x1FFF_FFFFu : 0x7FFu))
-        {
-            throw new ArgumentOutOfRangeException(nameof(id), id, extended ? "Extended identifiers are 29 bits." : "Standard identifiers are 11 bits.");
-        }
         ulong data = 0;
         for (var i = 0; i < payload.Length; i++)
         {
@@ -44,9 +36,7 @@ public readonly record struct CanFrame
     }
 
     /// <summary>Data byte <paramref name="index"/> (0 to <see cref="Dlc"/> - 1).</summary>
-    public byte this[int index] => (uint)index < (uint)Dlc
-        ? (byte)(_data >> (8 * index))
-        : throw new ArgumentOutOfRangeException(nameof(index), index, $"The frame carries {Dlc} bytes.");
+    public byte this[int index] => (byte)(_data >> (8 * index));
 
     /// <summary>Copies the <see cref="Dlc"/> data bytes to the start of <paramref name="destination"/>.</summary>
     public void CopyDataTo(Span<byte> destination)
