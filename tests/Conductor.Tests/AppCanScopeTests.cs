@@ -28,6 +28,19 @@ public sealed class AppCanScopeTests : TempHome
 	}
 
 	[Fact]
+	public void AReplayLongerThanTheReceiveChannelPlaysEveryFrame()
+	{
+		var trace = Path.Combine(Home, "long.trace");
+		File.WriteAllLines(trace, Enumerable.Repeat("0.000000 0D6 S 0905C0A801281B00", 70_000));
+
+		var (code, output) = Run("can-scope", "--replay", trace);
+
+		Assert.Equal(0, code);
+		Assert.Contains("frames received   70000", output);
+		Assert.Contains("rx overflows      0", output);
+	}
+
+	[Fact]
 	public void APortThatCannotBeOpenedIsSaidSo()
 	{
 		var (code, output) = Run("can-scope", "--port", "/dev/no-such-adaptor");
