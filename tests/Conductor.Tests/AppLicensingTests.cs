@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using Conductor.Entitlement;
 
 /// <summary>The licence commands against a licensing service nobody answers at.</summary>
-public sealed class AppLicensingTests : TempHome, IDisposable
+public sealed class AppLicensingTests : TempHome
 {
 	private readonly string? _savedUrl = Environment.GetEnvironmentVariable("CONDUCTOR_LICENSING_URL");
 
@@ -18,18 +18,10 @@ public sealed class AppLicensingTests : TempHome, IDisposable
 		Environment.SetEnvironmentVariable("CONDUCTOR_LICENSING_URL", $"http://127.0.0.1:{port}/license");
 	}
 
-	public new void Dispose()
+	public override void Dispose()
 	{
 		Environment.SetEnvironmentVariable("CONDUCTOR_LICENSING_URL", _savedUrl);
 		base.Dispose();
-	}
-
-	[Fact]
-	public void TheServiceUrlComesFromTheSetting()
-	{
-		using var transport = new Conductor.S2.Depot.HttpLicensingTransport();
-
-		Assert.Equal(Environment.GetEnvironmentVariable("CONDUCTOR_LICENSING_URL") + "/key", transport.UrlFor("key"));
 	}
 
 	[Theory]

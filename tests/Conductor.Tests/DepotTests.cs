@@ -25,55 +25,55 @@ public sealed class DepotTests : TempHome
 			new DeviceIdentity(Home), new Registration(Home), "0.9.80");
 
 	[Fact]
-	public void AVerifiedCodeRecordsTheRegistration()
+	public async Task AVerifiedCodeRecordsTheRegistration()
 	{
-		var result = Client(new Service(200, "{}")).VerifyAsync("me@example.org", " 123456 ", default).Result;
+		var result = await Client(new Service(200, "{}")).VerifyAsync("me@example.org", " 123456 ", default);
 
 		Assert.Equal(KeyRefreshOutcome.NoKeyYet, result.Outcome);
 		Assert.Equal("me@example.org", new Registration(Home).Email);
 	}
 
 	[Fact]
-	public void AServedKeyNotSignedByTheEmbeddedKeysIsRejectedAndNotStored()
+	public async Task AServedKeyNotSignedByTheEmbeddedKeysIsRejectedAndNotStored()
 	{
 		var body = System.Text.Json.JsonSerializer.Serialize(new { key = EntitlementTests.ForeignKey() });
 
-		var result = Client(new Service(200, body)).RefreshKeyAsync(default).Result;
+		var result = await Client(new Service(200, body)).RefreshKeyAsync(default);
 
 		Assert.Equal(KeyRefreshOutcome.Rejected, result.Outcome);
 		Assert.False(File.Exists(KeyFile));
 	}
 
 	[Fact]
-	public void RevokedClearsTheHeldKey()
+	public async Task RevokedClearsTheHeldKey()
 	{
 		var client = Client(new Service(200, """{"revoked":true}"""));
 		File.WriteAllText(KeyFile, EntitlementTests.ForeignKey());
 
-		var result = client.RefreshKeyAsync(default).Result;
+		var result = await client.RefreshKeyAsync(default);
 
 		Assert.Equal(KeyRefreshOutcome.Revoked, result.Outcome);
 		Assert.False(File.Exists(KeyFile));
 	}
 
 	[Fact]
-	public void NotFoundOnKeyMeansNotRegistered()
+	public async Task NotFoundOnKeyMeansNotRegistered()
 	{
 		var service = new Service(404, "");
 
-		var result = Client(service).RefreshKeyAsync(default).Result;
+		var result = await Client(service).RefreshKeyAsync(default);
 
 		Assert.Equal(["key"], service.Paths);
 		Assert.Equal(KeyRefreshOutcome.NotRegistered, result.Outcome);
 	}
 
 	[Fact]
-	public void ASentReportClearsTheSpool()
+	public async Task ASentReportClearsTheSpool()
 	{
 		new TelemetrySpool(Home).Record("consent", "analytics-on");
 		var service = new Service(200, "");
 
-		var result = Client(service).ReportAsync(default).Result;
+		var result = await Client(service).ReportAsync(default);
 
 		Assert.Equal((true, 1), (result.Ok, result.Sent));
 		Assert.Equal(["telemetry"], service.Paths);

@@ -1,7 +1,7 @@
+namespace Conductor.Tests;
+
 using System.Collections.Immutable;
 using Conductor.Model;
-
-namespace Conductor.Tests;
 
 public sealed class ModelTests
 {

@@ -1,8 +1,8 @@
+namespace Conductor.Tests;
+
 using Conductor.Hal;
 using Conductor.Model;
 using Conductor.Simulation;
-
-namespace Conductor.Tests;
 
 public sealed class SimulationTests
 {

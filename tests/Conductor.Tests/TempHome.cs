@@ -14,7 +14,7 @@ public abstract class TempHome : IDisposable
 
 	protected string Home { get; } = Directory.CreateTempSubdirectory("conductor-home-").FullName;
 
-	public void Dispose()
+	public virtual void Dispose()
 	{
 		Environment.SetEnvironmentVariable("HOME", _savedHome);
 		Directory.Delete(Home, recursive: true);
