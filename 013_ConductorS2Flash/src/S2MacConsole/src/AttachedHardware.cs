@@ -70,7 +70,7 @@ public sealed record AttachedHardware
             Leads =
             [
                 .. leads
-                    .OrderByDescending(c => c.Role == PortRole.RecoveryLead)
+                    .OrderByDescending(c => c.Role == PortRole.Programming)
                     .ThenByDescending(c => CannotBeTheCanAdaptor(c.Candidate.Bridge))
                     .ThenBy(c => c.Candidate.Port, StringComparer.OrdinalIgnoreCase),
             ],
