@@ -30,7 +30,7 @@ public sealed record SyncReport
 /// </summary>
 public sealed class DepotSync
 {
-    private const string OriginRoot = "https://firmware.example";
+    private static string OriginRoot => FirmwareCatalogue.BaseUrl;
 
     private readonly IHttpFetcher _fetcher;
     private readonly DepotStore _store;

@@ -28,7 +28,7 @@ public sealed record CatalogueProduct
     /// </summary>
     public string ManifestKey(string channel, PartitionLayoutKind layout)
     {
-        var suffix = HasLayoutTwins && layout == PartitionLayoutKind.Mpfirmware1536Bin
+        var suffix = HasLayoutTwins && layout == PartitionLayoutKind.Repart1536
             ? "-1536"
             : string.Empty;
 
@@ -40,12 +40,12 @@ public sealed record CatalogueProduct
     /// <summary>Every manifest key this product serves - stable and beta, twin layouts included.</summary>
     public IEnumerable<(string Channel, PartitionLayoutKind Layout, string Key)> AllManifestKeys()
     {
-        yield return ("stable", PartitionLayoutKind.Mpfirmware1280Bin, ManifestKey("stable", PartitionLayoutKind.Mpfirmware1280Bin));
-        yield return ("beta", PartitionLayoutKind.Mpfirmware1280Bin, ManifestKey("beta", PartitionLayoutKind.Mpfirmware1280Bin));
+        yield return ("stable", PartitionLayoutKind.Legacy1280, ManifestKey("stable", PartitionLayoutKind.Legacy1280));
+        yield return ("beta", PartitionLayoutKind.Legacy1280, ManifestKey("beta", PartitionLayoutKind.Legacy1280));
         if (HasLayoutTwins)
         {
-            yield return ("stable", PartitionLayoutKind.Mpfirmware1536Bin, ManifestKey("stable", PartitionLayoutKind.Mpfirmware1536Bin));
-            yield return ("beta", PartitionLayoutKind.Mpfirmware1536Bin, ManifestKey("beta", PartitionLayoutKind.Mpfirmware1536Bin));
+            yield return ("stable", PartitionLayoutKind.Repart1536, ManifestKey("stable", PartitionLayoutKind.Repart1536));
+            yield return ("beta", PartitionLayoutKind.Repart1536, ManifestKey("beta", PartitionLayoutKind.Repart1536));
         }
     }
 

@@ -28,15 +28,15 @@ public sealed class RecoveryBundleAssembler {
                 $"The manifest row for {product.Folder} v{release.Tag} names no firmware or filesystem image - it cannot be recovered to.");
 
         var artefacts = new Dictionary<ArtefactKind, RecoveryArtefact> {
-            [ArtefactKind.Firmware] = FromDepot(product.Folder, release.Firmware, ArtefactKind.Firmware),
+            [ArtefactKind.Application] = FromDepot(product.Folder, release.Firmware, ArtefactKind.Application),
             [ArtefactKind.Filesystem] = FromDepot(product.Folder, release.Spiffs, ArtefactKind.Filesystem),
             [ArtefactKind.PartitionTable] = StaticTrio(product.Folder, layout, "partitions.bin", ArtefactKind.PartitionTable)
                 ?? GeneratedTable(layout),
             [ArtefactKind.Bootloader] = StaticTrio(product.Folder, layout, "bootloader.bin", ArtefactKind.Bootloader)
                 ?? EmbeddedSeed("bootloader.bin", ArtefactKind.Bootloader)
                 ?? throw Missing("bootloader.bin", layout),
-            [ArtefactKind.BootApp0] = StaticTrio(product.Folder, layout, "boot_app0.bin", ArtefactKind.BootApp0)
-                ?? EmbeddedSeed("boot_app0.bin", ArtefactKind.BootApp0)
+            [ArtefactKind.BootSlot] = StaticTrio(product.Folder, layout, "boot_app0.bin", ArtefactKind.BootSlot)
+                ?? EmbeddedSeed("boot_app0.bin", ArtefactKind.BootSlot)
                 ?? throw Missing("boot_app0.bin", layout),
         };
 

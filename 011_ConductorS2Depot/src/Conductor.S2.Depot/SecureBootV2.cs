@@ -16,6 +16,9 @@ public enum ImageSignatureState {
 
     /// <summary>Signed with the RenlaVex key this tool carries.</summary>
     VerifiedOurs,
+
+    /// <summary>Stored without a signature check; served as it is.</summary>
+    Skipped,
 }
 
 /// <summary>

@@ -11,8 +11,12 @@ namespace Conductor.S2.Depot;
 /// </summary>
 public static class FirmwareCatalogue
 {
-    /// <summary>Bucket root. Public, no credentials, anonymous <c>HEAD</c>/<c>GET</c>.</summary>
-    public const string BaseUrl = "https://firmware-store.example";
+    /// <summary>Bucket root. Public, no credentials, anonymous <c>HEAD</c>/<c>GET</c>.
+    /// The setting CONDUCTOR_FIRMWARE_ORIGIN names another.</summary>
+    public static string BaseUrl =>
+        Environment.GetEnvironmentVariable("CONDUCTOR_FIRMWARE_ORIGIN") is { Length: > 0 } origin
+            ? origin.TrimEnd('/')
+            : "https://firmware-store.example";
 
     public const string ProductsKey = "fwProducts.json";
 
