@@ -1,6 +1,7 @@
 namespace Conductor.App;
 
 using System.Globalization;
+using Conductor.S2.Flash;
 using Conductor.Updates;
 
 /// <summary>
@@ -32,6 +33,11 @@ public static class Program
         ("--report", "--report", (_, console) => LicensingFlow.Report(AppVersion.Current, console)),
         ("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(AppVersion.Current, console)),
         ("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
+        ("--depot-sync", "--depot-sync [folder]", (a, console) =>
+            UpdateCentreFlow.SyncAsync(console, a.Length > 0 ? a[0] : null, CancellationToken.None).GetAwaiter().GetResult()),
+        ("--depot-status", "--depot-status", (_, console) => UpdateCentreFlow.StatusAsync(console, CancellationToken.None).GetAwaiter().GetResult()),
+        ("flash-recover", "flash-recover --operation <WipeStorage|EraseEverything|FactoryReset|Recover|InstallVersion> [--product <folder>] [--version <tag>] [--port <serial port>] [--dry-run] [--fake-board <legacy|1536|corrupt|blank>] [--confirm \"<sentence>\"] [--can-scope-port <port>]",
+            FlashRecoverCommand),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);
@@ -70,6 +76,33 @@ public static class Program
         {
             console.WriteLine("usage: conductor-app " + command.Usage);
             return 2;
+        }
+    }
+
+    /// <summary><c>flash-recover</c>: serial recovery on the programming lead, or on an emulated board with <c>--fake-board</c>.</summary>
+    private static int FlashRecoverCommand(string[] args, TextWriter console)
+    {
+        var options = new RecoveryFlowOptions
+        {
+            Operation = Enum.TryParse<RecoveryOperation>(Required(args, "--operation"), ignoreCase: true, out var operation)
+                ? operation
+                : throw new IndexOutOfRangeException("--operation"),
+            ProductFolder = Option(args, "--product"),
+            VersionTag = Option(args, "--version"),
+            Port = Option(args, "--port"),
+            DryRun = args.Contains("--dry-run"),
+            FakeBoard = Option(args, "--fake-board"),
+            Confirmation = Option(args, "--confirm"),
+            CanScopePort = Option(args, "--can-scope-port"),
+        };
+        try
+        {
+            return RecoveryFlow.RunAsync(options, Console.In, console, CancellationToken.None).GetAwaiter().GetResult();
+        }
+        catch (Exception ex) when (options.FakeBoard is null && ex is IOException or UnauthorizedAccessException)
+        {
+            console.WriteLine($"flash-recover: cannot open {options.Port}: {ex.Message}");
+            return 1;
         }
     }
 

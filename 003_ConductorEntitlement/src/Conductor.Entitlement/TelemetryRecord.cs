@@ -41,11 +41,11 @@ public static class Telemetry
         Enabled = enabled;
     }
 
-    public static void Record(string kind, string name)
+    public static void Record(string kind, string name, IReadOnlyDictionary<string, string>? detail = null, long? durationMs = null)
     {
         if (Enabled)
         {
-            _spool?.Record(kind, name);
+            _spool?.Record(kind, name, detail, durationMs);
         }
     }
 }

@@ -27,7 +27,7 @@ public static class CatalogueWarmUp
                 if (ct.IsCancellationRequested) { return saved; }
                 try
                 {
-                    if (await fetcher.FetchAsync("https://firmware-images.example/" + key, ct).ConfigureAwait(false)
+                    if (await fetcher.FetchAsync(FirmwareCatalogue.BaseUrl + "/" + key, ct).ConfigureAwait(false)
                         is { } raw)
                     {
                         cache.Save(key, raw);

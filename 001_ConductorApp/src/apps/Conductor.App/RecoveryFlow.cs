@@ -114,10 +114,10 @@ public static class RecoveryFlow
         {
             var layout = fake.ToLowerInvariant() switch
             {
-                "legacy" or "legacy1280" => PartitionLayoutKind.LegacyS2MiniFlat1280,
-                "1536" or "repart1536" => PartitionLayoutKind.Repartitioned1536k,
-                "corrupt" => PartitionLayoutKind.Corrupt,
-                _ => PartitionLayoutKind.Unreadable,
+                "legacy" or "legacy1280" => PartitionLayoutKind.Legacy1280,
+                "1536" or "repart1536" => PartitionLayoutKind.Repart1536,
+                "corrupt" => PartitionLayoutKind.Unknown,
+                _ => PartitionLayoutKind.Missing,
             };
             engine = new EmulatedFlashEngine(layout);
             port = "EMU";
@@ -319,7 +319,7 @@ public static class RecoveryFlow
     {
         log.Append(new SerialFlashRecord
         {
-            At = SerialFlashLog.Timestamp(),
+            Timestamp = SerialFlashLog.Timestamp(),
             Operation = plan.Operation.ToString(),
             Product = product.Folder,
             Mac = string.Join(':', probe.Mac.Select(b => b.ToString("x2", CultureInfo.InvariantCulture))),

@@ -20,7 +20,7 @@ public static class UpdateCentreFlow
         DepotStore store = new(home);
         EntitlementGate gate = new(LoadKey(home));
         console.WriteLine("RenlaVex Conductor - depot sync");
-        console.WriteLine("  origin https://depot-origin.example");
+        console.WriteLine("  origin " + FirmwareCatalogue.BaseUrl);
         console.WriteLine("  depot  " + store.Root);
         if (gate.Key is { } key)
         {
@@ -86,7 +86,7 @@ public static class UpdateCentreFlow
             {
                 Manifest? manifest = await sync
                     .ManifestAsync(product, "stable",
-                        PartitionLayoutKind.V8Dual, ct)
+                        PartitionLayoutKind.Legacy1280, ct)
                     .ConfigureAwait(false);
                 ManifestRelease? release = manifest?.CurrentStable();
                 if (release is not null)
@@ -102,7 +102,7 @@ public static class UpdateCentreFlow
                 {
                     Manifest? beta = await sync
                         .ManifestAsync(product, "beta",
-                            PartitionLayoutKind.V8Dual, ct)
+                            PartitionLayoutKind.Legacy1280, ct)
                         .ConfigureAwait(false);
                     ManifestRelease? newest = beta?.Releases
                         .Where(r => r.Beta)

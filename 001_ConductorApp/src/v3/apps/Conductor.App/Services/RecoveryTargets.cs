@@ -25,14 +25,14 @@ public static class RecoveryTargets
     {
         // What the board's storage is on now, coarsely: anything but repartitioned counts as legacy.
         PartitionLayoutKind coarseTarget =
-            detectedLayout == PartitionLayoutKind.Repartitioned ? PartitionLayoutKind.Repartitioned : PartitionLayoutKind.Legacy;
+            detectedLayout == PartitionLayoutKind.Repart1536 ? PartitionLayoutKind.Repart1536 : PartitionLayoutKind.Legacy1280;
         PartitionLayoutKind twin =
-            coarseTarget == PartitionLayoutKind.Repartitioned ? PartitionLayoutKind.Legacy : PartitionLayoutKind.Repartitioned;
+            coarseTarget == PartitionLayoutKind.Repart1536 ? PartitionLayoutKind.Legacy1280 : PartitionLayoutKind.Repart1536;
 
         var layouts = product.HasLayoutTwins
             ? versionTag is null
                 // Stable: the repartitioned manifest first, the legacy one as the fallback.
-                ? new[] { PartitionLayoutKind.Repartitioned, PartitionLayoutKind.Legacy }
+                ? new[] { PartitionLayoutKind.Repart1536, PartitionLayoutKind.Legacy1280 }
                 : new[] { coarseTarget, twin }
             : new[] { coarseTarget };
 
@@ -111,15 +111,15 @@ public static class RecoveryTargets
 
         // The release's own layout first, the resolved tree's as the fallback.
         FlashLayout targetLayout = FlashLayout.FromManifestId(resolved.Layout)
-            ?? (wantedKind == PartitionLayoutKind.Repartitioned ? FlashLayout.Repart1536 : FlashLayout.Legacy1280);
+            ?? (wantedKind == PartitionLayoutKind.Repart1536 ? FlashLayout.Repart1536 : FlashLayout.Legacy1280);
 
         string? layoutNotice = null;
         if (targetLayout.Kind != coarseTarget)
         {
             // The user's version is what gets written here, with the storage change in the same pass.
-            layoutNotice = targetLayout.Kind == PartitionLayoutKind.Repartitioned
-                ? $"This board is on {StorageNames.Of(coarseTarget)}. V{resolved.Tag} moves it to {StorageNames.Of(PartitionLayoutKind.Repartitioned)} at the same time - the lead rewrites the board in one pass, so this is one operation rather than a separate upgrade afterwards, and your settings are kept."
-                : $"This board is on {StorageNames.Of(coarseTarget)}. V{resolved.Tag} moves it back to {StorageNames.Of(PartitionLayoutKind.Legacy)} - the lead rewrites the board in one pass, and your settings are kept.";
+            layoutNotice = targetLayout.Kind == PartitionLayoutKind.Repart1536
+                ? $"This board is on {StorageNames.Of(coarseTarget)}. V{resolved.Tag} moves it to {StorageNames.Of(PartitionLayoutKind.Repart1536)} at the same time - the lead rewrites the board in one pass, so this is one operation rather than a separate upgrade afterwards, and your settings are kept."
+                : $"This board is on {StorageNames.Of(coarseTarget)}. V{resolved.Tag} moves it back to {StorageNames.Of(PartitionLayoutKind.Legacy1280)} - the lead rewrites the board in one pass, and your settings are kept.";
         }
 
         return new ResolvedTarget
@@ -150,6 +150,6 @@ public static class RecoveryTargets
             foreach (string problem in report.Problems) progress.Report($"PROBLEM {problem}");
         }
         return new RecoveryBundleAssembler(store, homeDirectory).Assemble(product, release,
-            target.TargetLayout);
+            target.TargetLayout!);
     }
 }
