@@ -32,6 +32,15 @@ public static class Program
         ("--report", "--report", (_, console) => LicensingFlow.Report(AppVersion.Current, console)),
         ("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(AppVersion.Current, console)),
         ("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
+        ("backup", "backup <file> [--ips a,b] [--port P]", (a, console) =>
+            BackupChecks.BackupAsync(a[0], Option(a, "--ips"), Option(a, "--port"), console).GetAwaiter().GetResult()),
+        ("restore", "restore <file> [--ips a,b] [--port P] --confirm restore", (a, console) =>
+            BackupChecks.RestoreAsync(a[0], Option(a, "--ips"), Option(a, "--port"), Option(a, "--confirm"), console).GetAwaiter().GetResult()),
+        ("diff", "diff <left> <right>", (a, console) => BackupChecks.DiffAsync(a[0], a[1], console).GetAwaiter().GetResult()),
+        ("round-trip", "round-trip <ip>", (a, console) => BenchChecks.RoundTripAsync(a[0], console).GetAwaiter().GetResult()),
+        ("servo-test", "servo-test <ip> <channel> [--port P]", (a, console) =>
+            BenchChecks.ServoTestAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult()),
+        ("replacement-check", "replacement-check", (_, console) => ReplacementChecks.RunAsync(console).GetAwaiter().GetResult()),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);

@@ -37,7 +37,7 @@ public static class BackupChecks
 
         using HttpBoardApi api = new(HttpBoardApi.SettingsTimeout);
         IReadOnlyList<BackupTarget> targets = await ResolveTargetsAsync(ips, port, console, cancellationToken).ConfigureAwait(false);
-        FleetBackupFile backup = await FleetBackup.CaptureAsync(api, targets, _ => { }, cancellationToken).ConfigureAwait(false);
+        FleetBackupFile backup = await FleetBackup.TakeAsync(api, ConnectWsAsync, targets, DateTimeOffset.UtcNow, console, cancellationToken).ConfigureAwait(false);
         int captured = backup.Boards.Count(b => b.Export is not null);
         if (captured == 0)
         {

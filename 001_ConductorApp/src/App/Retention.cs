@@ -215,10 +215,10 @@ public static class BackupIndex
         return KeyOf(new StoredBoardSummary(
             CanId: board.CanId,
             Product: board.Product,
-            HasExport: board.Export is not null,
+            HasSettings: board.Export is not null,
             Hostname: board.Hostname,
             Name: board.Name,
-            OperatingSystemIdentity: null));
+            Mac: null));
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Conductor.S2.Config;
 
@@ -17,6 +18,10 @@ public sealed record FleetBackupFile
     public required string Taken { get; init; }
     public string? Label { get; init; }
     public required IReadOnlyList<BoardBackup> Boards { get; init; }
+
+    /// <summary>True when every board in the file had its settings captured.</summary>
+    [JsonIgnore]
+    public bool IsFullCoverage => Boards.All(b => b.Export is not null);
 
     public string ToJson() => JsonSerializer.Serialize(this, Options);
 

@@ -33,7 +33,7 @@ public static class ReplacementChecks
             Export = EmulatedReplaceableBoard.Export(
                 hostname: "serv8-a1cc84",
                 canId: 394,
-                name: "Front 1-8",
+                location: "Front 1-8",
                 rangeLow: 1040)
         };
 
