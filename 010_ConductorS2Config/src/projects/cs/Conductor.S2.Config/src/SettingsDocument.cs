@@ -223,7 +223,7 @@ public sealed class SettingsDocument
         // group resolves from the root.
         if (group.Repeat is { Array: { } arrayName })
         {
-            var node = _root[arrayName]?[index]
+            var node = (_root[arrayName] is JsonArray rows && index >= 0 && index < rows.Count ? rows[index] : null)
                        ?? throw new FormatException($"document has no {arrayName}[{index}]");
             scope = node;
         }
