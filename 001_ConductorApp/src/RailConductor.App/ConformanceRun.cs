@@ -14,7 +14,7 @@ public static class ConformanceRun
 {
 	public static async Task<int> RunAsync(
 		string? port, bool attended, TextWriter console, TextReader? input = null,
-		CancellationToken cancellationToken = default)
+		string? ips = null, CancellationToken cancellationToken = default)
 	{
 		ArgumentNullException.ThrowIfNull(console);
 
@@ -30,12 +30,12 @@ public static class ConformanceRun
 			if (port is not null)
 			{
 				adaptor = new UsbCanASerialAdaptor(port);
-				await adaptor.OpenAsync(CanBusMode.ListenOnly, cancellationToken).ConfigureAwait(false);
+				await adaptor.OpenAsync(CanBusMode.Normal, cancellationToken).ConfigureAwait(false);
 				witness = new LiveBusWitness(adaptor);
 			}
 
 			using var api = new HttpBoardApi();
-			var boards = await CensusAsync(witness, api, console, cancellationToken).ConfigureAwait(false);
+			var boards = await CensusAsync(witness, api, ips, console, cancellationToken).ConfigureAwait(false);
 			if (boards.Count == 0)
 			{
 				await console.WriteLineAsync(
@@ -47,10 +47,13 @@ public static class ConformanceRun
 			await console.WriteLineAsync($"Census: {boards.Count} board(s).").ConfigureAwait(false);
 			await console.WriteLineAsync().ConfigureAwait(false);
 
-			var context = new ConformanceContext { Bus = witness, Api = api, Boards = boards };
-			context.Operator = attended && input is not null
-				? new ConsoleBenchOperator(console, input)
-				: new UnattendedOperator();
+			var context = new ConformanceContext
+			{
+				Bus = witness, Api = api, Boards = boards,
+				Operator = attended && input is not null
+					? new ConsoleBenchOperator(console, input)
+					: new UnattendedOperator(),
+			};
 
 			var suite = await ConformanceRunner.RunAsync(context, cancellationToken: cancellationToken).ConfigureAwait(false);
 			await console.WriteAsync(ConformanceRunner.Format(suite)).ConfigureAwait(false);
@@ -70,9 +73,10 @@ public static class ConformanceRun
 	/// <summary>
 	/// Every announce seen on the bus is applied to the fleet first. Fetching
 	/// STATUS afterwards adds the depth the bus frame does not carry.
+	/// Boards named by address (<paramref name="ips"/>) join as hand entries.
 	/// </summary>
-	private static async Task<IReadOnlyList<FleetBoard>> CensusAsync(
-		IBusWitness? witness, IBoardApi api, TextWriter console, CancellationToken cancellationToken)
+	internal static async Task<IReadOnlyList<FleetBoard>> CensusAsync(
+		IBusWitness? witness, IBoardApi api, string? ips, TextWriter console, CancellationToken cancellationToken)
 	{
 		var fleet = new FleetModel();
 
@@ -86,6 +90,11 @@ public static class ConformanceRun
 					fleet.ApplyAnnounce(frame.Frame.Id, announce, TimeSpan.Zero);
 				}
 			}
+		}
+
+		foreach (var ip in (ips ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+		{
+			fleet.ApplyManualSighting(ip, ip, TimeSpan.Zero);
 		}
 
 		foreach (var board in fleet.Boards.ToList())

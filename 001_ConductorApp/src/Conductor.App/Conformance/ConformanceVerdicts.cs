@@ -1,5 +1,14 @@
 namespace Conductor.App.Conformance;
 
+/// <summary>What a check, or one board under it, came to.</summary>
+public enum Verdict
+{
+    Pass,
+    Fail,
+    NotRun,
+    KnownException,
+}
+
 /// <summary>One board's verdict, with the detail behind it.</summary>
 public readonly record struct BoardVerdict(string Board, Verdict Verdict, string Detail);
 
