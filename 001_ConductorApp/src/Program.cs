@@ -32,6 +32,12 @@ public static class Program
         ("--report", "--report", (_, console) => LicensingFlow.Report(AppVersion.Current, console)),
         ("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(AppVersion.Current, console)),
         ("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
+        ("ta", "ta list | ta run [--port <serial port>] [--ips <a,b>] [--attended]", (a, console) => a[0] switch
+        {
+            "list" => ListConformance(console),
+            "run" => ConformanceRun.RunAsync(Option(a, "--port"), a.Contains("--attended"), console, Console.In, Option(a, "--ips")).GetAwaiter().GetResult(),
+            _ => throw new IndexOutOfRangeException(a[0]),
+        }),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);
@@ -71,6 +77,17 @@ public static class Program
             console.WriteLine("usage: conductor-app " + command.Usage);
             return 2;
         }
+    }
+
+    /// <summary><c>ta list</c>: Suite A's requirement set, each check's id, title and needs.</summary>
+    private static int ListConformance(TextWriter console)
+    {
+        foreach (var check in Conformance.ConformanceRunner.Checks)
+        {
+            console.WriteLine($"{check.Id}  {check.Title,-40}  needs {check.Needs}");
+        }
+
+        return 0;
     }
 
     /// <summary><c>can-scope</c>: the emulated bench unless a port or a replay is named.</summary>
