@@ -32,12 +32,7 @@ public static class Program
         ("--report", "--report", (_, console) => LicensingFlow.Report(AppVersion.Current, console)),
         ("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(AppVersion.Current, console)),
         ("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
-        ("ta", "ta list | ta run [--port <serial port>] [--ips <a,b>] [--attended]", (a, console) => a[0] switch
-        {
-            "list" => ListConformance(console),
-            "run" => ConformanceRun.RunAsync(Option(a, "--port"), a.Contains("--attended"), console, Console.In, Option(a, "--ips")).GetAwaiter().GetResult(),
-            _ => throw new IndexOutOfRangeException(a[0]),
-        }),
+        ("ta", "ta list | ta run [--port <serial port>] [--ips <a,b>] [--attended]", TaCommand),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);
@@ -79,15 +74,29 @@ public static class Program
         }
     }
 
-    /// <summary><c>ta list</c>: Suite A's requirement set, each check's id, title and needs.</summary>
-    private static int ListConformance(TextWriter console)
+    /// <summary><c>ta list</c>: Suite A's requirement set, each check's id, title and needs; <c>ta run</c>: the suite.</summary>
+    private static int TaCommand(string[] args, TextWriter console)
     {
-        foreach (var check in Conformance.ConformanceRunner.Checks)
+        if (args[0] == "list")
         {
-            console.WriteLine($"{check.Id}  {check.Title,-40}  needs {check.Needs}");
+            foreach (var check in Conformance.ConformanceRunner.Checks)
+            {
+                console.WriteLine($"{check.Id}  {check.Title,-40}  needs {check.Needs}");
+            }
+
+            return 0;
         }
 
-        return 0;
+        var port = args[0] == "run" ? Option(args, "--port") : throw new IndexOutOfRangeException(args[0]);
+        try
+        {
+            return ConformanceRun.RunAsync(port, args.Contains("--attended"), console, Console.In, Option(args, "--ips")).GetAwaiter().GetResult();
+        }
+        catch (Exception ex) when (port is not null && ex is IOException or UnauthorizedAccessException)
+        {
+            console.WriteLine($"ta run: cannot open {port}: {ex.Message}");
+            return 2;
+        }
     }
 
     /// <summary><c>can-scope</c>: the emulated bench unless a port or a replay is named.</summary>
