@@ -49,6 +49,7 @@ public static class Program
         ("servo-test", "servo-test <ip> <channel> [--port P]", (a, console) =>
             BenchChecks.ServoTestAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult()),
         ("replacement-check", "replacement-check", (_, console) => ReplacementChecks.RunAsync(console).GetAwaiter().GetResult()),
+        ("ta", "ta list | ta run [--port <serial port>] [--ips <a,b>] [--attended]", TaCommand),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);
@@ -114,6 +115,31 @@ public static class Program
         {
             console.WriteLine($"flash-recover: cannot open {options.Port}: {ex.Message}");
             return 1;
+        }
+    }
+
+    /// <summary><c>ta list</c>: Suite A's requirement set, each check's id, title and needs; <c>ta run</c>: the suite.</summary>
+    private static int TaCommand(string[] args, TextWriter console)
+    {
+        if (args[0] == "list")
+        {
+            foreach (var check in Conformance.ConformanceRunner.Checks)
+            {
+                console.WriteLine($"{check.Id}  {check.Title,-40}  needs {check.Needs}");
+            }
+
+            return 0;
+        }
+
+        var port = args[0] == "run" ? Option(args, "--port") : throw new IndexOutOfRangeException(args[0]);
+        try
+        {
+            return ConformanceRun.RunAsync(port, args.Contains("--attended"), console, Console.In, Option(args, "--ips")).GetAwaiter().GetResult();
+        }
+        catch (Exception ex) when (port is not null && ex is IOException or UnauthorizedAccessException)
+        {
+            console.WriteLine($"ta run: cannot open {port}: {ex.Message}");
+            return 2;
         }
     }
 
