@@ -41,7 +41,7 @@ public static class RevealChecks
         var (pointIp, pointChannel) = Parse(pointSpec);
         var (detectorIp, detectorChannel) = Parse(detectorSpec);
 
-        var schema = ConfigSchema.ForProduct(ProductId.Servo8);
+        var schema = ConfigSchema.ForProduct(S2Products.Servo8);
         using var api = new HttpBoardApi();
         var point = await ReadBoardAsync(api, schema, pointIp, pointChannel, cancellationToken).ConfigureAwait(false);
         var detector = await ReadBoardAsync(api, schema, detectorIp, detectorChannel, cancellationToken).ConfigureAwait(false);
@@ -80,7 +80,7 @@ public static class RevealChecks
         var detectorRun = plan.Graph.Edges.Single(e => e.LengthMm > 3000);
         var detectorSpan = detectorRun.Spans.First(s => s.StartMm >= 1500);
         var detectorPiece = detectorSpan.Road.Piece;
-        plan.Railway.AddTrain(detectorRun.Id, 0, moving: true);
+        plan.Railway.AddTrain(detectorRun.Id, 0, forward: true);
         using var loop = new KernelLoop(plan.Railway, new KernelOptions());
         loop.RunFlatOut(1);
 
@@ -221,7 +221,7 @@ public static class RevealChecks
             return detectorState;
         }
 
-        var pressed = AccessoryPosition.Thrown;
+        var pressed = AccessoryPosition.Reverse;
         var occupied = await PressAndSettleAsync(pressed).ConfigureAwait(false);
         if (occupied is null or 0)
         {
@@ -238,14 +238,14 @@ public static class RevealChecks
 
         await console.WriteLineAsync(string.Create(CultureInfo.InvariantCulture,
             $"  detect vPort {detector.FeedbackVPort} settled state {occupied} - occupied on the wire")).ConfigureAwait(false);
-        bool stopped = await UntilAsync(() => Train().Mode == TrainMode.Stopped && Train().SpeedMmPerSec == 0.0, 60.0).ConfigureAwait(false);
+        bool stopped = await UntilAsync(() => Train().Mode is TrainMode.Stopped or TrainMode.Blocked && Train().SpeedMmPerSec == 0.0, 60.0).ConfigureAwait(false);
         var stoppedState = Train();
         await console.WriteLineAsync(string.Create(CultureInfo.InvariantCulture,
             $"  stop   train {(stopped ? "STOPPED" : "did NOT stop")} - mode {stoppedState.Mode}, {stoppedState.ToConstraintMm:0} mm short of the reported piece")).ConfigureAwait(false);
 
         // And the clear: the opposite move should settle the vPort back at 0; only then is the train
         // given the chance to roll again.
-        var clear = pressed == AccessoryPosition.Thrown ? AccessoryPosition.Normal : AccessoryPosition.Thrown;
+        var clear = pressed == AccessoryPosition.Reverse ? AccessoryPosition.Normal : AccessoryPosition.Reverse;
         byte? cleared = await PressAndSettleAsync(clear).ConfigureAwait(false);
         bool resumed = cleared == 0 && await UntilAsync(TrainRolls, 20.0).ConfigureAwait(false);
         await console.WriteLineAsync(string.Create(CultureInfo.InvariantCulture,

@@ -246,8 +246,8 @@ public sealed class CommissionSession : IAsyncDisposable
 
         try
         {
-            await accessory.SetPositionAsync(road == 0 ? Conductor.Hal.AccessoryPosition.Left
-                : Conductor.Hal.AccessoryPosition.Right, _stop.Token).ConfigureAwait(false);
+            await accessory.SetPositionAsync(road == 0 ? Conductor.Hal.AccessoryPosition.Normal
+                : Conductor.Hal.AccessoryPosition.Reverse, _stop.Token).ConfigureAwait(false);
             Sent?.Invoke(binding.Piece, string.Create(CultureInfo.InvariantCulture,
                 $"{accessory.LastCommand} -> {board.Name}"));
         }
