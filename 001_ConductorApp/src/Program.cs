@@ -32,6 +32,10 @@ public static class Program
         ("--report", "--report", (_, console) => LicensingFlow.Report(AppVersion.Current, console)),
         ("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(AppVersion.Current, console)),
         ("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
+        ("reveal-test", "reveal-test <point ip[:channel]> <detector ip[:channel]> [--port <serial port>]",
+            (a, console) => RevealChecks.RunAsync(a[0], a[1], Option(a, "--port"), console).GetAwaiter().GetResult()),
+        ("commission-test", "commission-test <ip> <channel> [--port <serial port>]",
+            (a, console) => CommissionChecks.RunAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult()),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);
