@@ -50,6 +50,10 @@ public static class Program
             BenchChecks.ServoTestAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult()),
         ("replacement-check", "replacement-check", (_, console) => ReplacementChecks.RunAsync(console).GetAwaiter().GetResult()),
         ("ta", "ta list | ta run [--port <serial port>] [--ips <a,b>] [--attended]", TaCommand),
+        ("reveal-test", "reveal-test <point ip[:channel]> <detector ip[:channel]> [--port <serial port>]",
+            (a, console) => RevealChecks.RunAsync(a[0], a[1], Option(a, "--port"), console).GetAwaiter().GetResult()),
+        ("commission-test", "commission-test <ip> <channel> [--port <serial port>]",
+            (a, console) => CommissionChecks.RunAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult()),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);
