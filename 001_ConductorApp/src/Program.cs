@@ -47,7 +47,17 @@ public static class Program
         ("diff", "diff <left> <right>", (a, console) => BackupChecks.DiffAsync(a[0], a[1], console).GetAwaiter().GetResult()),
         ("round-trip", "round-trip <ip>", (a, console) => BenchChecks.RoundTripAsync(a[0], console).GetAwaiter().GetResult()),
         ("servo-test", "servo-test <ip> <channel> [--port P]", (a, console) =>
-            BenchChecks.ServoTestAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult()),
+        {
+            try
+            {
+                return BenchChecks.ServoTestAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult();
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                console.WriteLine($"servo-test: cannot open {Option(a, "--port")}: {ex.Message}");
+                return 1;
+            }
+        }),
         ("replacement-check", "replacement-check", (_, console) => ReplacementChecks.RunAsync(console).GetAwaiter().GetResult()),
         ("ta", "ta list | ta run [--port <serial port>] [--ips <a,b>] [--attended]", TaCommand),
         ("reveal-test", "reveal-test <point ip[:channel]> <detector ip[:channel]> [--port <serial port>]",
