@@ -14,7 +14,7 @@ internal sealed class ScriptedFetcher(Dictionary<string, byte[]> answers) : IHtt
 	public Task<byte[]?> FetchAsync(string url, CancellationToken ct) => Task.FromResult(answers.GetValueOrDefault(url));
 }
 
-public sealed class DepotSyncTests : TempHome, IDisposable
+public sealed class DepotSyncTests : TempHome
 {
 	private readonly string? _savedOrigin = Environment.GetEnvironmentVariable("CONDUCTOR_FIRMWARE_ORIGIN");
 
@@ -27,7 +27,7 @@ public sealed class DepotSyncTests : TempHome, IDisposable
 		Environment.SetEnvironmentVariable("CONDUCTOR_FIRMWARE_ORIGIN", $"http://127.0.0.1:{port}");
 	}
 
-	public new void Dispose()
+	public override void Dispose()
 	{
 		Environment.SetEnvironmentVariable("CONDUCTOR_FIRMWARE_ORIGIN", _savedOrigin);
 		base.Dispose();
