@@ -132,7 +132,7 @@ public sealed class FleetSession : IAsyncDisposable
     public AdaptorStatistics? Statistics => _live?.Statistics;
 
     /// <summary>Where the MQTT lane has got to.</summary>
-    public MqttLaneState MqttState => _census?.State ?? MqttLaneState.Off;
+    public MqttLaneState MqttState => _census?.State ?? MqttLaneState.NotConfigured;
 
     public string MqttStatusLine => _census?.StatusLine ??
         "not set up - name your broker and boards on WiFi appear on their own";
@@ -146,7 +146,7 @@ public sealed class FleetSession : IAsyncDisposable
     /// the whole console rather than once per lane.
     /// </summary>
     public bool CensusLive => State == FleetSessionState.Live ||
-        _census?.State == MqttLaneState.Connected;
+        _census?.State == MqttLaneState.Live;
 
     /// <summary>
     /// Queue already-encoded frames for transmission on the console's
@@ -463,7 +463,7 @@ public sealed class FleetSession : IAsyncDisposable
 
             // While the broker is connected, the fleet is re-enriched on the
             // probe's interval.
-            if (_census?.State == MqttLaneState.Connected &&
+            if (_census?.State == MqttLaneState.Live &&
                 now - lastSweep >= _options.ReprobeInterval)
             {
                 lastSweep = now;
@@ -703,7 +703,7 @@ public sealed class FleetSession : IAsyncDisposable
     /// </summary>
     private void OnFleetChanged(FleetChange change)
     {
-        if (change.Kind == FleetChangeKind.Added)
+        if (change.Kind == FleetChangeKind.Discovered)
         {
             ArmEnrich(fullSweep: false);
             if (State == FleetSessionState.Live)
