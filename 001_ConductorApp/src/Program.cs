@@ -33,6 +33,7 @@ public static class Program
         ("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(AppVersion.Current, console)),
         ("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
         ("provision-check", "provision-check", (_, console) => ProvisionChecks.RunAsync(console).GetAwaiter().GetResult()),
+        ("mqtt-lane-check", "mqtt-lane-check", (_, console) => MqttLaneChecks.RunAsync(console).GetAwaiter().GetResult()),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);

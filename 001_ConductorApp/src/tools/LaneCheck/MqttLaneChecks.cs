@@ -40,11 +40,11 @@ public static class MqttLaneChecks
         bus.PublishRetained("MPC/announce", "out64-dead01,192.168.0.99,21,3,Shed");
 
         await using var serv8 = new EmulatedMqttBoard(bus.Connect(), hostname: "serv8-a1c604",
-            ip: "192.168.0.81", canId: 5, swVersion: 36, rrLocation: "Rear 9-16");
+            ip: "192.168.0.81", productId: 5, swVer: 36, location: "Rear 9-16");
         await using var panel = new EmulatedMqttBoard(bus.Connect(), hostname: "panel-a1ffac",
-            ip: "192.168.0.61", canId: 10, swVersion: 35, rrLocation: "Front");
+            ip: "192.168.0.61", productId: 10, swVer: 35, location: "Front");
         await using var asig = new EmulatedMqttBoard(bus.Connect(), hostname: "asig-719a88",
-            ip: "192.168.0.71", canId: 22, swVersion: 3, rrLocation: "Junction");
+            ip: "192.168.0.71", productId: 22, swVer: 3, location: "Junction");
         await serv8.StartAsync(cancellationToken).ConfigureAwait(false);
         await panel.StartAsync(cancellationToken).ConfigureAwait(false);
         await asig.StartAsync(cancellationToken).ConfigureAwait(false);
@@ -74,9 +74,9 @@ public static class MqttLaneChecks
         session.Start();
 
         await Check("the lane connects to the broker and goes live",
-            () => WaitUntilAsync(() => session.MqttState == MqttLaneState.Connected)).ConfigureAwait(false);
+            () => WaitUntilAsync(() => session.MqttState == MqttLaneState.Live)).ConfigureAwait(false);
         await Check("the roll call finds all three boards - no adaptor was ever present",
-            () => WaitUntilAsync(() => session.Fleet.Boards.Count(b => b.Source is BoardSource.MqttAnnounce or BoardSource.MqttEval) == 3)).ConfigureAwait(false);
+            () => WaitUntilAsync(() => session.Fleet.Boards.Count(b => b.Source is BoardSource.Mqtt or BoardSource.CanAndMqtt) == 3)).ConfigureAwait(false);
         await Check("every board arrives named and placed straight off its announce",
             () => WaitUntilAsync(() =>
             {
@@ -88,7 +88,7 @@ public static class MqttLaneChecks
         await Check("the CAN state honestly stays Searching throughout",
             () => Task.FromResult(session.State == FleetSessionState.Searching)).ConfigureAwait(false);
         await Check("the enrichment sweep runs without an adaptor and reaches every board",
-            () => WaitUntilAsync(() => session.Fleet.Boards.Where(b => b.Source != BoardSource.Seeded).All(b => b.HttpReachable))).ConfigureAwait(false);
+            () => WaitUntilAsync(() => session.Fleet.Boards.Where(b => b.Source != BoardSource.None).All(b => b.HttpReachable))).ConfigureAwait(false);
         await Check("broker health is read off /api/status (CON-MQ-06)",
             () => WaitUntilAsync(() => session.Fleet.BoardByHostname("serv8-a1c604") is { MqttConnected: true, MqttServer: "192.168.0.2" })).ConfigureAwait(false);
         await Check("the retained ghost is a finding, never a board (8H.7)",
@@ -108,7 +108,7 @@ public static class MqttLaneChecks
         FleetBackupFile? backup = null;
         await Check("a fleet backup is taken over the broker census alone", async () =>
         {
-            var targets = session.Fleet.Boards.Where(b => b.Ip is not null && b.Source != BoardSource.Seeded)
+            var targets = session.Fleet.Boards.Where(b => b.Ip is not null && b.Source != BoardSource.None)
                 .Select(b => new BackupTarget { Ip = b.Ip!, Hostname = b.Hostname }).ToList();
             backup = await FleetBackup.TakeAsync(api, (_, _) => throw new InvalidOperationException("no ws board in this run"),
                 targets, DateTimeOffset.UtcNow, TextWriter.Null, cancellationToken).ConfigureAwait(false);
