@@ -1,6 +1,7 @@
 namespace Conductor.App;
 
 using System.Globalization;
+using Conductor.S2.Flash;
 using Conductor.Updates;
 
 /// <summary>
@@ -34,6 +35,21 @@ public static class Program
         ("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
         ("provision-check", "provision-check", (_, console) => ProvisionChecks.RunAsync(console).GetAwaiter().GetResult()),
         ("mqtt-lane-check", "mqtt-lane-check", (_, console) => MqttLaneChecks.RunAsync(console).GetAwaiter().GetResult()),
+        ("loss-test", "loss-test --port-a <port> --port-b <port> [--ramp-top N] [--dwell S] [--soak S] [--skip-probe] [--report <file>]", LossTestCommand),
+        ("--depot-sync", "--depot-sync [folder]", (a, console) =>
+            UpdateCentreFlow.SyncAsync(console, a.Length > 0 ? a[0] : null, CancellationToken.None).GetAwaiter().GetResult()),
+        ("--depot-status", "--depot-status", (_, console) => UpdateCentreFlow.StatusAsync(console, CancellationToken.None).GetAwaiter().GetResult()),
+        ("flash-recover", "flash-recover --operation <WipeStorage|EraseEverything|FactoryReset|Recover|InstallVersion> [--product <folder>] [--version <tag>] [--port <serial port>] [--dry-run] [--fake-board <legacy|1536|corrupt|blank>] [--confirm \"<sentence>\"] [--can-scope-port <port>]",
+            FlashRecoverCommand),
+        ("backup", "backup <file> [--ips a,b] [--port P]", (a, console) =>
+            BackupChecks.BackupAsync(a[0], Option(a, "--ips"), Option(a, "--port"), console).GetAwaiter().GetResult()),
+        ("restore", "restore <file> [--ips a,b] [--port P] --confirm restore", (a, console) =>
+            BackupChecks.RestoreAsync(a[0], Option(a, "--ips"), Option(a, "--port"), Option(a, "--confirm"), console).GetAwaiter().GetResult()),
+        ("diff", "diff <left> <right>", (a, console) => BackupChecks.DiffAsync(a[0], a[1], console).GetAwaiter().GetResult()),
+        ("round-trip", "round-trip <ip>", (a, console) => BenchChecks.RoundTripAsync(a[0], console).GetAwaiter().GetResult()),
+        ("servo-test", "servo-test <ip> <channel> [--port P]", (a, console) =>
+            BenchChecks.ServoTestAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult()),
+        ("replacement-check", "replacement-check", (_, console) => ReplacementChecks.RunAsync(console).GetAwaiter().GetResult()),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);
@@ -75,6 +91,33 @@ public static class Program
         }
     }
 
+    /// <summary><c>flash-recover</c>: serial recovery on the programming lead, or on an emulated board with <c>--fake-board</c>.</summary>
+    private static int FlashRecoverCommand(string[] args, TextWriter console)
+    {
+        var options = new RecoveryFlowOptions
+        {
+            Operation = Enum.TryParse<RecoveryOperation>(Required(args, "--operation"), ignoreCase: true, out var operation)
+                ? operation
+                : throw new IndexOutOfRangeException("--operation"),
+            ProductFolder = Option(args, "--product"),
+            VersionTag = Option(args, "--version"),
+            Port = Option(args, "--port"),
+            DryRun = args.Contains("--dry-run"),
+            FakeBoard = Option(args, "--fake-board"),
+            Confirmation = Option(args, "--confirm"),
+            CanScopePort = Option(args, "--can-scope-port"),
+        };
+        try
+        {
+            return RecoveryFlow.RunAsync(options, Console.In, console, CancellationToken.None).GetAwaiter().GetResult();
+        }
+        catch (Exception ex) when (options.FakeBoard is null && ex is IOException or UnauthorizedAccessException)
+        {
+            console.WriteLine($"flash-recover: cannot open {options.Port}: {ex.Message}");
+            return 1;
+        }
+    }
+
     /// <summary><c>can-scope</c>: the emulated bench unless a port or a replay is named.</summary>
     private static int CanScopeCommand(string[] args, TextWriter console)
     {
@@ -110,6 +153,40 @@ public static class Program
         catch (Exception ex) when (options.Port is not null && ex is IOException or UnauthorizedAccessException)
         {
             console.WriteLine($"can-scope: cannot open {options.Port}: {ex.Message}");
+            return 1;
+        }
+    }
+
+    /// <summary><c>loss-test</c>: both ports are required; the other options keep their defaults unless given.</summary>
+    private static int LossTestCommand(string[] args, TextWriter console)
+    {
+        var options = new LossTestOptions
+        {
+            PortA = Required(args, "--port-a"),
+            PortB = Required(args, "--port-b"),
+            SkipProbe = args.Contains("--skip-probe"),
+            ReportPath = Option(args, "--report"),
+        };
+        if (Option(args, "--ramp-top") is { } top)
+        {
+            options = options with { RampTop = int.Parse(top, CultureInfo.InvariantCulture) };
+        }
+        if (Option(args, "--dwell") is { } dwell)
+        {
+            options = options with { DwellSeconds = double.Parse(dwell, CultureInfo.InvariantCulture) };
+        }
+        if (Option(args, "--soak") is { } soak)
+        {
+            options = options with { SoakSeconds = double.Parse(soak, CultureInfo.InvariantCulture) };
+        }
+
+        try
+        {
+            return LossTest.RunAsync(options, console).GetAwaiter().GetResult();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            console.WriteLine($"loss-test: cannot open the adaptors: {ex.Message}");
             return 1;
         }
     }
