@@ -34,6 +34,7 @@ public static class Program
         ("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(AppVersion.Current, console)),
         ("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
         ("provision-check", "provision-check", (_, console) => ProvisionChecks.RunAsync(console).GetAwaiter().GetResult()),
+        ("mqtt-lane-check", "mqtt-lane-check", (_, console) => MqttLaneChecks.RunAsync(console).GetAwaiter().GetResult()),
         ("loss-test", "loss-test --port-a <port> --port-b <port> [--ramp-top N] [--dwell S] [--soak S] [--skip-probe] [--report <file>]", LossTestCommand),
         ("--depot-sync", "--depot-sync [folder]", (a, console) =>
             UpdateCentreFlow.SyncAsync(console, a.Length > 0 ? a[0] : null, CancellationToken.None).GetAwaiter().GetResult()),
