@@ -50,6 +50,7 @@ public static class Program
             BenchChecks.ServoTestAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult()),
         ("replacement-check", "replacement-check", (_, console) => ReplacementChecks.RunAsync(console).GetAwaiter().GetResult()),
         ("ta", "ta list | ta run [--port <serial port>] [--ips <a,b>] [--attended]", TaCommand),
+        ("fleet-update-test", "fleet-update-test", (_, console) => HubFlowChecks.RunAsync(console).GetAwaiter().GetResult()),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);

@@ -186,7 +186,7 @@ public sealed class FleetUpdateFlow {
         var key = product.ManifestKey(beta, layout);
         byte[]? body;
         try {
-            body = await _fetcher.FetchAsync("https://firmware-depot.example/" + key, ct).ConfigureAwait(false);
+            body = await _fetcher.FetchAsync(FirmwareCatalogue.BaseUrl + "/" + key, ct).ConfigureAwait(false);
             if (body is not null) {
                 _cache?.Save(key, body);
             }

@@ -69,7 +69,7 @@ public static class HubFlowChecks
 			}
 
 			// The V37 manifest, fetched by the console, not the board.
-			const string minimaUrl = "https://valrivio-v3.s3.amazonaws.com/serv8/serv8version-1536.json";
+			var minimaUrl = FirmwareCatalogue.BaseUrl + "/serv8/serv8version-1536.json";
 			const string minima = """
 				{"releases":[{"version":37,"date":"2026-08-05","firmware":"serv8-37.bin","spiffs":"serv8spiffs-37.bin"}]}
 				""";
@@ -78,7 +78,7 @@ public static class HubFlowChecks
 				new HubReadiness((IReadOnlyDictionary<string, HubMinimum>?)null),
 				null,
 				null);
-			var proposals = await flow.ProposeAsync(members, onTrack: null, CancellationToken.None);
+			var proposals = await flow.ProposeAsync(members, tag: null, CancellationToken.None);
 			if (proposals.Count != 1)
 			{
 				console.WriteLine("  FAIL   expected one proposal for one product+layout group");
@@ -122,11 +122,11 @@ public static class HubFlowChecks
 			};
 
 			var clock = System.Diagnostics.Stopwatch.StartNew();
-			await run.RunAsync("127.0.0.1");
+			await run.RunAsync("127.0.0.1", CancellationToken.None);
 			clock.Stop();
 			console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"  run {run.State} in {clock.Elapsed.TotalSeconds:0.0}s"));
 
-			var done = run.Meters.Count(m => m.Phase == BoardPhase.Verified);
+			var done = run.Meters.Count(m => m.Phase == BoardPhase.Done);
 			var refused = run.Meters.Where(m => m.Phase == BoardPhase.Failed).ToList();
 			var expectedBytes = firmware.Length + spiffs.Length;
 			bool bytesExact = true;
@@ -149,7 +149,7 @@ public static class HubFlowChecks
 				b.FetchedFirmware is { } f && f.AsSpan().SequenceEqual(firmware)
 				&& b.FetchedSpiffs is { } p && p.AsSpan().SequenceEqual(spiffs));
 
-			bool pass = run.State == RunState.Completed
+			bool pass = run.State == RunState.Complete
 				&& done == 4
 				&& refused.Count == 1
 				&& refusalIsTheLanesSentence

@@ -65,7 +65,7 @@ public sealed class FleetUpdateAvailability
         IReadOnlyList<ManifestRelease> releases = Array.Empty<ManifestRelease>();
         try
         {
-            var bytes = await _fetcher.FetchAsync("https://firmware-depot.example/" + key, ct).ConfigureAwait(false);
+            var bytes = await _fetcher.FetchAsync(FirmwareCatalogue.BaseUrl + "/" + key, ct).ConfigureAwait(false);
             var manifest = bytes == null ? null : Manifest.Parse(System.Text.Encoding.UTF8.GetString(bytes));
             if (manifest != null) releases = manifest.Releases;
         }
