@@ -65,6 +65,7 @@ public static class Program
             (a, console) => RevealChecks.RunAsync(a[0], a[1], Option(a, "--port"), console).GetAwaiter().GetResult()),
         ("commission-test", "commission-test <ip> <channel> [--port <serial port>]",
             (a, console) => CommissionChecks.RunAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult()),
+        ("fleet-update-test", "fleet-update-test", (_, console) => HubFlowChecks.RunAsync(console).GetAwaiter().GetResult()),
     ];
 
     public static int Main(string[] args) => Run(args, Console.Out);
