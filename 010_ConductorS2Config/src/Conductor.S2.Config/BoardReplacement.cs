@@ -11,7 +11,6 @@ public static class BoardReplacement
 {
     public static async Task<ReplacementReport> ReplaceAsync(IBoardApi api, Func<string, CancellationToken, Task<IWsConfigSession>> connectWs, BoardBackup dead, BackupTarget target, RestartPacing? pacing = null, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(api);
         var restore = await FleetBackup.RestoreAsAsync(api, connectWs, dead, target, cancellationToken).ConfigureAwait(false);
         if (!restore.Succeeded)
             return new ReplacementReport { Outcome = "restore-failed", Restore = restore, Detail = restore.Detail };
