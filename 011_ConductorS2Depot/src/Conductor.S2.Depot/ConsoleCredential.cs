@@ -43,7 +43,6 @@ public sealed class ConsoleCredentialStore
 
     public void Save(ConsoleCredential credential)
     {
-        ArgumentNullException.ThrowIfNull(credential);
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         File.WriteAllBytes(_path, _protector.Protect(JsonSerializer.SerializeToUtf8Bytes(credential)));
     }

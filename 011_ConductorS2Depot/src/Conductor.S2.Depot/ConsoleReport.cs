@@ -23,8 +23,6 @@ public sealed class ConsoleReport {
 
     /// <summary>One report of <paramref name="boards"/> (each a board's envelope), collected by <paramref name="console"/> at <paramref name="now"/> (UTC).</summary>
     public static ConsoleReport Build(ReportingConsole console, List<JsonObject> boards, DateTime now, bool complete) {
-        ArgumentNullException.ThrowIfNull(console);
-        ArgumentNullException.ThrowIfNull(boards);
         var envelope = new JsonObject {
             ["schema"] = Schema,
             ["console"] = ConsoleBlock(console),

@@ -16,11 +16,7 @@ public sealed class EmulatedWifiFleetApi : IBoardApi
 
     private readonly IReadOnlyList<EmulatedWifiBoard> _boards;
 
-    public EmulatedWifiFleetApi(IEnumerable<EmulatedWifiBoard> boards)
-    {
-        ArgumentNullException.ThrowIfNull(boards);
-        _boards = boards.ToList();
-    }
+    public EmulatedWifiFleetApi(IEnumerable<EmulatedWifiBoard> boards) => _boards = boards.ToList();
 
     /// <inheritdoc />
     public Task<string?> GetAsync(string ip, string path, CancellationToken cancellationToken = default)

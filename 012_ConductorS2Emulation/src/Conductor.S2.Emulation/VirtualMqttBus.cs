@@ -56,7 +56,6 @@ public sealed class VirtualMqttBus
             KeyValuePair<string, string>[] retained;
             lock (bus._gate)
             {
-                if (!bus._clients.Contains(this)) throw new InvalidOperationException("not connected to the bus");
                 _filters.Add(topicFilter);
                 retained = bus._retained.Where(r => MqttTopics.Matches(topicFilter, r.Key)).ToArray();
             }
@@ -66,8 +65,6 @@ public sealed class VirtualMqttBus
 
         public Task PublishAsync(string topic, string payload, CancellationToken cancellationToken = default)
         {
-            lock (bus._gate)
-                if (!bus._clients.Contains(this)) throw new InvalidOperationException("not connected to the bus");
             bus.Deliver(topic, payload);
             return Task.CompletedTask;
         }
