@@ -29,7 +29,6 @@ public static class S2Boards
     /// </summary>
     public static (int ThrowChannels, string? Normal, string? Reverse) ThrowWireOf(ConfigSchema schema)
     {
-        ArgumentNullException.ThrowIfNull(schema);
         var channels = schema.Groups.FirstOrDefault(g => g.Repeat is not null);
         string? Move(string setting, int end) =>
             channels?.Fields.Any(f => f.Key == setting) == true

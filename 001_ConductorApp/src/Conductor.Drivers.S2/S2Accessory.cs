@@ -46,9 +46,8 @@ public sealed class S2Accessory : IAccessory
             AccessoryPosition.Reverse => Board.Reverse,
             _ => throw new ArgumentOutOfRangeException(nameof(position), position, "A point is thrown to Normal or Reverse."),
         };
-        var ip = Board.Ip ?? throw new InvalidOperationException($"{Board.Name} has no address.");
         var command = fragment!.Replace("{ch}", Channel.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal);
-        var session = await _driver.SessionForAsync(ip, cancellationToken).ConfigureAwait(false);
+        var session = await _driver.SessionForAsync(Board.Ip!, cancellationToken).ConfigureAwait(false);
         await session.SendNowAsync(command).ConfigureAwait(false);
         LastCommand = command;
         Position = position;

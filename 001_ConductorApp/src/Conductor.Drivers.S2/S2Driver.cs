@@ -24,11 +24,7 @@ public sealed class S2Driver : IDriver, IAsyncDisposable
     private readonly Dictionary<int, S2Sensor> _sensors = new();
     private readonly Dictionary<string, Task<IWsConfigSession>> _sessions = new();
 
-    public S2Driver(S2DriverOptions options)
-    {
-        ArgumentNullException.ThrowIfNull(options);
-        _options = options;
-    }
+    public S2Driver(S2DriverOptions options) => _options = options;
 
     public string Name => "S2";
 
