@@ -75,7 +75,7 @@ public static class ConformanceRun
 	/// STATUS afterwards adds the depth the bus frame does not carry.
 	/// Boards named by address (<paramref name="ips"/>) join as hand entries.
 	/// </summary>
-	internal static async Task<IReadOnlyList<FleetBoard>> CensusAsync(
+	private static async Task<IReadOnlyList<FleetBoard>> CensusAsync(
 		IBusWitness? witness, IBoardApi api, string? ips, TextWriter console, CancellationToken cancellationToken)
 	{
 		var fleet = new FleetModel();

@@ -20,14 +20,11 @@ public static class ConformanceRunner
         new AnnounceJitter(),
     ];
 
-    /// <summary>Runs <paramref name="checks"/> (every check unless given) against the bench in
-    /// <paramref name="context"/>.</summary>
-    public static async Task<SuiteResult> RunAsync(
-        ConformanceContext context, IReadOnlyList<IConformanceCheck>? checks = null, CancellationToken cancellationToken = default)
+    /// <summary>Runs every check against the bench in <paramref name="context"/>.</summary>
+    public static async Task<SuiteResult> RunAsync(ConformanceContext context, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(context);
         var results = new List<CheckResult>();
-        foreach (var check in checks ?? Checks)
+        foreach (var check in Checks)
         {
             var unmet = Unmet(check.Needs, context);
             results.Add(unmet == CheckNeeds.None
@@ -60,7 +57,6 @@ public static class ConformanceRunner
     /// its board rows and notes, then the tally.</summary>
     public static string Format(SuiteResult suite)
     {
-        ArgumentNullException.ThrowIfNull(suite);
         var text = new StringBuilder();
         foreach (var result in suite.Results)
         {

@@ -11,7 +11,6 @@ public static class SuiteA
     /// opened it came.</summary>
     public static Dictionary<uint, (Announce, TimeSpan)> AnnouncesIn(IEnumerable<WitnessedFrame> frames)
     {
-        ArgumentNullException.ThrowIfNull(frames);
         var announces = new Dictionary<uint, (Announce, TimeSpan)>();
         foreach (var witnessed in frames)
         {
@@ -27,7 +26,6 @@ public static class SuiteA
     /// answer, or an answer that is not JSON.</summary>
     public static async Task<JsonElement?> StatusAsync(ConformanceContext context, string ip, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(context);
         if (context.Api is null) return null;
         var body = await context.Api.GetAsync(ip, "/api/status", cancellationToken).ConfigureAwait(false);
         if (string.IsNullOrWhiteSpace(body)) return null;
