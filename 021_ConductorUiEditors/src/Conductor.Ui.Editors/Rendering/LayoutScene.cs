@@ -12,7 +12,6 @@ public sealed class LayoutScene
     /// <param name="realWorldLengthMm">The side of one tile, in real-world millimetres.</param>
     public LayoutScene(IReadOnlyList<TrackPiece> pieces, double realWorldLengthMm)
     {
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(realWorldLengthMm);
         Pieces = pieces;
         RealWorldLengthMm = realWorldLengthMm;
 

@@ -23,16 +23,13 @@ public sealed class SceneRenderer
     /// <summary>Fills <paramref name="area"/> and draws the pieces <paramref name="viewport"/> sees in it.</summary>
     public RenderCounters Render(SKCanvas canvas, SKRect area, Viewport viewport, LayoutScene scene, CanvasRenderOptions options, FrameStats stats)
     {
-        ArgumentNullException.ThrowIfNull(canvas);
-        ArgumentNullException.ThrowIfNull(scene);
-
         var scale = viewport.PixelsPerMm;
         var view = new Rect(
             viewport.CentreXMm - (area.Width / 2 / scale),
             viewport.CentreYMm - (area.Height / 2 / scale),
             area.Width / scale,
             area.Height / scale);
-        var detail = options?.Detail ?? DetailLevels.ForZoom(viewport.ZoomPercent);
+        var detail = DetailLevels.ForZoom(viewport.ZoomPercent);
         var drawn = new HashSet<int>();
         var tiles = 0;
 
