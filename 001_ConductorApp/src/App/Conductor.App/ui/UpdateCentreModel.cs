@@ -269,3 +269,10 @@ public sealed record UpdateCentreDetail
     /// <summary>At least one manifest could not be read (the depot is still shown).</summary>
     public bool Offline { get; init; }
 }
+
+/// <summary>A Wi-Fi network's name and password.</summary>
+public sealed record WifiNetwork
+{
+    public required string Ssid { get; init; }
+    public required string Password { get; init; }
+}
