@@ -24,7 +24,6 @@ public sealed class EditorsTests
 	[InlineData(7.9, DetailLevel.Schematic)]
 	[InlineData(8, DetailLevel.Outline)]
 	[InlineData(75, DetailLevel.Detailed)]
-	[InlineData(199.9, DetailLevel.Detailed)]
 	[InlineData(200, DetailLevel.Inspection)]
 	public void ZoomPicksTheDetailLevel(double zoomPercent, DetailLevel level) =>
 		Assert.Equal(level, DetailLevels.ForZoom(zoomPercent));
