@@ -58,12 +58,7 @@ public sealed class DepotHttpServer : IDisposable
             if (request is not [var method, var target, ..])
                 return;
             var parts = target.Split('/');
-            if (method is not ("GET" or "HEAD"))
-            {
-                await HeadAsync(stream, "405 Method Not Allowed", 0).ConfigureAwait(false);
-                return;
-            }
-            if (parts is not ["", "b", var wire, var folder, var file] || !uint.TryParse(wire, NumberStyles.None, CultureInfo.InvariantCulture, out var wireId))
+            if (method is not ("GET" or "HEAD") || parts is not ["", "b", var wire, var folder, var file] || !uint.TryParse(wire, NumberStyles.None, CultureInfo.InvariantCulture, out var wireId))
             {
                 await HeadAsync(stream, "404 Not Found", 0).ConfigureAwait(false);
                 return;
