@@ -20,8 +20,8 @@ public sealed class HubTests : TempHome
 		public async Task<string?> GetAsync(string ip, string path, CancellationToken ct = default) =>
 			(await fleet.GetAsync(ip, path, ct))?.Replace("\"swVersion\":37", "\"swVersion\":36");
 
-		public Task<string?> PostAsync(string ip, string path, string body, CancellationToken ct = default) =>
-			fleet.PostAsync(ip, path, body, ct);
+		public Task<BoardPostResult> PostDetailedAsync(string ip, string path, string body, CancellationToken ct = default) =>
+			fleet.PostDetailedAsync(ip, path, body, ct);
 	}
 
 	private DepotStore Store()

@@ -39,13 +39,6 @@ public sealed class EmulatedUpdatableFleet : IBoardApi, IDisposable
         Task.FromResult(path == "/api/status" ? At(ip)?.Status() : null);
 
     /// <inheritdoc />
-    public async Task<string?> PostAsync(string ip, string path, string body, CancellationToken cancellationToken = default)
-    {
-        var r = await PostDetailedAsync(ip, path, body, cancellationToken).ConfigureAwait(false);
-        return r is { Transported: true, StatusCode: 200 } ? r.Body : null;
-    }
-
-    /// <inheritdoc />
     public Task<BoardPostResult> PostDetailedAsync(string ip, string path, string body, CancellationToken cancellationToken = default)
     {
         var board = At(ip);
@@ -53,22 +46,12 @@ public sealed class EmulatedUpdatableFleet : IBoardApi, IDisposable
         if (board is null || board.Status() is null) return Task.FromResult(new BoardPostResult(false, 0, null));
         if (path != "/api/update/version") return Task.FromResult(new BoardPostResult(true, 404, null));
         Interlocked.Increment(ref _triggers);
-        int version;
-        string firmware, spiffs, source;
-        try
-        {
-            using var doc = JsonDocument.Parse(body);
-            var root = doc.RootElement;
-            version = root.GetProperty("version").GetInt32();
-            firmware = root.GetProperty("firmware").GetString()!;
-            spiffs = root.GetProperty("spiffs").GetString()!;
-            source = root.GetProperty("source").GetString()!;
-        }
-        catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
-        {
-            return Task.FromResult(new BoardPostResult(true, 400, "{\"error\":\"bad update request\"}"));
-        }
-        if (!board.BeginUpdate()) return Task.FromResult(new BoardPostResult(true, 409, "{\"error\":\"update in progress\"}"));
+        using var doc = JsonDocument.Parse(body);
+        var root = doc.RootElement;
+        var version = root.GetProperty("version").GetInt32();
+        var firmware = root.GetProperty("firmware").GetString();
+        var spiffs = root.GetProperty("spiffs").GetString();
+        var source = root.GetProperty("source").GetString();
         _ = UpdateAsync(board, version, $"{source}/{board.Folder}/{firmware}", $"{source}/{board.Folder}/{spiffs}");
         return Task.FromResult(new BoardPostResult(true, 200, "{\"result\":\"ok\"}"));
     }
@@ -106,7 +89,6 @@ public sealed class EmulatedUpdatableBoard
     private readonly string _layout;
     private int _swVersion;
     private int _away;
-    private bool _updating;
     private bool _dead;
 
     internal EmulatedUpdatableBoard(uint wireId, string folder, int swVersion, string layout, string ip)
@@ -147,22 +129,11 @@ public sealed class EmulatedUpdatableBoard
         }
     }
 
-    internal bool BeginUpdate()
-    {
-        lock (_gate)
-        {
-            if (_updating) return false;
-            _updating = true;
-            return true;
-        }
-    }
-
     /// <summary>Reboots into <paramref name="version"/>, or into the old image when null.</summary>
     internal void Reboot(int? version)
     {
         lock (_gate)
         {
-            _updating = false;
             _dead = version is not null && DiesAfterDownload;
             _swVersion = version ?? _swVersion;
             _away = AwayProbes;
