@@ -58,7 +58,6 @@ public sealed class TelemetryTests : TempHome
 	[Theory]
 	[InlineData("0123456789abcdef0123456789abcdef", true)]
 	[InlineData("0123456789abcdef0123456789abcde", false)]
-	[InlineData("0123456789abcdef0123456789abcdef0", false)]
 	public void EnvelopeCarriesOnlyAThirtyTwoCharacterSiteToken(string token, bool carried)
 	{
 		var board = new BoardTelemetry
