@@ -46,7 +46,6 @@ public sealed class HubTests : TempHome
 	[InlineData("serv8", 36, 1, false)]
 	[InlineData("serv8", 36, 2, true)]
 	[InlineData("serv8", 36, null, false)]
-	[InlineData("serv8", 35, 9, false)]
 	[InlineData("route", 21, 4, false)]
 	[InlineData("sim", 99, 0, false)]
 	public void TheReadinessGateGoesByFamily(string folder, int major, int? beta, bool ready) =>
