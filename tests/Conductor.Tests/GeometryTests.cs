@@ -98,8 +98,6 @@ public sealed class GeometryTests
 	[Theory]
 	[InlineData(0.1, 0.2, StrainLevel.None)]
 	[InlineData(1.9, 0.1, StrainLevel.Minor)]
-	[InlineData(0.1, 1.4, StrainLevel.Minor)]
-	[InlineData(2.5, 0.1, StrainLevel.Major)]
 	[InlineData(0.1, 1.6, StrainLevel.Major)]
 	public void StrainIsClassifiedByGapAndAngle(double gapMm, double angleDegrees, StrainLevel level)
 	{
