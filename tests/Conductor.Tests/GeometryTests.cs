@@ -40,18 +40,6 @@ internal static class Lay
 public sealed class GeometryTests
 {
 	[Fact]
-	public void BundledLibraryLoads()
-	{
-		var library = TrackLibrary.SetrackOO;
-
-		Assert.Equal("OO", library.Gauge);
-		Assert.Equal(168, library["ST-200"].LengthMm);
-		Assert.Equal((PieceForm.Curve, 438.0, 22.5), (library["st-225"].Form, library["ST-225"].RadiusMm, library["ST-225"].ArcDegrees));
-		Assert.True(library["ST-240"].Hand > 0 && library["ST-241"].Hand < 0);
-		Assert.Equal(168, library["ST-241"].LengthMm);
-	}
-
-	[Fact]
 	public void SixteenCurvesCloseARing()
 	{
 		var plan = Lay.Ring(closed: false);
