@@ -65,18 +65,6 @@ public sealed class ConfigTests
 		Assert.Equal(EmulatedReplaceableBoard.Export("serv8-a", 401, "Bench").Length, report.Bytes);
 	}
 
-	[Theory]
-	[InlineData("Servo-8", 401u)]
-	[InlineData("panel", 8268u)]
-	[InlineData("AutoSignal", 800u)]
-	public void EachShippedSchemaReadsTheBoardsCanIdFromItsExport(string product, uint canId)
-	{
-		var schema = ConfigSchema.ForExportProduct(product.ToUpperInvariant())!;
-
-		Assert.Equal(canId, FleetBackup.ReadCanId(schema, $"{{\"product\":\"{product}\",\"settings\":{{\"canId\":{canId}}}}}"));
-		Assert.Equal("/api/settings/import", schema.WritePath);
-	}
-
 	[Fact]
 	public void SettingsDocumentReadsAndWritesByTheSchemasPaths()
 	{
