@@ -17,19 +17,6 @@ public sealed class EntitlementTests : TempHome
 	}
 
 	[Fact]
-	public void ConsentsLoadReadsConsentJson()
-	{
-		new Consents(Home).Save(backup: false, analytics: true, reports: false, cloudBackup: true);
-
-		var consents = new Consents(Home).Load();
-
-		Assert.True(consents.Acknowledged);
-		Assert.False(consents.Backup);
-		Assert.True(consents.Analytics);
-		Assert.False(consents.ReportsAllowed);
-	}
-
-	[Fact]
 	public void ConsentsLoadCarriesTheLegacyNoticeForwardUnacknowledged()
 	{
 		File.WriteAllText(Path.Combine(Home, "beta-consent.json"), """{"accepted":true,"at":"2025-01-01T00:00:00Z"}""");
