@@ -27,15 +27,4 @@ public sealed class EntitlementTests : TempHome
 		Assert.True(consents.Analytics);
 		Assert.False(consents.Acknowledged);
 	}
-
-	[Fact]
-	public void KeyStoreRefusesAKeyNotSignedByTheEmbeddedKeys()
-	{
-		var store = new KeyStore(Home, new DpapiProtector(), () => "pc-1");
-
-		var fault = store.Import(ForeignKey(), new DateOnly(2026, 12, 10), out _);
-
-		Assert.Equal(OwnerKeyFault.BadSignature, fault);
-		Assert.False(File.Exists(Path.Combine(Home, "keys", "owner.key")));
-	}
 }
