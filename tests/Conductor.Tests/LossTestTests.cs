@@ -45,4 +45,13 @@ public sealed class LossTestTests : TempHome
 		Assert.Equal((6L, 1L, 1L, 1L), ledger.Snapshot());
 		Assert.Equal([(2u, 2u)], ledger.SampleGaps);
 	}
+
+	[Fact]
+	public void LossTestWithoutPortsPrintsItsUsage()
+	{
+		var (code, output) = Run("loss-test");
+
+		Assert.Equal(2, code);
+		Assert.Contains("usage: conductor-app loss-test --port-a", output);
+	}
 }
