@@ -40,7 +40,7 @@ public sealed class EmulatedBench : IAsyncDisposable
     {
         _bus = bus;
         _seeds = new Random(seed);
-        _timeCompression = Math.Max(1, timeCompression);
+        _timeCompression = timeCompression;
     }
 
     public void AddBoard(EmulatedBoardConfig config) => _configs.Add(config);
