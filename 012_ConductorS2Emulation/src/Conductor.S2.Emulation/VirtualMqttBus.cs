@@ -17,15 +17,11 @@ public sealed class VirtualMqttBus
     /// <summary>A new client connection to this bus; it joins once connected.</summary>
     public IMqttConnection Connect() => new Client(this);
 
-    /// <summary>Keeps <paramref name="payload"/> as the topic's retained message (an empty one clears it)
+    /// <summary>Keeps <paramref name="payload"/> as the topic's retained message
     /// and delivers it live to the subscribers already there.</summary>
     public void PublishRetained(string topic, string payload)
     {
-        lock (_gate)
-        {
-            if (payload.Length == 0) _retained.Remove(topic);
-            else _retained[topic] = payload;
-        }
+        lock (_gate) _retained[topic] = payload;
         Deliver(topic, payload);
     }
 
@@ -47,7 +43,7 @@ public sealed class VirtualMqttBus
 
         public Task ConnectAsync(string host, int port, string clientId, CancellationToken cancellationToken = default)
         {
-            lock (bus._gate) if (!bus._clients.Contains(this)) bus._clients.Add(this);
+            lock (bus._gate) bus._clients.Add(this);
             return Task.CompletedTask;
         }
 
