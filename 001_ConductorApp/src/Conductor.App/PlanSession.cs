@@ -21,8 +21,6 @@ public sealed class PlanSession : IDisposable
 
     public PlanSession(TrackLibrary library, LayoutPlan plan, RailwayOptions? options = null)
     {
-        ArgumentNullException.ThrowIfNull(library);
-        ArgumentNullException.ThrowIfNull(plan);
         _library = library;
         Plan = plan;
         Graph = TopologyBuilder.Build(plan, library);
@@ -53,7 +51,6 @@ public sealed class PlanSession : IDisposable
     /// <summary>Runs a plan command and puts it on the history. Returns the new plan.</summary>
     public LayoutPlan Apply(IPlanCommand command)
     {
-        ArgumentNullException.ThrowIfNull(command);
         var plan = command.Apply(Plan);
         _versions.RemoveRange(_depth + 1, _versions.Count - _depth - 1);
         _depth++;
