@@ -162,29 +162,15 @@ public static class Program
     /// <summary><c>can-scope</c>: the emulated bench unless a port or a replay is named.</summary>
     private static int CanScopeCommand(string[] args, TextWriter console)
     {
-        var options = new CanScopeOptions();
-        try
+        var options = new CanScopeOptions
         {
-            for (var i = 0; i < args.Length; i++)
-            {
-                string Value() => ++i < args.Length ? args[i] : throw new FormatException(args[i - 1] + " needs a value");
-                options = args[i] switch
-                {
-                    "--port" => options with { Port = Value() },
-                    "--probe" => options with { Probe = true },
-                    "--replay" => options with { ReplayPath = Value() },
-                    "--trace" => options with { TracePath = Value() },
-                    "--duration" => options with { Duration = TimeSpan.FromSeconds(double.Parse(Value(), CultureInfo.InvariantCulture)) },
-                    "--boards" => options with { BenchBoards = int.Parse(Value(), CultureInfo.InvariantCulture) },
-                    _ => throw new FormatException("unknown option " + args[i]),
-                };
-            }
-        }
-        catch (FormatException ex)
-        {
-            console.WriteLine("can-scope: " + ex.Message + Environment.NewLine + "usage: conductor-app " + Commands.Single(c => c.Name == "can-scope").Usage);
-            return 2;
-        }
+            Port = Option(args, "--port"),
+            Probe = args.Contains("--probe"),
+            ReplayPath = Option(args, "--replay"),
+            TracePath = Option(args, "--trace"),
+            Duration = Option(args, "--duration") is { } seconds ? TimeSpan.FromSeconds(double.Parse(seconds, CultureInfo.InvariantCulture)) : null,
+            BenchBoards = int.Parse(Option(args, "--boards") ?? "0", CultureInfo.InvariantCulture),
+        };
 
         try
         {
