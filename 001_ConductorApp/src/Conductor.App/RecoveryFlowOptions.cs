@@ -7,19 +7,19 @@ namespace Conductor.App;
 /// </summary>
 public sealed record RecoveryFlowOptions
 {
-    public required string? ProductFolder { get; init; }
+    public string? ProductFolder { get; init; }
 
     public required RecoveryOperation Operation { get; init; }
 
-    public required string? VersionTag { get; init; }
+    public string? VersionTag { get; init; }
 
-    public required string? Port { get; init; }
+    public string? Port { get; init; }
 
     public required bool DryRun { get; init; }
 
-    public required string? FakeBoard { get; init; }
+    public string? FakeBoard { get; init; }
 
-    public required string? Confirmation { get; init; }
+    public string? Confirmation { get; init; }
 
-    public required string? CanScopePort { get; init; }
+    public string? CanScopePort { get; init; }
 }
