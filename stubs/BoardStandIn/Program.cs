@@ -13,10 +13,10 @@ var ports = args.Length > 0 ? args.Select(int.Parse).ToArray() : [8081];
 var fleet = new EmulatedReplaceableFleet(ports.Select((port, n) =>
 	new EmulatedReplaceableBoard($"127.0.0.1:{port}", $"serv8-standin{n + 1}", (uint)(401 + n))));
 using var listener = new HttpListener();
-foreach (var port in ports)
+for (var n = 0; n < ports.Length; n++)
 {
-	listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-	Console.WriteLine($"Servo-8 stand-in serv8-standin{Array.IndexOf(ports, port) + 1} (CAN id {401 + Array.IndexOf(ports, port)}) on http://127.0.0.1:{port}/");
+	listener.Prefixes.Add($"http://127.0.0.1:{ports[n]}/");
+	Console.WriteLine($"Servo-8 stand-in serv8-standin{n + 1} (CAN id {401 + n}) on http://127.0.0.1:{ports[n]}/");
 }
 listener.Start();
 while (true)
