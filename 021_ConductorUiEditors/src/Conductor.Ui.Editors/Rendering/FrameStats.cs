@@ -10,9 +10,6 @@ public sealed class FrameStats
     /// <summary>How many frames have been drawn.</summary>
     public long Frames => m_drawMs.Count;
 
-    /// <summary>Each frame's draw time, in milliseconds, oldest first.</summary>
-    public IReadOnlyList<double> DrawMs => m_drawMs;
-
     /// <summary>Marks the start of a frame's draw; hand the result to <see cref="EndDraw"/>.</summary>
     public static long BeginDraw() => Stopwatch.GetTimestamp();
 
