@@ -8,7 +8,6 @@ public sealed partial class TelemetrySpool
     /// <summary>Appends one event, sanitised, dropping the older half once the cap is reached.</summary>
     public void Record(TelemetryEvent evt)
     {
-        ArgumentNullException.ThrowIfNull(evt);
         lock (_gate)
         {
             try

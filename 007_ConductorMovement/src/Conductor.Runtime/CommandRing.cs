@@ -10,11 +10,7 @@ public sealed class CommandRing<T>
     private long _head; // next to dequeue; written by the consumer
     private long _tail; // next to enqueue; written by the producer
 
-    public CommandRing(int capacity)
-    {
-        ArgumentOutOfRangeException.ThrowIfLessThan(capacity, 1);
-        _items = new T[capacity];
-    }
+    public CommandRing(int capacity) => _items = new T[capacity];
 
     /// <summary>Queues an item; false when the ring is full and the item was not queued.</summary>
     public bool TryEnqueue(T item)

@@ -22,11 +22,7 @@ public sealed class FlightRecorder
     private readonly (long Tick, FlightEventKind Kind, int Code, int Subject, double Value)[] _entries;
     private long _written;
 
-    public FlightRecorder(int capacity)
-    {
-        ArgumentOutOfRangeException.ThrowIfLessThan(capacity, 1);
-        _entries = new (long, FlightEventKind, int, int, double)[capacity];
-    }
+    public FlightRecorder(int capacity) => _entries = new (long, FlightEventKind, int, int, double)[capacity];
 
     /// <summary>Records one event, overwriting the oldest once the ring is full.</summary>
     public void Record(long tick, FlightEventKind kind, int code, int subject, double value = 0)

@@ -26,8 +26,6 @@ public sealed class KernelLoop : IDisposable
 
     public KernelLoop(ITickTarget target, KernelOptions options)
     {
-        ArgumentNullException.ThrowIfNull(target);
-        ArgumentNullException.ThrowIfNull(options);
         _target = target;
         _intervalMs = options.IntervalMs;
     }

@@ -84,8 +84,6 @@ public sealed class PieceGeometry
 {
     public PieceGeometry(PlacedPiece piece, PieceDefinition definition)
     {
-        ArgumentNullException.ThrowIfNull(piece);
-        ArgumentNullException.ThrowIfNull(definition);
         Piece = piece;
         Definition = definition;
         Roads = PieceShapes.Roads(definition, piece.At, piece.Mirrored);

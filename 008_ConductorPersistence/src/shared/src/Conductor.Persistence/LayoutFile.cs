@@ -18,19 +18,11 @@ public static class LayoutFile
         Converters = { new PlanConverter(), new JsonStringEnumConverter() },
     };
 
-    public static void Save(Stream stream, LayoutDocument document)
-    {
-        ArgumentNullException.ThrowIfNull(stream);
-        ArgumentNullException.ThrowIfNull(document);
-        JsonSerializer.Serialize(stream, document, Json);
-    }
+    public static void Save(Stream stream, LayoutDocument document) => JsonSerializer.Serialize(stream, document, Json);
 
-    public static LayoutDocument Load(Stream stream)
-    {
-        ArgumentNullException.ThrowIfNull(stream);
-        return JsonSerializer.Deserialize<LayoutDocument>(stream, Json)
+    public static LayoutDocument Load(Stream stream) =>
+        JsonSerializer.Deserialize<LayoutDocument>(stream, Json)
             ?? throw new InvalidDataException("The layout file is empty.");
-    }
 
     private sealed record FileSegment(double LengthMm, double StartCurvature, double EndCurvature);
     private sealed record FilePiece(PieceId Id, string Code, Placement At, bool Mirrored, FileSegment[]? Flex, SchematicSpec? Schematic);
