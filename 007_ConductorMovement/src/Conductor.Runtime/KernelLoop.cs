@@ -37,7 +37,6 @@ public sealed class KernelLoop : IDisposable
     /// <summary>Starts the tick thread.</summary>
     public void Start()
     {
-        if (_thread is not null) return;
         _stop = false;
         _thread = new Thread(Run) { IsBackground = true, Name = "conductor-kernel", Priority = ThreadPriority.Highest };
         _thread.Start();
