@@ -26,8 +26,6 @@ public sealed class KernelLoop : IDisposable
 
     public KernelLoop(ITickTarget target, KernelOptions options)
     {
-        ArgumentNullException.ThrowIfNull(target);
-        ArgumentNullException.ThrowIfNull(options);
         _target = target;
         _intervalMs = options.IntervalMs;
     }
@@ -39,7 +37,6 @@ public sealed class KernelLoop : IDisposable
     /// <summary>Starts the tick thread.</summary>
     public void Start()
     {
-        if (_thread is not null) return;
         _stop = false;
         _thread = new Thread(Run) { IsBackground = true, Name = "conductor-kernel", Priority = ThreadPriority.Highest };
         _thread.Start();
