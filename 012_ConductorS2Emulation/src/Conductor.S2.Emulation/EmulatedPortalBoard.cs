@@ -159,8 +159,8 @@ public sealed class EmulatedPortalBoard : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await _stop.CancelAsync().ConfigureAwait(false);
-        _listener.Stop();
         await _serving.ConfigureAwait(false);
+        _listener.Stop();
         _stop.Dispose();
     }
 }
