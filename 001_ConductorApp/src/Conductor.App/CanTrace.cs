@@ -23,7 +23,6 @@ public static class CanTrace
         }
     }
 
-    /// <exception cref="FormatException">A line is not a trace line.</exception>
     public static IEnumerable<TimestampedFrame> Read(string path)
     {
         foreach (var line in File.ReadLines(path))
@@ -33,10 +32,6 @@ public static class CanTrace
                 continue;
             }
             var parts = line.Split(' ');
-            if (parts.Length != 4)
-            {
-                throw new FormatException($"Not a can-scope trace line: {line}");
-            }
             yield return new TimestampedFrame(
                 CanFrame.Create(uint.Parse(parts[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture),
                     Convert.FromHexString(parts[3]), remote: parts[2].EndsWith('R'), extended: parts[2][0] == 'X'),
