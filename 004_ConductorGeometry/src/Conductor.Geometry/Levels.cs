@@ -13,8 +13,6 @@ public static class Levels
     /// </summary>
     public static Gradient GradientOf(LayoutPlan plan, TrackLibrary library, PieceId id)
     {
-        ArgumentNullException.ThrowIfNull(plan);
-        ArgumentNullException.ThrowIfNull(library);
         if (plan.Find(id) is not { } piece || library.DefinitionFor(piece) is not { } definition) return default;
         var length = PieceShapes.MainRoadLengthMm(definition);
         if (length <= 0) return default;
@@ -29,9 +27,6 @@ public static class Levels
     /// </summary>
     public static IReadOnlyList<Crossing> Clearances(LayoutPlan plan, TrackLibrary library, double clearanceMm = 60)
     {
-        ArgumentNullException.ThrowIfNull(plan);
-        ArgumentNullException.ThrowIfNull(library);
-
         var roads = new List<(PieceId Piece, Point2[] Points, double From, double To)>();
         foreach (var piece in plan.Pieces)
         {
