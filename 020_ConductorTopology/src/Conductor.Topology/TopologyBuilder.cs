@@ -14,9 +14,6 @@ public static class TopologyBuilder
 {
     public static TrackGraph Build(LayoutPlan plan, TrackLibrary library)
     {
-        ArgumentNullException.ThrowIfNull(plan);
-        ArgumentNullException.ThrowIfNull(library);
-
         var cache = new TrackGeometryCache();
         var pieces = new Dictionary<PieceId, PieceGeometry>();
         var order = new List<PieceId>();

@@ -24,8 +24,6 @@ public static class RailPolarity
     /// </summary>
     public static IEnumerable<PolarityConflict> Conflicts(LayoutPlan plan)
     {
-        ArgumentNullException.ThrowIfNull(plan);
-
         // Each piece's polarity relative to a piece it is joined to, union-find style.
         var up = new Dictionary<PieceId, (PieceId Up, bool Flip)>();
         (PieceId Root, bool Flip) Find(PieceId id)
