@@ -8,12 +8,6 @@ using Conductor.S2.Hub;
 
 public sealed class HubTests : TempHome
 {
-	private sealed class Fetcher(string url, string body) : IHttpFetcher
-	{
-		public Task<byte[]?> FetchAsync(string requested, CancellationToken ct) =>
-			Task.FromResult(requested == url ? System.Text.Encoding.UTF8.GetBytes(body) : null);
-	}
-
 	/// <summary>Boards that install and then report their old version again.</summary>
 	private sealed class RollingBack(IBoardApi fleet) : IBoardApi
 	{
@@ -56,8 +50,8 @@ public sealed class HubTests : TempHome
 	{
 		FleetUpdateBoard Board(uint id, int major, string? layout) =>
 			new() { WireId = id, Ip = "ip" + id, Folder = "serv8", FirmwareMajor = major, BetaBuild = 0, StatusLayout = layout, Name = "b" + id };
-		var flow = new FleetUpdateFlow(new Fetcher(FirmwareCatalogue.BaseUrl + "/serv8/serv8version-1536.json",
-			"""{"releases":[{"version":37,"firmware":"serv8-37.bin","spiffs":"serv8spiffs-37.bin"}]}"""), new HubReadiness());
+		var flow = new FleetUpdateFlow(new ScriptedFetcher(new() { [FirmwareCatalogue.BaseUrl + "/serv8/serv8version-1536.json"] =
+			System.Text.Encoding.UTF8.GetBytes("""{"releases":[{"version":37,"firmware":"serv8-37.bin","spiffs":"serv8spiffs-37.bin"}]}""") }), new HubReadiness());
 
 		// The 1280 board's manifest is not served, so its group proposes nothing.
 		var proposal = Assert.Single(await flow.ProposeAsync([Board(1, 36, "repart1536"), Board(2, 35, "repart1536"), Board(3, 36, null)], null, default));
