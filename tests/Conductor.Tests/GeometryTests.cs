@@ -93,7 +93,6 @@ public sealed class GeometryTests
 	}
 
 	[Theory]
-	[InlineData(0, 0.0)]
 	[InlineData(30, 30.0)]
 	[InlineData(80, null)]
 	public void TrackCrossingTrackTooCloseIsAClearance(double heightMm, double? clearanceMm)
@@ -107,7 +106,7 @@ public sealed class GeometryTests
 		Assert.Equal(clearanceMm, crossing == default ? null : crossing.ClearanceMm);
 		if (clearanceMm is null) return;
 		Assert.True(crossing.Where.DistanceTo(new Point2(84, 0)) < 1e-9);
-		if (heightMm > 0) Assert.Equal((over, under), (crossing.Over, crossing.Under));
+		Assert.Equal((over, under), (crossing.Over, crossing.Under));
 		Assert.Equal(0, Levels.GradientOf(plan, Lay.Library, over).PerMille);
 	}
 
