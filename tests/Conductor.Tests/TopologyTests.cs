@@ -7,13 +7,15 @@ using Conductor.Topology;
 
 public sealed class TopologyTests
 {
+	private static readonly TrackLibrary Library = TrackLibrary.SetrackOO;
+
 	[Fact]
 	public void PassingLoopGraphHasOneLongReturnEdgeAndTurnoutNodes()
 	{
-		var sample = SampleLayouts.PassingLoop(Lay.Library);
+		var sample = SampleLayouts.PassingLoop(Library);
 		var (plan, left, middle) = (sample.Plan, sample.Turnouts[0], sample.Turnouts[1]);
 
-		var graph = TopologyBuilder.Build(plan, Lay.Library);
+		var graph = TopologyBuilder.Build(plan, Library);
 
 		Assert.Equal(3, graph.Edges.Length);
 		var back = Assert.Single(graph.Edges, e => e.LengthMm > 3000);
@@ -45,13 +47,11 @@ public sealed class TopologyTests
 	[Fact]
 	public void OpenEndsAreBuffersAndARingWithoutNodesGetsALoopNode()
 	{
-		var (line, first) = LayoutPlan.Empty.Add("ST-200", Placement.Default);
-		Lay.Run(ref line, new PortRef(first, 1), "ST-200", 2);
-		var open = TopologyBuilder.Build(line, Lay.Library);
+		var open = TopologyBuilder.Build(SampleLayouts.Line(Library, 3).Plan, Library);
 		Assert.Equal([NodeKind.Buffer, NodeKind.Buffer], open.Nodes.Select(n => n.Kind));
 		Assert.Equal(504, Assert.Single(open.Edges).LengthMm, 6);
 
-		var ring = TopologyBuilder.Build(Lay.Ring(), Lay.Library);
+		var ring = TopologyBuilder.Build(SampleLayouts.Circle(Library).Plan, Library);
 		var node = Assert.Single(ring.Nodes);
 		Assert.Equal(NodeKind.Loop, node.Kind);
 		var edge = Assert.Single(ring.Edges);
@@ -63,10 +63,11 @@ public sealed class TopologyTests
 	[Fact]
 	public void TurnoutsToeToToeShareOneNode()
 	{
-		var (plan, a) = LayoutPlan.Empty.Add("ST-240", Placement.Default);
-		var b = Lay.Attach(ref plan, new PortRef(a, 0), "ST-241");
+		var builder = new PlanBuilder(Library);
+		var a = builder.Place("ST-240", Placement.Default);
+		var b = builder.Attach(new PortRef(a, 0), "ST-241");
 
-		var graph = TopologyBuilder.Build(plan, Lay.Library);
+		var graph = TopologyBuilder.Build(builder.Plan, Library);
 
 		var node = graph.Nodes.Single(n => n.Kind == NodeKind.Turnout);
 		Assert.Equal([a, b], node.Turnouts.ToArray());
@@ -83,11 +84,11 @@ public sealed class TopologyTests
 	[Fact]
 	public void InsulatedJointsCarveTheRingIntoBlocks()
 	{
-		var plan = Lay.Ring();
+		var plan = SampleLayouts.Circle(Library).Plan;
 		plan = plan.Insulate(plan.Joints.Single(j => j.A.Piece.Value == 4 && j.B.Piece.Value == 5), RailSide.Both)
 			.Insulate(plan.Joints.Single(j => j.A.Piece.Value == 12 && j.B.Piece.Value == 13), RailSide.Left);
 
-		var blocks = BlockMap.Build(plan, TopologyBuilder.Build(plan, Lay.Library));
+		var blocks = BlockMap.Build(plan, TopologyBuilder.Build(plan, Library));
 
 		Assert.Equal(2, blocks.Count);
 		Assert.Equal(blocks.Of(new PieceId(5)), blocks.Of(new PieceId(12)));
@@ -102,7 +103,7 @@ public sealed class TopologyTests
 	public void AReverseLoopConflictsUntilBothRailsAreCut()
 	{
 		var (loop, _) = ReverseLoop();
-		Assert.Empty(RailPolarity.Conflicts(SampleLayouts.PassingLoop(Lay.Library).Plan));
+		Assert.Empty(RailPolarity.Conflicts(SampleLayouts.PassingLoop(Library).Plan));
 
 		var conflict = Assert.Single(RailPolarity.Conflicts(loop));
 		Assert.False(conflict.BrokenByInsulation);
@@ -115,9 +116,9 @@ public sealed class TopologyTests
 	/// <summary>A turnout whose two exits are led round and joined to each other.</summary>
 	internal static (LayoutPlan Plan, PieceId Turnout) ReverseLoop()
 	{
-		var (plan, turnout) = LayoutPlan.Empty.Add("ST-240", Placement.Default);
-		var main = Lay.Run(ref plan, new PortRef(turnout, 1), "ST-200", 1);
-		var branch = Lay.Run(ref plan, new PortRef(turnout, 2), "ST-200", 1);
-		return (plan.Join(main, branch), turnout);
+		var builder = new PlanBuilder(Library);
+		var turnout = builder.Place("ST-240", Placement.Default);
+		builder.Join(builder.Run(new PortRef(turnout, 1), "ST-200", 1), builder.Run(new PortRef(turnout, 2), "ST-200", 1));
+		return (builder.Plan, turnout);
 	}
 }
