@@ -1,8 +1,8 @@
-namespace Conductor.App;
-
 using System.Globalization;
 using Conductor.S2.Flash;
 using Conductor.Updates;
+
+namespace Conductor.App;
 
 /// <summary>
 /// The conductor-app command line: installs the crash handler, then hands
@@ -32,6 +32,11 @@ public static class Program
         ("--refresh-key", "--refresh-key", (_, console) => LicensingFlow.Refresh(AppVersion.Current, console)),
         ("--report", "--report", (_, console) => LicensingFlow.Report(AppVersion.Current, console)),
         ("--licence-status", "--licence-status", (_, console) => LicensingFlow.Status(AppVersion.Current, console)),
+        ("--consent", "--consent [--backup] [--analytics] [--reports] [--cloud-backup]", (a, console) =>
+        {
+            LicensingFlow.SaveConsents(a.Contains("--backup"), a.Contains("--analytics"), a.Contains("--reports"), a.Contains("--cloud-backup"));
+            return LicensingFlow.Status(AppVersion.Current, console);
+        }),
         ("can-scope", "can-scope [--port <serial port> | --replay <trace>] [--probe] [--trace <file>] [--duration <seconds>] [--boards <n>]", CanScopeCommand),
         ("provision-check", "provision-check", (_, console) => ProvisionChecks.RunAsync(console).GetAwaiter().GetResult()),
         ("mqtt-lane-check", "mqtt-lane-check", (_, console) => MqttLaneChecks.RunAsync(console).GetAwaiter().GetResult()),
@@ -48,17 +53,7 @@ public static class Program
         ("diff", "diff <left> <right>", (a, console) => BackupChecks.DiffAsync(a[0], a[1], console).GetAwaiter().GetResult()),
         ("round-trip", "round-trip <ip>", (a, console) => BenchChecks.RoundTripAsync(a[0], console).GetAwaiter().GetResult()),
         ("servo-test", "servo-test <ip> <channel> [--port P]", (a, console) =>
-        {
-            try
-            {
-                return BenchChecks.ServoTestAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult();
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                console.WriteLine($"servo-test: cannot open {Option(a, "--port")}: {ex.Message}");
-                return 1;
-            }
-        }),
+            BenchChecks.ServoTestAsync(a[0], int.Parse(a[1], CultureInfo.InvariantCulture), Option(a, "--port"), console).GetAwaiter().GetResult()),
         ("replacement-check", "replacement-check", (_, console) => ReplacementChecks.RunAsync(console).GetAwaiter().GetResult()),
         ("ta", "ta list | ta run [--port <serial port>] [--ips <a,b>] [--attended]", TaCommand),
         ("reveal-test", "reveal-test <point ip[:channel]> <detector ip[:channel]> [--port <serial port>]",
@@ -84,6 +79,7 @@ public static class Program
     public static int Run(string[] args, TextWriter console)
     {
         CrashHandler.Install(AppVersion.Current);
+        LicensingFlow.ConfigureTelemetryAtLaunch(AppVersion.Current);
         var command = args.Length > 0 ? Commands.FirstOrDefault(c => c.Name == args[0]) : default;
         if (command.Run is null)
         {
@@ -105,6 +101,11 @@ public static class Program
             console.WriteLine("usage: conductor-app " + command.Usage);
             return 2;
         }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            console.WriteLine($"{command.Name}: cannot open: {ex.Message}");
+            return 1;
+        }
     }
 
     /// <summary><c>flash-recover</c>: serial recovery on the programming lead, or on an emulated board with <c>--fake-board</c>.</summary>
@@ -123,15 +124,7 @@ public static class Program
             Confirmation = Option(args, "--confirm"),
             CanScopePort = Option(args, "--can-scope-port"),
         };
-        try
-        {
-            return RecoveryFlow.RunAsync(options, Console.In, console, CancellationToken.None).GetAwaiter().GetResult();
-        }
-        catch (Exception ex) when (options.FakeBoard is null && ex is IOException or UnauthorizedAccessException)
-        {
-            console.WriteLine($"flash-recover: cannot open {options.Port}: {ex.Message}");
-            return 1;
-        }
+        return RecoveryFlow.RunAsync(options, Console.In, console, CancellationToken.None).GetAwaiter().GetResult();
     }
 
     /// <summary><c>ta list</c>: Suite A's requirement set, each check's id, title and needs; <c>ta run</c>: the suite.</summary>
@@ -148,15 +141,7 @@ public static class Program
         }
 
         var port = args[0] == "run" ? Option(args, "--port") : throw new IndexOutOfRangeException(args[0]);
-        try
-        {
-            return ConformanceRun.RunAsync(port, args.Contains("--attended"), console, Console.In, Option(args, "--ips")).GetAwaiter().GetResult();
-        }
-        catch (Exception ex) when (port is not null && ex is IOException or UnauthorizedAccessException)
-        {
-            console.WriteLine($"ta run: cannot open {port}: {ex.Message}");
-            return 2;
-        }
+        return ConformanceRun.RunAsync(port, args.Contains("--attended"), console, Console.In, Option(args, "--ips")).GetAwaiter().GetResult();
     }
 
     /// <summary><c>can-scope</c>: the emulated bench unless a port or a replay is named.</summary>
@@ -172,16 +157,8 @@ public static class Program
             BenchBoards = int.Parse(Option(args, "--boards") ?? "0", CultureInfo.InvariantCulture),
         };
 
-        try
-        {
-            CanScope.RunAsync(options, console).GetAwaiter().GetResult();
-            return 0;
-        }
-        catch (Exception ex) when (options.Port is not null && ex is IOException or UnauthorizedAccessException)
-        {
-            console.WriteLine($"can-scope: cannot open {options.Port}: {ex.Message}");
-            return 1;
-        }
+        CanScope.RunAsync(options, console).GetAwaiter().GetResult();
+        return 0;
     }
 
     /// <summary><c>loss-test</c>: both ports are required; the other options keep their defaults unless given.</summary>
@@ -207,14 +184,6 @@ public static class Program
             options = options with { SoakSeconds = double.Parse(soak, CultureInfo.InvariantCulture) };
         }
 
-        try
-        {
-            return LossTest.RunAsync(options, console).GetAwaiter().GetResult();
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            console.WriteLine($"loss-test: cannot open the adaptors: {ex.Message}");
-            return 1;
-        }
+        return LossTest.RunAsync(options, console).GetAwaiter().GetResult();
     }
 }

@@ -46,6 +46,6 @@ public sealed class AppCanScopeTests : TempHome
 		var (code, output) = Run("can-scope", "--port", "/dev/no-such-adaptor");
 
 		Assert.Equal(1, code);
-		Assert.Contains("can-scope: cannot open /dev/no-such-adaptor", output);
+		Assert.Contains("can-scope: cannot open: ", output);
 	}
 }

@@ -40,16 +40,14 @@ public sealed class AppLicensingTests : TempHome
 	[Fact]
 	public void ReportKeepsTheRecordsWhenTheServiceIsUnreachable()
 	{
-		var home = Path.Combine(Home, ".s2conductor");
-		Directory.CreateDirectory(home);
-		new Consents(home).Save(backup: true, analytics: true, reports: true, cloudBackup: true);
-		new TelemetrySpool(home).Record("consent", "analytics-on");
+		Assert.Contains("Usage reporting is switched off", Run("--report").Output);
+		Assert.Contains("usage reporting: on", Run("--consent", "--analytics").Output);
 
 		var (code, output) = Run("--report");
 
 		Assert.Equal(1, code);
 		Assert.Contains("Offline - beta activity will be sent next time.", output);
-		Assert.Equal(1, new TelemetrySpool(home).Count());
+		Assert.Equal(1, new TelemetrySpool(Path.Combine(Home, ".s2conductor")).Count());
 	}
 
 	[Fact]
