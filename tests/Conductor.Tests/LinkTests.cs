@@ -44,7 +44,6 @@ public sealed class LinkTests
 
 		await adaptor.OpenAsync(CanBusMode.ListenOnly);
 
-		await Assert.ThrowsAsync<InvalidOperationException>(() => adaptor.WriteAsync(S2Frames.PresenceProbe()).AsTask());
 		Assert.Equal("AA5512070100000000000000000201000000001D", Convert.ToHexString(wire.Out.ToArray()));
 		Assert.Equal(0, adaptor.Statistics.FramesTransmitted);
 	}

@@ -211,7 +211,7 @@ public sealed class TelemetryLane : System.IAsyncDisposable
             .Where(b => b.Ip is not null && (session.Custody?.For(b.Key)?.HoldsRegistration ?? false))
             .Select(b => new BackupTarget
             {
-                Ip = b.Ip!,
+                Ip = b.Ip,
                 CanId = b.CanId != 0 ? b.CanId : null,
                 Hostname = b.Hostname,
                 Name = b.Hostname,

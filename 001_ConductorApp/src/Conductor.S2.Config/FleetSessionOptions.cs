@@ -15,11 +15,11 @@ public sealed record FleetSessionOptions
     /// <summary>
     /// How to create and open a CAN adaptor for a port. Tests supply a fake.
     /// </summary>
-    public required Func<CanBusMode, string?, ICanAdaptor> AdaptorFactory { get; init; }
+    public required Func<CanBusMode, string, ICanAdaptor> AdaptorFactory { get; init; }
 
     /// <summary>The USB locator to connect to. <see langword="null"/> means
     /// probe those currently enumerated, in whatever order the operating system returns.</summary>
-    public Func<string?>? PortLocator { get; init; }
+    public Func<string>? PortLocator { get; init; }
 
     /// <summary>
     /// A fresh list of currently enumerated USB locators. Every search enumerates the

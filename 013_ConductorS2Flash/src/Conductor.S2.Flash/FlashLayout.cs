@@ -53,7 +53,6 @@ public sealed record FlashLayout
     /// <summary>The layout a manifest names, or null for none or an unknown id.</summary>
     public static FlashLayout? FromManifestId(string? manifestId) =>
         new[] { Legacy1280, Repart1536 }.FirstOrDefault(l => string.Equals(l.ManifestId, manifestId, StringComparison.OrdinalIgnoreCase));
-
 }
 
 /// <summary>

@@ -84,7 +84,7 @@ public sealed class FleetModel
     /// unknown hostname discovers a surrogate-keyed record (MQTT carries no CAN id); a later join
     /// reconciles that record with the board's CAN-announced one.
     /// </summary>
-    public void ApplyMqttAnnounce(string hostname, string? ip, byte? productId, int? firmwareMajor, string? location, TimeSpan at)
+    public void ApplyMqttAnnounce(string hostname, string ip, byte? productId, int? firmwareMajor, string? location, TimeSpan at)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(hostname);
         uint key;

@@ -19,7 +19,11 @@ public static class TopologyBuilder
         var order = new List<PieceId>();
         foreach (var piece in plan.Pieces)
         {
-            if (cache.Get(piece, library) is { Roads.Count: > 0 } geometry) { pieces[piece.Id] = geometry; order.Add(piece.Id); }
+            if (cache.Get(piece, library) is { Roads.Count: > 0 } geometry)
+            {
+                pieces[piece.Id] = geometry;
+                order.Add(piece.Id);
+            }
         }
 
         bool IsTurnout(PieceId id) => pieces[id].Definition.Form == PieceForm.Turnout;
@@ -29,7 +33,10 @@ public static class TopologyBuilder
         var partner = new Dictionary<PortRef, PortRef>();
         foreach (var joint in plan.Joints.OrderBy(j => (j.A.Piece.Value, j.A.Port, j.B.Piece.Value, j.B.Port)))
         {
-            if (!Valid(joint.A) || !Valid(joint.B) || partner.ContainsKey(joint.A) || partner.ContainsKey(joint.B)) continue;
+            if (!Valid(joint.A) || !Valid(joint.B) || partner.ContainsKey(joint.A) || partner.ContainsKey(joint.B))
+            {
+                continue;
+            }
             partner[joint.A] = joint.B;
             partner[joint.B] = joint.A;
         }
@@ -47,10 +54,17 @@ public static class TopologyBuilder
 
         var nodes = new List<(NodeKind Kind, Point2 Position, List<NodeFace> Faces, List<PieceId> Turnouts)>();
         var faceAt = new Dictionary<RoadEnd, (int Node, int Face)>();
-        int AddNode(NodeKind kind, Point2 at) { nodes.Add((kind, at, [], [])); return nodes.Count - 1; }
+        int AddNode(NodeKind kind, Point2 at)
+        {
+            nodes.Add((kind, at, [], []));
+            return nodes.Count - 1;
+        }
         void AddFace(int node, RoadEnd? end, PieceId turnout, int road)
         {
-            if (end is { } known) faceAt[known] = (node, nodes[node].Faces.Count);
+            if (end is { } known)
+            {
+                faceAt[known] = (node, nodes[node].Faces.Count);
+            }
             nodes[node].Faces.Add(new NodeFace(end ?? default, EdgeId.None, turnout, road));
         }
 
@@ -63,11 +77,17 @@ public static class TopologyBuilder
             if (!(toeToToe && toeNode.TryGetValue(other!.Value.Piece, out var node)))
             {
                 node = AddNode(NodeKind.Turnout, PositionOf(new RoadEnd(new RoadRef(id, 0), 0)));
-                if (!toeToToe) AddFace(node, other is { } a ? EndAt(a) : null, PieceId.None, -1);
+                if (!toeToToe)
+                {
+                    AddFace(node, other is { } a ? EndAt(a) : null, PieceId.None, -1);
+                }
             }
             toeNode[id] = node;
             nodes[node].Turnouts.Add(id);
-            for (var road = 0; road < pieces[id].Roads.Count; road++) AddFace(node, new RoadEnd(new RoadRef(id, road), 0), id, road);
+            for (var road = 0; road < pieces[id].Roads.Count; road++)
+            {
+                AddFace(node, new RoadEnd(new RoadRef(id, road), 0), id, road);
+            }
         }
 
         foreach (var id in order)
@@ -75,7 +95,10 @@ public static class TopologyBuilder
             for (var port = 0; port <= pieces[id].Roads.Count; port++)
             {
                 var here = new PortRef(id, port);
-                if (partner.ContainsKey(here) || EndAt(here) is not { } end) continue;
+                if (partner.ContainsKey(here) || EndAt(here) is not { } end)
+                {
+                    continue;
+                }
                 AddFace(AddNode(NodeKind.Buffer, PositionOf(end)), end, PieceId.None, -1);
             }
         }
@@ -86,7 +109,10 @@ public static class TopologyBuilder
         void WalkFrom(int node, int face)
         {
             var at = nodes[node].Faces[face].End;
-            if (at == default || used.Contains(at.Road)) return;
+            if (at == default || used.Contains(at.Road))
+            {
+                return;
+            }
             var spans = ImmutableArray.CreateBuilder<RoadSpan>();
             double along = 0;
             (int Node, int Face) end;
@@ -97,7 +123,10 @@ public static class TopologyBuilder
                 spans.Add(new RoadSpan(at.Road, at.End == 1, along, length));
                 along += length;
                 var far = new RoadEnd(at.Road, 1 - at.End);
-                if (faceAt.TryGetValue(far, out end)) break;
+                if (faceAt.TryGetValue(far, out end))
+                {
+                    break;
+                }
                 at = EndAt(partner[PortOf(far)])!.Value;
             }
             var id = new EdgeId(edges.Count + 1);
@@ -112,14 +141,20 @@ public static class TopologyBuilder
 
         for (var node = 0; node < nodes.Count; node++)
         {
-            for (var face = 0; face < nodes[node].Faces.Count; face++) WalkFrom(node, face);
+            for (var face = 0; face < nodes[node].Faces.Count; face++)
+            {
+                WalkFrom(node, face);
+            }
         }
 
         // What is left is rings with no node on them: each gets one where its first road starts.
         foreach (var id in order)
         {
             var start = new RoadEnd(new RoadRef(id, 0), 0);
-            if (used.Contains(start.Road)) continue;
+            if (used.Contains(start.Road))
+            {
+                continue;
+            }
             var loop = AddNode(NodeKind.Loop, PositionOf(start));
             AddFace(loop, start, PieceId.None, -1);
             AddFace(loop, EndAt(partner[PortOf(start)]), PieceId.None, -1);

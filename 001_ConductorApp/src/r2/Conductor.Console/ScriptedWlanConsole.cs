@@ -21,8 +21,8 @@ public sealed class ScriptedWlanConsole : IWlanConsole
     public Task<IReadOnlyList<SeenNetwork>> ScanAsync(CancellationToken cancellationToken = default)
         => Task.FromResult(_scan);
 
-    public Task<string?> CurrentProfileAsync(CancellationToken cancellationToken = default)
-        => Task.FromResult<string?>(_profile);
+    public Task<string> CurrentProfileAsync(CancellationToken cancellationToken = default)
+        => Task.FromResult(_profile);
 
     public Task<bool> ConnectOpenAsync(string ssid, CancellationToken cancellationToken = default)
     {

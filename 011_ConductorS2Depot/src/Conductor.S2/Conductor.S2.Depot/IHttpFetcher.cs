@@ -8,5 +8,5 @@ public interface IHttpFetcher {
     /// <summary>
     /// GETs a URL and returns its body. Failure is reported by throwing.
     /// </summary>
-    Task<byte[]?> FetchAsync(string url, CancellationToken ct);
+    Task<byte[]> FetchAsync(string url, CancellationToken ct);
 }

@@ -185,7 +185,7 @@ public sealed class RomProtocol
     /// compressed, then prove what the chip holds by MD5.
     /// </summary>
     public async Task WriteFlashAsync(uint offset, byte[] image,
-        IProgress<string>? progress, CancellationToken ct)
+        IProgress<string> progress, CancellationToken ct)
     {
         // Compress the whole image up front: far fewer wire bytes and far
         // fewer flash operations.

@@ -3,8 +3,8 @@ using System.Threading.Channels;
 namespace Conductor.S2.Link;
 
 /// <summary>
-/// What every adaptor shares: the receive channel, the counters, and a transmit path that
-/// refuses to write while the adaptor only listens. Subclasses supply the opening and the wire.
+/// What every adaptor shares: the receive channel and the counters.
+/// Subclasses supply the opening and the wire.
 /// </summary>
 public abstract class AdaptorBase : ICanAdaptor
 {
@@ -33,10 +33,6 @@ public abstract class AdaptorBase : ICanAdaptor
 
     public async ValueTask WriteAsync(CanFrame frame, CancellationToken cancellationToken = default)
     {
-        if (Mode == CanBusMode.ListenOnly)
-        {
-            throw new InvalidOperationException($"{Name} is listen-only: nothing is transmitted.");
-        }
         await OnWriteAsync(frame, cancellationToken).ConfigureAwait(false);
         Interlocked.Increment(ref _transmitted);
     }

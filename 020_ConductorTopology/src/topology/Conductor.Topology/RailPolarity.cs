@@ -29,7 +29,11 @@ public static class RailPolarity
         (PieceId Root, bool Flip) Find(PieceId id)
         {
             var flip = false;
-            while (up.TryGetValue(id, out var next)) { flip ^= next.Flip; id = next.Up; }
+            while (up.TryGetValue(id, out var next))
+            {
+                flip ^= next.Flip;
+                id = next.Up;
+            }
             return (id, flip);
         }
 
@@ -43,8 +47,14 @@ public static class RailPolarity
             var (rootA, flipA) = Find(joint.A.Piece);
             var (rootB, flipB) = Find(joint.B.Piece);
             var swaps = Swaps(joint.A, joint.B);
-            if (rootA != rootB) up[rootA] = (rootB, flipA ^ flipB ^ swaps);
-            else if ((flipA ^ flipB) != swaps) conflicts.Add(new PolarityConflict(joint, plan.InsulationAt(joint) == RailSide.Both));
+            if (rootA != rootB)
+            {
+                up[rootA] = (rootB, flipA ^ flipB ^ swaps);
+            }
+            else if ((flipA ^ flipB) != swaps)
+            {
+                conflicts.Add(new PolarityConflict(joint, plan.InsulationAt(joint) == RailSide.Both));
+            }
         }
         return conflicts;
     }

@@ -28,7 +28,7 @@ public sealed class UpdateCentreModel
     public DepotStore Store => _store;
 
     /// <summary>The user's verified key from home, or none.</summary>
-    public VerifiedOwnerKey? LoadKey()
+    public VerifiedOwnerKey LoadKey()
     {
         KeyStore store = new(_home, new DpapiProtector());
         OwnerKeyFault fault;
@@ -42,7 +42,7 @@ public sealed class UpdateCentreModel
     /// </summary>
     public async Task<UpdateCentreState> LoadAsync(CancellationToken ct)
     {
-        VerifiedOwnerKey? key = LoadKey();
+        VerifiedOwnerKey key = LoadKey();
         EntitlementGate gate = new(key);
         DepotSync sync = new(_fetcher, _store, gate);
         bool offline = false;

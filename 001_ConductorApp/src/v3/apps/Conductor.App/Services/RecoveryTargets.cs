@@ -150,6 +150,6 @@ public static class RecoveryTargets
             foreach (string problem in report.Problems) progress.Report($"PROBLEM {problem}");
         }
         return new RecoveryBundleAssembler(store, homeDirectory).Assemble(product, release,
-            target.TargetLayout!);
+            target.TargetLayout);
     }
 }

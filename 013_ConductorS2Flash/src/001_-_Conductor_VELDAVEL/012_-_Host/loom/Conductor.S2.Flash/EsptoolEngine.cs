@@ -94,7 +94,7 @@ public sealed partial class EsptoolEngine : IFlashEngine
             foreach (var write in writes)
             {
                 args.Add(Hex(write.Offset));
-                args.Add(write.Artefact!.Path);
+                args.Add(write.Artefact.Path);
             }
 
             progress.Report($"Writing {writes.Count} images...");
