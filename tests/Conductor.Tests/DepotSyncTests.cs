@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using Conductor.App;
 using Conductor.Entitlement;
 using Conductor.S2.Depot;
 
@@ -128,5 +129,48 @@ public sealed class DepotSyncTests : TempHome
 		image[3] ^= 1;
 		Assert.Equal(ImageSignatureState.Invalid, SecureBootV2.Verify(image, key.Modulus!, exponent));
 		Assert.Equal(ImageSignatureState.Unsigned, SecureBootV2.Verify(Encoding.ASCII.GetBytes("application")));
+	}
+
+	private static readonly byte[] Stable = Encoding.UTF8.GetBytes("""{"releases":[{"version":36,"firmware":"a-36.bin"},{"version":37,"firmware":"a-37.bin"}]}""");
+
+	[Fact]
+	public async Task TheUpdateCentreShowsEachProductsNewestStableTagWhetherItIsHeldAndNoKeylessBeta()
+	{
+		var origin = FirmwareCatalogue.BaseUrl;
+		var store = new DepotStore(Home);
+		store.Ingest("serv8", "a-37.bin", [1], ImageSignatureState.Unsigned);
+		var fetcher = new ScriptedFetcher(new()
+		{
+			[origin + "/serv8/serv8version.json"] = Stable,
+			[origin + "/serv8/serv8early.json"] = Encoding.UTF8.GetBytes("""{"releases":[{"version":38,"beta":true,"betaBuild":2,"firmware":"a-38.bin"}]}"""),
+			[origin + "/sim/simversion.json"] = Stable,
+		});
+
+		var state = await new UpdateCentreModel(Home, store, fetcher).LoadAsync(default);
+
+		Assert.Equal(["serv8 37 True ", "sim 37 False "],
+			state.Rows.Where(r => r.StableTag != null).Select(r => $"{r.Folder} {r.StableTag} {r.StableCached} {r.BetaTag}"));
+	}
+
+	[Fact]
+	public async Task OnlyABoardBehindTheNewestReleaseIsOfferedAnUpdate()
+	{
+		var fetcher = new ScriptedFetcher(new() { [FirmwareCatalogue.BaseUrl + "/serv8/serv8version.json"] = Stable });
+
+		var found = await new FleetUpdateAvailability(fetcher).CheckAsync(
+			[new() { Key = 1, ProductId = 5, FirmwareMajor = 36 }, new() { Key = 2, ProductId = 5, FirmwareMajor = 37 },
+			 new() { Key = 3, ProductId = 21, FirmwareMajor = 1 }], false, _ => false, default);
+
+		Assert.Equal([(1u, "V37")], found.Select(f => (f.Key, f.Value.Wording)));
+	}
+
+	[Fact]
+	public async Task TheWarmUpSavesEachManifestThatComesBackAndSkipsTheRest()
+	{
+		var fetcher = new ScriptedFetcher(new() { [FirmwareCatalogue.BaseUrl + "/sim/simversion.json"] = Stable });
+
+		Assert.Equal(1, await CatalogueWarmUp.RunAsync(fetcher, new ManifestCache(Home)));
+		Assert.Equal(Stable, new ManifestCache(Home).Load("sim/simversion.json"));
+		Assert.Single(Directory.GetFiles(Path.Combine(Home, "catalogues")));
 	}
 }
