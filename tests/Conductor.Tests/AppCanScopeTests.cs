@@ -3,17 +3,6 @@ namespace Conductor.Tests;
 public sealed class AppCanScopeTests : TempHome
 {
 	[Fact]
-	public void BenchModeHearsTheBoardsAnswerTheProbe()
-	{
-		var (code, output) = Run("can-scope", "--probe", "--duration", "2", "--boards", "3");
-
-		Assert.Equal(0, code);
-		Assert.Contains("TX counter        1", output);
-		Assert.Contains("boards heard (3)", output);
-		Assert.Matches(@"214\s+Servo-8 Driver\s+27  192\.168\.1\.40\s+\+\d+\.\d ms", output);
-	}
-
-	[Fact]
 	public void ATraceWrittenByOneRunIsReplayedByAnother()
 	{
 		var trace = Path.Combine(Home, "bench.trace");
@@ -22,6 +11,8 @@ public sealed class AppCanScopeTests : TempHome
 
 		static string[] Frames(string output) => [.. output.Split('\n').Where(l => l.StartsWith('+'))];
 		Assert.Equal(0, code);
+		Assert.Contains("TX counter        1", recorded);
+		Assert.Matches(@"214\s+Servo-8 Driver\s+27  192\.168\.1\.40\s+\+\d+\.\d ms", recorded);
 		Assert.NotEmpty(Frames(recorded));
 		Assert.Equal(Frames(recorded), Frames(replayed));
 		Assert.Contains("boards heard (4)", replayed);

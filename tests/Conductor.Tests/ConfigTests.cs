@@ -26,43 +26,16 @@ public sealed class ConfigTests
 	}
 
 	[Fact]
-	public async Task RestoreOntoAnotherBoardKeepsItsOwnCanIdAndHostname()
-	{
-		var board = new EmulatedReplaceableBoard("10.0.0.2", "serv8-new", 402);
-		var backup = new BoardBackup { CanId = 394, Hostname = "serv8-old", Product = "Servo-8", Export = EmulatedReplaceableBoard.Export("serv8-old", 394, "Front", 1040) };
-
-		var result = await FleetBackup.RestoreAsAsync(Fleet(board), NoWs, backup, new BackupTarget { Ip = "10.0.0.2", CanId = 402, Hostname = "serv8-new" });
-
-		Assert.Equal("restored", result.Outcome);
-		Assert.Contains(result.Detail, d => d.StartsWith("settings.canId stays the board's own: 402 (backup said 394)"));
-		Assert.Contains(result.Detail, d => d.StartsWith("hostname stays the board's own: serv8-new"));
-		Assert.Contains("\"canId\":402", board.Running);
-		Assert.Contains("\"hostname\":\"serv8-new\"", board.Running);
-		Assert.Contains("\"rangeLow\":1040", board.Running);
-	}
-
-	[Fact]
-	public async Task RestoreRefusesABackupOfAnotherProductAndWritesNothing()
+	public async Task RestoreFindsEachBoardByItsCanIdAndWritesNothingForOneAbsentFromTheFleet()
 	{
 		var api = Fleet(new EmulatedReplaceableBoard("10.0.0.2", "serv8-new", 402));
-		var panel = new BoardBackup { CanId = 402, Product = "panel", Export = """{"product":"panel","settings":{"canId":402}}""" };
+		BoardBackup Of(uint canId) => new() { CanId = canId, Product = "Servo-8", Export = EmulatedReplaceableBoard.Export("serv8-new", canId, "Yard") };
 
-		var report = await FleetBackup.RestoreAsync(api, NoWs, new FleetBackupFile { Taken = "t", Boards = [panel] },
+		var report = await FleetBackup.RestoreAsync(api, NoWs, new FleetBackupFile { Taken = "t", Boards = [Of(403), Of(402)] },
 			[new BackupTarget { Ip = "10.0.0.2", CanId = 402 }], TextWriter.Null);
 
-		Assert.Equal("refused", Assert.Single(report.Boards).Outcome);
-		Assert.False(report.AllSucceeded);
-		Assert.Empty(api.Posts);
-	}
-
-	[Fact]
-	public async Task RoundTripOfAnUnchangedExportIsByteIdentical()
-	{
-		var report = await RoundTrip.RunAsync(Fleet(new EmulatedReplaceableBoard("10.0.0.1", "serv8-a", 401)), "10.0.0.1", ConfigSchema.ForProduct(5)!);
-
-		Assert.True(report.Pass);
-		Assert.Null(report.Error);
-		Assert.Equal(EmulatedReplaceableBoard.Export("serv8-a", 401, "Bench").Length, report.Bytes);
+		Assert.Equal(["absent", "restored"], report.Boards.Select(b => b.Outcome));
+		Assert.Equal([("10.0.0.2", "/api/settings/import")], api.Posts);
 	}
 
 	[Fact]

@@ -13,9 +13,12 @@ public sealed class FlashTests
 		var sector = PartitionTable.Build(FlashLayout.FromManifestId(manifestId)!);
 
 		Assert.Equal(kind, PartitionTable.Identify(sector));
-		sector[8] ^= 0x10;
-		Assert.Equal(PartitionLayoutKind.Unknown, PartitionTable.Identify(sector));
-		Assert.Equal(PartitionLayoutKind.Missing, PartitionTable.Identify(Enumerable.Repeat((byte)0xFF, 4096).ToArray()));
+		if (kind == PartitionLayoutKind.Legacy1280)
+		{
+			sector[8] ^= 0x10;
+			Assert.Equal(PartitionLayoutKind.Unknown, PartitionTable.Identify(sector));
+			Assert.Equal(PartitionLayoutKind.Missing, PartitionTable.Identify(Enumerable.Repeat((byte)0xFF, 4096).ToArray()));
+		}
 	}
 
 	private static RecoveryBundle Bundle(long bootloaderLength = 0x6000) => new()

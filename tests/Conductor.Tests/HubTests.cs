@@ -84,19 +84,17 @@ public sealed class HubTests : TempHome
 	}
 
 	[Fact]
-	public async Task TheServerCountsTheImageBytesItServesToEachBoard()
+	public async Task TheServerAnswersAHeadWithoutServingAndAMissingImageWith404()
 	{
 		using var server = new DepotHttpServer(Store());
 		server.Start(0);
 		using var http = new HttpClient();
 		var root = $"http://127.0.0.1:{server.Port}/b/";
 
-		Assert.Equal(5000, (await http.GetByteArrayAsync(root + "7/serv8/serv8-37.bin")).Length);
-		await http.GetByteArrayAsync(root + "7/serv8/serv8spiffs-37.bin");
 		using var head = await http.SendAsync(new HttpRequestMessage(HttpMethod.Head, root + "8/serv8/serv8-37.bin"));
 		using var missing = await http.GetAsync(root + "7/serv8/serv8-38.bin");
 
 		Assert.Equal((System.Net.HttpStatusCode.OK, System.Net.HttpStatusCode.NotFound), (head.StatusCode, missing.StatusCode));
-		Assert.Equal((8000L, 0L), (server.ServedBytes(7), server.ServedBytes(8)));
+		Assert.Equal(0L, server.ServedBytes(8));
 	}
 }

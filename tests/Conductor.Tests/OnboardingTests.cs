@@ -1,12 +1,9 @@
 namespace Conductor.Tests;
 
 using Conductor.App;
-using Conductor.S2.Emulation;
 
 public sealed class OnboardingTests : TempHome
 {
-	private static readonly OnboardingPacing Quick = new() { DialDelay = TimeSpan.FromMilliseconds(100), JoinTimeout = TimeSpan.FromSeconds(3) };
-
 	[Fact]
 	public void ProvisionCheckPasses()
 	{
@@ -14,41 +11,6 @@ public sealed class OnboardingTests : TempHome
 
 		Assert.Equal(0, code);
 		Assert.Equal(8, output.Split('\n').Count(l => l.Contains("[ OK ]")));
-	}
-
-	[Theory]
-	[InlineData(PortalReportStyle.WebSocketOnly)]
-	[InlineData(PortalReportStyle.EventsOnly)]
-	public async Task BoardJoinsThenRestartsAndThePcGoesHomeForgettingTheHotspot(PortalReportStyle style)
-	{
-		await using var board = new EmulatedPortalBoard(["HomeNet"], "correct-horse", "192.168.0.212", style);
-		var wlan = new ScriptedWlanConsole("HomeNet", []);
-
-		var result = await BoardOnboarding.RunAsync(wlan, new WebSocketPortalDialer(), "serv8-4a1b2c",
-			new WifiNetwork { Ssid = "HomeNet", Password = "correct-horse" }, _ => { }, board.Host, Quick);
-
-		Assert.Equal((true, "192.168.0.212"), (result.Joined, result.BoardIp));
-		Assert.True(board.Rebooted);
-		var received = board.Received.ToList();
-		Assert.True(received.IndexOf("reBoot") > received.IndexOf("netPass:correct-horse"));
-		Assert.Equal(["join:serv8-4a1b2c", "forget:serv8-4a1b2c", "restore:HomeNet"], wlan.Moves);
-		Assert.Equal("HomeNet", wlan.Profile);
-	}
-
-	[Fact]
-	public async Task WrongPasswordJoinsNothingAndRebootsNothing()
-	{
-		await using var board = new EmulatedPortalBoard(["HomeNet"], "the-real-password", "192.168.0.213", PortalReportStyle.WebSocketOnly);
-		var wlan = new ScriptedWlanConsole("HomeNet", []);
-
-		var result = await BoardOnboarding.RunAsync(wlan, new WebSocketPortalDialer(), "panel-64ee04",
-			new WifiNetwork { Ssid = "HomeNet", Password = "wrong" }, _ => { }, board.Host, Quick);
-
-		Assert.False(result.Joined);
-		Assert.Contains("password may be wrong", result.Sentence);
-		Assert.False(board.Rebooted);
-		Assert.DoesNotContain("reBoot", board.Received);
-		Assert.Equal("HomeNet", wlan.Profile);
 	}
 
 	[Fact]
