@@ -1,7 +1,5 @@
 namespace Conductor.Tests;
 
-using System.Net;
-using System.Net.Sockets;
 using Conductor.Entitlement;
 
 /// <summary>The licence commands against a licensing service nobody answers at.</summary>
@@ -9,14 +7,8 @@ public sealed class AppLicensingTests : TempHome
 {
 	private readonly string? _savedUrl = Environment.GetEnvironmentVariable("CONDUCTOR_LICENSING_URL");
 
-	public AppLicensingTests()
-	{
-		var closed = new TcpListener(IPAddress.Loopback, 0);
-		closed.Start();
-		var port = ((IPEndPoint)closed.LocalEndpoint).Port;
-		closed.Stop();
-		Environment.SetEnvironmentVariable("CONDUCTOR_LICENSING_URL", $"http://127.0.0.1:{port}/license");
-	}
+	public AppLicensingTests() =>
+		Environment.SetEnvironmentVariable("CONDUCTOR_LICENSING_URL", $"http://127.0.0.1:{LoopbackBoards.FreePort()}/license");
 
 	public override void Dispose()
 	{

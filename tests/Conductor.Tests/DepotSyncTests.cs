@@ -1,8 +1,6 @@
 namespace Conductor.Tests;
 
 using System.Buffers.Binary;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Conductor.App;
@@ -19,14 +17,8 @@ public sealed class DepotSyncTests : TempHome
 {
 	private readonly string? _savedOrigin = Environment.GetEnvironmentVariable("CONDUCTOR_FIRMWARE_ORIGIN");
 
-	public DepotSyncTests()
-	{
-		var closed = new TcpListener(IPAddress.Loopback, 0);
-		closed.Start();
-		var port = ((IPEndPoint)closed.LocalEndpoint).Port;
-		closed.Stop();
-		Environment.SetEnvironmentVariable("CONDUCTOR_FIRMWARE_ORIGIN", $"http://127.0.0.1:{port}");
-	}
+	public DepotSyncTests() =>
+		Environment.SetEnvironmentVariable("CONDUCTOR_FIRMWARE_ORIGIN", $"http://127.0.0.1:{LoopbackBoards.FreePort()}");
 
 	public override void Dispose()
 	{

@@ -12,7 +12,7 @@ public sealed class LoopbackBoards : IDisposable
 
 	public LoopbackBoards()
 	{
-		Ips = [Free(), Free()];
+		Ips = [$"127.0.0.1:{FreePort()}", $"127.0.0.1:{FreePort()}"];
 		Fleet = new(Ips.Select((ip, n) => new EmulatedReplaceableBoard(ip, $"serv8-{n}", 401 + (uint)n)));
 		foreach (var ip in Ips)
 			_listener.Prefixes.Add($"http://{ip}/");
@@ -24,13 +24,14 @@ public sealed class LoopbackBoards : IDisposable
 
 	public EmulatedReplaceableFleet Fleet { get; }
 
-	private static string Free()
+	/// <summary>A loopback port nothing listens on.</summary>
+	internal static int FreePort()
 	{
 		var probe = new TcpListener(IPAddress.Loopback, 0);
 		probe.Start();
 		var port = ((IPEndPoint)probe.LocalEndpoint).Port;
 		probe.Stop();
-		return $"127.0.0.1:{port}";
+		return port;
 	}
 
 	private async Task ServeAsync()

@@ -1,7 +1,6 @@
 namespace Conductor.Tests;
 
 using System.Net;
-using System.Net.Sockets;
 using Conductor.App;
 using Conductor.S2.Emulation;
 using Conductor.S2.Mqtt;
@@ -22,10 +21,7 @@ public sealed class MqttLaneTests : TempHome
 	[Fact]
 	public async Task CensusOverMqttNetSightsABoardAndReportsTheRetainedAnnounceAsAGhost()
 	{
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
+		var port = LoopbackBoards.FreePort();
 		using var broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder()
 			.WithDefaultEndpoint().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build());
 		await broker.StartAsync();
