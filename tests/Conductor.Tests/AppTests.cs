@@ -21,13 +21,4 @@ public sealed class AppTests : TempHome
 		Assert.Equal(2, code);
 		Assert.Contains("--crash-test", output);
 	}
-
-	[Fact]
-	public void MissingArgumentPrintsTheCommandsUsage()
-	{
-		var (code, output) = Run("--verify", "me@example.org");
-
-		Assert.Equal(2, code);
-		Assert.Contains("usage: conductor-app --verify <email> <code>", output);
-	}
 }

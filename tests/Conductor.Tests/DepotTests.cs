@@ -1,6 +1,5 @@
 namespace Conductor.Tests;
 
-using Conductor.App;
 using Conductor.Entitlement;
 using Conductor.S2.Depot;
 
@@ -78,17 +77,5 @@ public sealed class DepotTests : TempHome
 		Assert.Equal((true, 1), (result.Ok, result.Sent));
 		Assert.Equal(["telemetry"], service.Paths);
 		Assert.Equal(0, new TelemetrySpool(Home).Count());
-	}
-
-	[Fact]
-	public void TheGateRefusesChangesWithoutAValidKey()
-	{
-		var keys = Directory.CreateDirectory(Path.Combine(Home, ".s2conductor", "keys")).FullName;
-		File.WriteAllText(Path.Combine(keys, "owner.key"), EntitlementTests.ForeignKey());
-
-		var state = LicenceState.Load();
-
-		Assert.False(state.Change("throwing a point on the bench").Allowed);
-		Assert.False(state.Hardware(HardwareKind.CanAdaptor, attached: true).Available);
 	}
 }

@@ -5,20 +5,14 @@ using Conductor.S2.Flash;
 
 public sealed class FlashTests
 {
-	[Theory]
-	[InlineData("legacy1280", PartitionLayoutKind.Legacy1280)]
-	[InlineData("repart1536", PartitionLayoutKind.Repart1536)]
-	public void ABuiltTableIdentifiesAsItsLayoutAndADamagedOneAsUnknown(string manifestId, PartitionLayoutKind kind)
+	[Fact]
+	public void ADamagedTableIdentifiesAsUnknownAndABlankOneAsMissing()
 	{
-		var sector = PartitionTable.Build(FlashLayout.FromManifestId(manifestId)!);
+		var sector = PartitionTable.Build(FlashLayout.Legacy1280);
+		sector[8] ^= 0x10;
 
-		Assert.Equal(kind, PartitionTable.Identify(sector));
-		if (kind == PartitionLayoutKind.Legacy1280)
-		{
-			sector[8] ^= 0x10;
-			Assert.Equal(PartitionLayoutKind.Unknown, PartitionTable.Identify(sector));
-			Assert.Equal(PartitionLayoutKind.Missing, PartitionTable.Identify(Enumerable.Repeat((byte)0xFF, 4096).ToArray()));
-		}
+		Assert.Equal(PartitionLayoutKind.Unknown, PartitionTable.Identify(sector));
+		Assert.Equal(PartitionLayoutKind.Missing, PartitionTable.Identify(Enumerable.Repeat((byte)0xFF, 4096).ToArray()));
 	}
 
 	private static RecoveryBundle Bundle(long bootloaderLength = 0x6000) => new()

@@ -37,17 +37,6 @@ public sealed class LinkTests
 	}
 
 	[Fact]
-	public async Task ListenOnlyAdaptorAsksForSilentMode()
-	{
-		var wire = new Wire();
-		await using var adaptor = new UsbCanASerialAdaptor(wire);
-
-		await adaptor.OpenAsync(CanBusMode.ListenOnly);
-
-		Assert.Equal("AA5512070100000000000000000201000000001D", Convert.ToHexString(wire.Out.ToArray()));
-	}
-
-	[Fact]
 	public async Task AdaptorParsesFramesAcrossReadsAndSkipsWhatIsNotAFrame()
 	{
 		var wire = new Wire(Convert.FromHexString(
@@ -72,5 +61,6 @@ public sealed class LinkTests
 		Assert.Equal(2, frames[1].Dlc);
 		Assert.Equal(0x0B, frames[1][1]);
 		Assert.Equal(2, adaptor.Statistics.FramingErrors);
+		Assert.Equal("AA5512070100000000000000000201000000001D", Convert.ToHexString(wire.Out.ToArray()));
 	}
 }

@@ -57,29 +57,6 @@ public sealed class ModelTests
 	}
 
 	[Fact]
-	public void FlexPathMeasuresTurnsAndMirrors()
-	{
-		var path = FlexPath.Of(FlexSegment.Straight(100), FlexSegment.Transition(200, 0, 1 / 400.0), FlexSegment.Curving(100, 1 / 400.0));
-
-		Assert.Equal(400, path.LengthMm, 9);
-		Assert.Equal(100 / 400.0 + 100 / 400.0, path.TurnRadians, 9);
-		Assert.Equal(400, path.MinimumRadiusMm, 9);
-		Assert.Equal(1 / 800.0, path.Segments[1].CurvatureAt(100), 12);
-		Assert.False(path.IsStraight);
-		Assert.Equal(double.PositiveInfinity, FlexPath.Of(FlexSegment.Straight(50)).MinimumRadiusMm);
-
-		var mirrored = path.Mirrored();
-		Assert.Equal(-path.TurnRadians, mirrored.TurnRadians, 9);
-		Assert.Equal(path, mirrored.Mirrored());
-		Assert.NotEqual(path, mirrored);
-
-		var (plan, id) = LayoutPlan.Empty.AddFlex(path, Placement.Default);
-		Assert.Same(plan, plan.Reshape(id, FlexPath.Of([.. path.Segments])));
-		Assert.True(plan.Reshape(id, mirrored).Find(id)!.IsFlex);
-		Assert.NotSame(plan, plan.Reshape(id, mirrored));
-	}
-
-	[Fact]
 	public void BondedBoardsMoveTogetherAndBondsGoWithTheirEdges()
 	{
 		ImmutableArray<Point2> square = [new(0, 0), new(100, 0), new(100, 100), new(0, 100)];

@@ -20,6 +20,23 @@ public sealed class MovementTests
 	}
 
 	[Fact]
+	public void TheKernelTicksATrainRoundACircle()
+	{
+		var circle = SampleLayouts.Circle(Library).Plan;
+		var (railway, kernel) = Run(circle);
+		railway.AddTrain(railway.Graph.Edges[0].Id, 0);
+
+		var visited = new HashSet<PieceId>();
+		for (int i = 0; i < 1000; i++)
+		{
+			kernel.RunFlatOut(1);
+			visited.Add(railway.Snapshot.Trains[0].Where.Piece);
+		}
+
+		Assert.Equal(circle.Count, visited.Count);
+	}
+
+	[Fact]
 	public void ATrainStopsAtAnArmedMarkerAndRunsOnWhenReleased()
 	{
 		var (railway, kernel) = Run(SampleLayouts.Line(Library, 10).Plan);
