@@ -12,7 +12,7 @@ public sealed class AppCanScopeTests : TempHome
 		static string[] Frames(string output) => [.. output.Split('\n').Where(l => l.StartsWith('+'))];
 		Assert.Equal(0, code);
 		Assert.Contains("TX counter        1", recorded);
-		Assert.Matches(@"\s\+\d+\.\d ms", recorded);
+		Assert.Matches(@"214\s+Servo-8 Driver\s+27  192\.168\.1\.40\s+\+\d+\.\d ms", recorded);
 		Assert.NotEmpty(Frames(recorded));
 		Assert.Equal(Frames(recorded), Frames(replayed));
 		Assert.Contains("boards heard (4)", replayed);

@@ -7,6 +7,7 @@ public sealed class AppLayoutTests : TempHome
 	{
 		var (_, output) = Run("jitter-spike", "--trains", "3", "--duration", "0.3", "--load", "off");
 
+		Assert.Contains("layout: 48 pieces, 3 edges", output);
 		Assert.Contains("trains                       3", output);
 		Assert.Matches(@"\n\s+ticks\s+[1-9]", output);
 		Assert.Contains("RESULT: ", output);

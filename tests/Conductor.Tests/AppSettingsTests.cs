@@ -21,6 +21,7 @@ public sealed class AppSettingsTests : TempHome
 		Assert.Equal([0, 0, 2, 0], [backup.Code, diff.Code, unconfirmed.Code, restore.Code]);
 		Assert.Contains("backup full: 2 boards captured", backup.Output);
 		Assert.Contains("401 Servo-8: channels[0].rangeLow: 1000 -> 1040", diff.Output);
+		Assert.Contains("8 differences", diff.Output);
 		Assert.Contains("say --confirm restore to proceed", unconfirmed.Output);
 		Assert.Contains("401  restored      import posted", restore.Output);
 		Assert.Contains("restore complete - every captured board verified", restore.Output);
@@ -35,7 +36,7 @@ public sealed class AppSettingsTests : TempHome
 		var servo = Run("servo-test", boards.Ips[1], "3");
 
 		Assert.Equal((0, 2), (roundTrip.Code, servo.Code));
-		Assert.Contains("byte-identical", roundTrip.Output);
+		Assert.Contains("PASS   1375 bytes byte-identical", roundTrip.Output);
 		Assert.Contains($"board 402 at {boards.Ips[1]}, channel 3, rangeLow 1000 us, feedback vPort 163", servo.Output);
 		Assert.Contains("no USB-CAN adaptor to listen with", servo.Output);
 	}

@@ -1,9 +1,26 @@
 namespace Conductor.Tests;
 
+using Conductor.App;
+using Conductor.S2.Emulation;
 using Conductor.S2.Fleet;
 
 public sealed class FleetSessionTests
 {
+	[Fact]
+	public async Task ATypedAddressIsTrimmedAndTheBoardsItIntroducedAreCounted()
+	{
+		var api = new EmulatedWifiFleetApi([
+			new EmulatedWifiBoard { Ip = "192.168.0.81", Hostname = "serv8-a1c604", Product = "Servo-8", Location = "Rear" },
+			new EmulatedWifiBoard { Ip = "192.168.0.61", Hostname = "panel-a1ffac", Product = "Panel Controller" },
+			new EmulatedWifiBoard { Ip = "192.168.0.71", Hostname = "asig-719a88", Product = "AutoSignal" },
+		]);
+		var fleet = new FleetModel();
+
+		var result = await BoardAdder.AddAsync(fleet, api, " http://192.168.0.81/ ", TimeSpan.Zero);
+
+		Assert.Equal("Found Rear - and it introduced 2 more boards it knows about.", result.Sentence);
+	}
+
 	[Fact]
 	public async Task CustodianClaimsWhatIsGrantedStopsAskingWhereUnsupportedAndReleasesOnNothing()
 	{

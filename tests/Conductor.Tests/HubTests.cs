@@ -18,6 +18,14 @@ public sealed class HubTests : TempHome
 			fleet.PostDetailedAsync(ip, path, body, ct);
 	}
 
+	private DepotStore Store()
+	{
+		var store = new DepotStore(Home);
+		store.Ingest("serv8", "serv8-37.bin", new byte[5000], ImageSignatureState.Skipped);
+		store.Ingest("serv8", "serv8spiffs-37.bin", new byte[3000], ImageSignatureState.Skipped);
+		return store;
+	}
+
 	[Fact]
 	public void FleetUpdateTestUpdatesFourBoardsAndFailsTheOneThatDies()
 	{
@@ -56,9 +64,7 @@ public sealed class HubTests : TempHome
 	[Fact]
 	public async Task ABoardSeenAtItsOldVersionAfterAFullServeRolledBack()
 	{
-		var store = new DepotStore(Home);
-		store.Ingest("serv8", "serv8-37.bin", new byte[5000], ImageSignatureState.Skipped);
-		store.Ingest("serv8", "serv8spiffs-37.bin", new byte[3000], ImageSignatureState.Skipped);
+		var store = Store();
 		using var server = new DepotHttpServer(store);
 		server.Start(0);
 		using var fleet = new EmulatedUpdatableFleet();
@@ -75,5 +81,20 @@ public sealed class HubTests : TempHome
 
 		Assert.Equal((BoardPhase.RolledBack, 8000L), (run.Meters[0].Phase, run.Meters[0].ServedBytes));
 		Assert.Contains("put V36 back", run.Meters[0].Sentence);
+	}
+
+	[Fact]
+	public async Task TheServerAnswersAHeadWithoutServingAndAMissingImageWith404()
+	{
+		using var server = new DepotHttpServer(Store());
+		server.Start(0);
+		using var http = new HttpClient();
+		var root = $"http://127.0.0.1:{server.Port}/b/";
+
+		using var head = await http.SendAsync(new HttpRequestMessage(HttpMethod.Head, root + "8/serv8/serv8-37.bin"));
+		using var missing = await http.GetAsync(root + "7/serv8/serv8-38.bin");
+
+		Assert.Equal((System.Net.HttpStatusCode.OK, System.Net.HttpStatusCode.NotFound), (head.StatusCode, missing.StatusCode));
+		Assert.Equal(0L, server.ServedBytes(8));
 	}
 }
