@@ -3,6 +3,7 @@ namespace Conductor.Tests;
 using Conductor.App;
 using Conductor.S2.Emulation;
 using Conductor.S2.Fleet;
+using Conductor.S2.Link;
 
 public sealed class FleetSessionTests
 {
@@ -47,6 +48,28 @@ public sealed class FleetSessionTests
 	}
 
 	/// <summary>10.0.0.1 grants telemetry only; 10.0.0.2 has no custody door.</summary>
+	[Fact]
+	public async Task AWriteTheBusRefusesLeavesNoLiveAdaptorBehind()
+	{
+		var bus = new VirtualBus();
+		await using var session = new FleetSession(new FleetSessionOptions
+		{
+			AdaptorFactory = (_, _) => bus.CreateAdaptor(),
+			PortLocator = () => "virtual",
+			ListenQuiet = TimeSpan.FromMilliseconds(20),
+			TickInterval = TimeSpan.FromMilliseconds(10),
+		});
+		session.Start();
+		Assert.True(await MqttLaneChecks.WaitUntilAsync(() => session.State == FleetSessionState.Live));
+
+		// A board's own id is refused on the wire, which ends the live pass.
+		Assert.False(await session.SendManagementAsync([CanFrame.Create(5, new byte[8])], TimeSpan.Zero));
+		Assert.True(await MqttLaneChecks.WaitUntilAsync(() => session.State == FleetSessionState.Searching));
+
+		Assert.Null(session.Statistics);
+		Assert.False(await session.SendManagementAsync([CanFrame.Create(2047, new byte[8])], TimeSpan.Zero).WaitAsync(TimeSpan.FromSeconds(5)));
+	}
+
 	private sealed class CustodyApi : IBoardApi
 	{
 		public List<(string Ip, string Body)> Claims { get; } = [];

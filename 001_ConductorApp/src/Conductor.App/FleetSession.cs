@@ -313,80 +313,84 @@ public sealed class FleetSession : IAsyncDisposable
         {
             await adaptor.OpenAsync(CanBusMode.Normal, cancellationToken).ConfigureAwait(false);
             _live = adaptor;
-            var host = new HostCanClient(adaptor, _clock);
-            SetState(FleetSessionState.Probing, "asking the layout to introduce itself");
-            await host.TryProbeAsync(cancellationToken).ConfigureAwait(false);
-            SetState(FleetSessionState.Live, "live - boards appear as they answer");
-
-            var lastReprobe = _clock();
-            var listenedSince = _clock();
-            var heard = false;
-            var movedOn = false;
-
-            var wait = adaptor.Frames.WaitToReadAsync(cancellationToken).AsTask();
-            while (!cancellationToken.IsCancellationRequested)
+            try
             {
-                // The tick lets probes and queued management writes proceed
-                // even when no bus traffic arrives.
-                var tick = Task.Delay(_options.TickInterval, cancellationToken);
-                if (await Task.WhenAny(wait, tick).ConfigureAwait(false) == wait)
-                {
-                    if (!await wait.ConfigureAwait(false)) break;   // the adaptor ended
-                    while (adaptor.Frames.TryRead(out var frame))
-                    {
-                        heard = true;
-                        Handle(frame);
-                    }
-                    wait = adaptor.Frames.WaitToReadAsync(cancellationToken).AsTask();
-                }
+                var host = new HostCanClient(adaptor, _clock);
+                SetState(FleetSessionState.Probing, "asking the layout to introduce itself");
+                await host.TryProbeAsync(cancellationToken).ConfigureAwait(false);
+                SetState(FleetSessionState.Live, "live - boards appear as they answer");
 
-                // A port that accepted the open but carries nothing is not a
-                // layout. Abandon it while another candidate remains, or wait
-                // it out on the last one.
-                if (!heard && _clock() - listenedSince >= _options.SilentPortGrace)
-                {
-                    if (anotherWorthTrying())
-                    {
-                        SetState(FleetSessionState.Searching,
-                            $"nothing heard on {adaptor.Name} - trying another adaptor");
-                        movedOn = true;
-                        break;
-                    }
-                    listenedSince = _clock();
-                }
+                var lastReprobe = _clock();
+                var listenedSince = _clock();
+                var heard = false;
+                var movedOn = false;
 
-                var now = _clock();
-                if (now - lastReprobe >= _options.ReprobeInterval)
+                var wait = adaptor.Frames.WaitToReadAsync(cancellationToken).AsTask();
+                while (!cancellationToken.IsCancellationRequested)
                 {
-                    lastReprobe = now;
-                    await host.TryProbeAsync(cancellationToken).ConfigureAwait(false);
-                    // The census re-reads on the probe's own schedule rather
-                    // than only when a board's say-so changes.
-                    ArmEnrich(fullSweep: true);
-                }
-
-                // Anything queued is written by the laps of the loop, paced.
-                // The batches are already encoded: this layer never interprets
-                // a management payload.
-                while (_outbox.TryDequeue(out var batch))
-                {
-                    var sent = false;
-                    try
+                    // The tick lets probes and queued management writes proceed
+                    // even when no bus traffic arrives.
+                    var tick = Task.Delay(_options.TickInterval, cancellationToken);
+                    if (await Task.WhenAny(wait, tick).ConfigureAwait(false) == wait)
                     {
-                        foreach (var item in batch.Frames)
+                        if (!await wait.ConfigureAwait(false)) break;   // the adaptor ended
+                        while (adaptor.Frames.TryRead(out var frame))
                         {
-                            await host.WriteAsync(item, cancellationToken).ConfigureAwait(false);
-                            await Task.Delay(batch.Spacing, cancellationToken).ConfigureAwait(false);
+                            heard = true;
+                            Handle(frame);
                         }
-                        sent = true;
+                        wait = adaptor.Frames.WaitToReadAsync(cancellationToken).AsTask();
                     }
-                    finally { batch.Done.TrySetResult(sent); }
-                }
-            }
 
-            _live = null;
-            cancellationToken.ThrowIfCancellationRequested();
-            return new LivePass(heard, movedOn);
+                    // A port that accepted the open but carries nothing is not a
+                    // layout. Abandon it while another candidate remains, or wait
+                    // it out on the last one.
+                    if (!heard && _clock() - listenedSince >= _options.SilentPortGrace)
+                    {
+                        if (anotherWorthTrying())
+                        {
+                            SetState(FleetSessionState.Searching,
+                                $"nothing heard on {adaptor.Name} - trying another adaptor");
+                            movedOn = true;
+                            break;
+                        }
+                        listenedSince = _clock();
+                    }
+
+                    var now = _clock();
+                    if (now - lastReprobe >= _options.ReprobeInterval)
+                    {
+                        lastReprobe = now;
+                        await host.TryProbeAsync(cancellationToken).ConfigureAwait(false);
+                        // The census re-reads on the probe's own schedule rather
+                        // than only when a board's say-so changes.
+                        ArmEnrich(fullSweep: true);
+                    }
+
+                    // Anything queued is written by the laps of the loop, paced.
+                    // The batches are already encoded: this layer never interprets
+                    // a management payload.
+                    while (_outbox.TryDequeue(out var batch))
+                    {
+                        var sent = false;
+                        try
+                        {
+                            foreach (var item in batch.Frames)
+                            {
+                                await host.WriteAsync(item, cancellationToken).ConfigureAwait(false);
+                                await Task.Delay(batch.Spacing, cancellationToken).ConfigureAwait(false);
+                            }
+                            sent = true;
+                        }
+                        finally { batch.Done.TrySetResult(sent); }
+                    }
+                }
+
+                _live = null;
+                cancellationToken.ThrowIfCancellationRequested();
+                return new LivePass(heard, movedOn);
+            }
+            finally { _live = null; }
         }
     }
 
