@@ -208,6 +208,10 @@ public static class FitToLibrary
                 plans.Add((rest, null!, at, false));
                 flexRuns++;
             }
+            else
+            {
+                return [];
+            }
         }
 
         return plans;
