@@ -47,7 +47,12 @@ public sealed class S2Accessory : IAccessory
             _ => throw new ArgumentOutOfRangeException(nameof(position), position, "A point is thrown to Normal or Reverse."),
         };
         var command = fragment!.Replace("{ch}", Channel.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal);
-        var session = await _driver.SessionForAsync(Board.Ip!, cancellationToken).ConfigureAwait(false);
+        if (Board.Ip is null)
+        {
+            return;
+        }
+
+        var session = await _driver.SessionForAsync(Board.Ip, cancellationToken).ConfigureAwait(false);
         await session.SendNowAsync(command).ConfigureAwait(false);
         LastCommand = command;
         Position = position;
