@@ -42,4 +42,32 @@ public sealed class OnboardingTests : TempHome
 		Assert.Equal("HomeNet-profile", NetshWlanConsole.ParseCurrentProfile(string.Format(interfaces, "connected")));
 		Assert.Null(NetshWlanConsole.ParseCurrentProfile(string.Format(interfaces, "disconnected")));
 	}
+
+	[Fact]
+	public async Task CancellingOnboardingStillForgetsTheHotspotAndGoesHome()
+	{
+		using var cancel = new CancellationTokenSource();
+		var commands = new List<string>();
+		var wlan = new NetshWlanConsole((arguments, token) =>
+		{
+			token.ThrowIfCancellationRequested();
+			commands.Add(arguments);
+			return Task.FromResult("State : connected\r\nSSID : serv8-4a1b2c\r\nProfile : HomeNet\r\n");
+		});
+
+		await Assert.ThrowsAnyAsync<OperationCanceledException>(() => BoardOnboarding.RunAsync(wlan, new CancellingDialer(cancel), "serv8-4a1b2c",
+			new WifiNetwork { Ssid = "HomeNet", Password = "secret" }, _ => { }, cancellationToken: cancel.Token));
+
+		Assert.Contains("wlan delete profile name=\"serv8-4a1b2c\"", commands);
+		Assert.Contains("wlan connect name=\"HomeNet\"", commands);
+	}
+
+	private sealed class CancellingDialer(CancellationTokenSource cancel) : IPortalDialer
+	{
+		public Task<IPortalSocket?> DialAsync(string host, CancellationToken cancellationToken)
+		{
+			cancel.Cancel();
+			return Task.FromCanceled<IPortalSocket?>(cancellationToken);
+		}
+	}
 }

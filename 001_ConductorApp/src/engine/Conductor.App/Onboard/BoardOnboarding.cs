@@ -84,7 +84,7 @@ public static class BoardOnboarding
         }
         finally
         {
-            await GoHomeAsync(wlan, home, hotspotSsid, say, cancellationToken).ConfigureAwait(false);
+            await GoHomeAsync(wlan, home, hotspotSsid, say, CancellationToken.None).ConfigureAwait(false);
         }
     }
 
