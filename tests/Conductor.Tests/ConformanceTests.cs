@@ -65,4 +65,28 @@ public sealed class ConformanceTests : TempHome
 		Assert.Equal([physical, physical], [Of("TA-03"), Of("TA-08")]);
 		Assert.Equal([Verdict.Pass, Verdict.Pass, Verdict.Pass], [Of("TA-04"), Of("TA-05"), Of("TA-11")]);
 	}
+
+	[Fact]
+	public async Task ABoardSilentAfterThePowerCycleIsNotCalledStable()
+	{
+		var fleet = new FleetModel();
+		fleet.ApplyAnnounce(214, new Announce(5, 10, 0, 0, 40, 38, 0), TimeSpan.Zero);
+
+		var result = await new IdentityLegalAndStable().RunAsync(new ConformanceContext
+		{
+			Boards = fleet.Boards, Api = new AnswersOnce(),
+			Operator = new ConsoleBenchOperator(TextWriter.Null, new StringReader("y\n")),
+		});
+
+		Assert.Contains(result.Boards, b => b.Verdict == Verdict.NotRun);
+		Assert.DoesNotContain("survived a power cycle", result.Sentence);
+	}
+
+	private sealed class AnswersOnce : IBoardApi
+	{
+		private int _asked;
+
+		public Task<string?> GetAsync(string ip, string path, CancellationToken cancellationToken = default)
+			=> Task.FromResult(path == "/api/status" && _asked++ == 0 ? "{\"canId\":214}" : null);
+	}
 }

@@ -86,8 +86,14 @@ public sealed class IdentityLegalAndStable : IConformanceCheck
                 var status = await SuiteA.StatusAsync(context, ip, cancellationToken).ConfigureAwait(false);
                 if (status is null ||
                     !status.Value.TryGetProperty("canId", out var now) ||
-                    !now.TryGetInt64(out long after) ||
-                    after == was)
+                    !now.TryGetInt64(out long after))
+                {
+                    boards.Add(new BoardVerdict(id, Verdict.NotRun, "the board did not report its stored identity once power returned"));
+                    decliningStability = false;
+                    continue;
+                }
+
+                if (after == was)
                     continue;
 
                 // The board's auto-assign setting explains which way the identity was lost.
