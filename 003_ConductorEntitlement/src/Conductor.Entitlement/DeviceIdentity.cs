@@ -90,7 +90,7 @@ public sealed class DeviceIdentity
         {
             File.WriteAllText(_path, JsonSerializer.Serialize(record, Json));
         }
-        catch (IOException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Cannot be written - the identity still holds for this session, and a failure here would keep the app off the air entirely
         }
