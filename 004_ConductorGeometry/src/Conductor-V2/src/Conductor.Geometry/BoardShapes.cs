@@ -28,8 +28,8 @@ public static class BoardShapes
 
     public static ImmutableArray<Point2> Ell(Point2 at, double widthMm, double depthMm, double biteWidthMm, double biteDepthMm, int corner)
     {
-        var width = Math.Max(widthMm, 1);
-        var depth = Math.Max(depthMm, 1);
+        var width = Math.Max(widthMm, 2);
+        var depth = Math.Max(depthMm, 2);
         var bite = Math.Clamp(biteWidthMm, 1, width - 1);
         var notch = Math.Clamp(biteDepthMm, 1, depth - 1);
         var rect = Rectangle(at, width, depth);
