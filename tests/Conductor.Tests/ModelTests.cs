@@ -54,6 +54,10 @@ public sealed class ModelTests
 		Assert.False(swapped.IsPortJoined(new PortRef(b, 0)));
 		Assert.Equal("ST-241", swapped.Find(b)!.DefinitionCode);
 		Assert.Equal([10.0, 50.0], [swapped.HeightAt(new PortRef(b, 1)), swapped.HeightAt(new PortRef(b, 0))]);
+
+		(plan, var c) = plan.Add("ST-200", Placement.Default);
+		var turned = plan.Join(new PortRef(b, 1), new PortRef(c, 0)).Swap(b, "ST-241", Placement.Default, true, [1, 0, 2]);
+		Assert.True(turned.IsPortJoined(new PortRef(b, 0)) && turned.IsPortJoined(new PortRef(b, 1)));
 	}
 
 	[Fact]

@@ -218,10 +218,12 @@ public sealed record LayoutPlan
             var renewed = Joint.Between(a, b);
 
             joints = joints.Remove(joint).Add(renewed);
-            joinedPorts = joinedPorts.Remove(joint.A).Remove(joint.B).Add(a).Add(b);
+            joinedPorts = joinedPorts.Remove(joint.A).Remove(joint.B);
             insulations = insulations.Remove(joint);
             if (side != RailSide.None) insulations = insulations.SetItem(renewed, side);
         }
+        foreach (var joint in joints)
+            joinedPorts = joinedPorts.Add(joint.A).Add(joint.B);
 
         // Heights move with the joints they belong to, or a joint would have two ends at two heights.
         var heights = Heights.RemoveRange(Heights.Keys.Where(port => port.Piece == id))
