@@ -81,4 +81,63 @@ public sealed class MovementTests
 		kernel.RunFlatOut(400);
 		Assert.True(railway.Snapshot.Trains[0].Where.Piece.Value < turnout.Value + 4);
 	}
+
+	[Fact]
+	public void ATrainStopsAtTheNearerOfTwoMarkersWhateverOrderTheyWereLaidIn()
+	{
+		var (railway, kernel) = Run(SampleLayouts.Line(Library, 10).Plan);
+		var edge = railway.Graph.Edges.Single();
+		railway.AddTrain(edge.Id, 0);
+		railway.ToggleMarker(edge.Id, 1000);
+		railway.ToggleMarker(edge.Id, 800);
+
+		kernel.RunFlatOut(600);
+		var train = railway.Snapshot.Trains[0];
+		Assert.Equal(TrainMode.Held, train.Mode);
+		Assert.InRange(railway.Graph.Locate(train.Where)!.Value.Item2, 800 - 30, 800);
+	}
+
+	[Fact]
+	public void AFollowerStopsBehindATrainWhoseTailStillLiesOnTheEdgeBeforeTheTurnout()
+	{
+		var builder = new PlanBuilder(Library);
+		var turnout = builder.Place(SampleLayouts.RightTurnout, Placement.Default);
+		builder.Run(new PortRef(turnout, 0), SampleLayouts.Straight, 3);
+		builder.Run(new PortRef(turnout, 1), SampleLayouts.Straight, 3);
+		builder.Run(new PortRef(turnout, 2), SampleLayouts.Straight, 3);
+		var (railway, kernel) = Run(builder.Plan);
+		var (root, main) = (railway.Graph.Edges[0], railway.Graph.Edges[1]);
+		// held 100 mm past the turnout, so 120 mm of its 220 mm body lies back on the root side
+		railway.AddTrain(main.Id, 100);
+		railway.ToggleMarker(main.Id, 120);
+		int follower = railway.AddTrain(root.Id, root.LengthMm, forward: false);
+
+		kernel.RunFlatOut(600);
+		var (edge, at, _) = railway.Graph.Locate(railway.Snapshot.Trains.First(t => t.Id == follower).Where)!.Value;
+		Assert.Equal(root.Id, edge.Id);
+		Assert.InRange(at, 120, 150);
+	}
+
+	[Fact]
+	public void AMarkerStaysInEffectAfterItsHeldTrainIsRemovedOrItsReleasedTrainReversed()
+	{
+		var (railway, kernel) = Run(SampleLayouts.Line(Library, 10).Plan);
+		var edge = railway.Graph.Edges.Single();
+		int first = railway.AddTrain(edge.Id, 0);
+		railway.ToggleMarker(edge.Id, 1000);
+		kernel.RunFlatOut(600);
+		railway.Commands.TryEnqueue(new RailwayCommand(RailwayCommandKind.RemoveTrain, first, 0, 0));
+		kernel.RunFlatOut(1);
+		railway.AddTrain(edge.Id, 0);
+		kernel.RunFlatOut(600);
+		Assert.Equal((1, TrainMode.Held), (railway.Snapshot.TrainCount, railway.Snapshot.Trains[0].Mode));
+
+		railway.Commands.TryEnqueue(RailwayCommand.ReleaseTrain());
+		kernel.RunFlatOut(10); // moving, not yet over the marker
+		railway.Commands.TryEnqueue(RailwayCommand.Reverse());
+		kernel.RunFlatOut(600); // back to the buffer
+		railway.Commands.TryEnqueue(RailwayCommand.Reverse());
+		kernel.RunFlatOut(800);
+		Assert.Equal(TrainMode.Held, railway.Snapshot.Trains[0].Mode);
+	}
 }

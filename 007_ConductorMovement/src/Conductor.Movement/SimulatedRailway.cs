@@ -303,7 +303,14 @@ public sealed class SimulatedRailway : ITickTarget, ITurnoutSelection
                 case RailwayCommandKind.RemoveTrain:
                     for (int i = 0; i < _trains.Length; i++)
                         if (_trains[i].Active && (cmd.A < 0 || _trains[i].Id == cmd.A))
+                        {
+                            for (int m = 0; m < _markers.Length; m++)
+                                if (_markers[m].Active && _markers[m].HoldingTrain == _trains[i].Id)
+                                    _markers[m].HoldingTrain = -1;
+                                else if (_markers[m].Active && _markers[m].Id == _trains[i].ReleasedMarker)
+                                    _markers[m].Armed = true;
                             _trains[i] = default;
+                        }
                     break;
                 case RailwayCommandKind.SetLineSpeed:
                     for (int i = 0; i < _trains.Length; i++) _trains[i].MaxSpeedMmPerSec = cmd.Value;
@@ -369,6 +376,9 @@ public sealed class SimulatedRailway : ITickTarget, ITurnoutSelection
             for (int m = 0; m < _markers.Length; m++)
                 if (_markers[m].Active && _markers[m].HoldingTrain == _trains[i].Id)
                     _markers[m].HoldingTrain = -1;
+            for (int m = 0; m < _markers.Length; m++)
+                if (_markers[m].Active && _markers[m].Id == _trains[i].ReleasedMarker)
+                    _markers[m].Armed = true;
             _trains[i].ReleasedMarker = -1;
             _trains[i].RearmAtMm = double.MaxValue;
             _recorder.Record(tick, FlightEventKind.Transition, 10, _trains[i].Id);
@@ -449,6 +459,9 @@ public sealed class SimulatedRailway : ITickTarget, ITurnoutSelection
                 if (train.Mode != TrainMode.Held)
                 {
                     train.Mode = TrainMode.Held;
+                    for (int m = 0; m < _markers.Length; m++)
+                        if (_markers[m].Active && _markers[m].Id == train.ReleasedMarker)
+                            _markers[m].Armed = true;
                     train.ReleasedMarker = -1;
                     Hold(limit.Marker, train.Id);
                     _recorder.Record(tick, FlightEventKind.Transition, 4,
@@ -538,6 +551,45 @@ public sealed class SimulatedRailway : ITickTarget, ITurnoutSelection
         return node.Turnouts.Contains(approachedFrom.Road.Piece) ? approachedFrom.LengthMm : 0;
     }
 
+    /// <summary>
+    /// Where another train's body ends on <paramref name="edge"/>, walked back from its front along
+    /// its path as the body is drawn. False when the body does not lie on that edge.
+    /// </summary>
+    private bool TailOn(in Train other, int edge, out double tail)
+    {
+        double cover = other.LengthMm;
+        int edgeIndex = other.EdgeIndex;
+        bool forward = other.Forward;
+        double at = other.DistanceMm;
+        bool found = false;
+        tail = 0;
+        int guard = 0;
+        while (cover > 0 && guard++ < MaxWalk)
+        {
+            GraphEdge e = Graph.Edges[edgeIndex];
+            double run = Math.Min(forward ? at : e.LengthMm - at, cover);
+            if (edgeIndex == edge)
+            {
+                tail = forward ? at - run : at + run;
+                found = true;
+            }
+            cover -= run;
+            if (cover <= 0.001) break;
+            (NodeId node, int face) = forward ? (e.From, e.FromFace) : (e.To, e.ToFace);
+            GraphNode n = Graph.Node(node);
+            int onward = Graph.Onward(n, face, this);
+            if (onward < 0) break;
+            NodeFace step = n.Faces[onward];
+            if (step.Edge == EdgeId.None || !_edgeIndex.TryGetValue(step.Edge, out int nextEdge)) break;
+            GraphEdge target = Graph.Edges[nextEdge];
+            bool comingIn = target.To == node && target.ToFace == onward;
+            edgeIndex = nextEdge;
+            forward = comingIn;
+            at = comingIn ? target.LengthMm : 0;
+        }
+        return found;
+    }
+
     /// <summary>Scans ahead along the train's path for the nearest reason to slow down or stop.</summary>
     private Constraint LookAhead(ref Train train)
     {
@@ -553,6 +605,7 @@ public sealed class SimulatedRailway : ITickTarget, ITurnoutSelection
         while (ahead < needed && guard++ < MaxWalk)
         {
             GraphEdge e = Graph.Edges[edge];
+            Constraint nearest = new(double.PositiveInfinity, ConstraintKind.None, -1);
 
             // Markers first, at their real positions within the edge.
             for (int i = 0; i < _markers.Length; i++)
@@ -563,20 +616,21 @@ public sealed class SimulatedRailway : ITickTarget, ITurnoutSelection
                 double from = forward ? marker.DistanceMm - at : at - marker.DistanceMm;
                 if (from < -0.5) continue;
                 if (ahead + from >= needed) continue;
-                return new Constraint(ahead + Math.Max(0, from), ConstraintKind.Marker, marker.Id);
+                if (ahead + Math.Max(0, from) < nearest.DistanceMm)
+                    nearest = new Constraint(ahead + Math.Max(0, from), ConstraintKind.Marker, marker.Id);
             }
 
             // Other trains on this edge.
             for (int i = 0; i < _trains.Length; i++)
             {
                 ref Train other = ref _trains[i];
-                if (!other.Active || other.Id == train.Id || other.EdgeIndex != edge) continue;
-                // Its tail lies a train length behind its position.
-                double tail = other.Forward ? other.DistanceMm - other.LengthMm
-                                            : other.DistanceMm + other.LengthMm;
+                if (!other.Active || other.Id == train.Id) continue;
+                // Its tail is where its body, a train length behind its position, ends on this edge.
+                if (!TailOn(in other, edge, out double tail)) continue;
                 double from = forward ? tail - at : at - tail;
                 if (from < 0 || ahead + from >= needed) continue;
-                return new Constraint(ahead + from, ConstraintKind.Train, -1);
+                if (ahead + from < nearest.DistanceMm)
+                    nearest = new Constraint(ahead + from, ConstraintKind.Train, -1);
             }
 
             // Pieces the detection feedback reports occupied.
@@ -591,9 +645,11 @@ public sealed class SimulatedRailway : ITickTarget, ITurnoutSelection
                     double from = forward ? spans[at2].StartMm - at
                                           : at - (spans[at2].StartMm + spans[at2].LengthMm);
                     if (from < 0 || ahead + from >= needed) continue;
-                    return new Constraint(ahead + from, ConstraintKind.Detection, -1);
+                    if (ahead + from < nearest.DistanceMm)
+                        nearest = new Constraint(ahead + from, ConstraintKind.Detection, -1);
                 }
             }
+            if (nearest.Kind != ConstraintKind.None) return nearest;
 
             // The rest of this edge is clear; move on to whatever it connects to.
             double toEnd = forward ? e.LengthMm - at : at;
