@@ -36,5 +36,8 @@ public sealed class AnalysisTests
 		var finding = Assert.Single(analyser.Findings);
 		Assert.Equal(("busoff:7", "bus-off"), (finding.Key, finding.Rule));
 		Assert.Equal("servos has gone bus-off 1 time in the last 10 min - check termination and stub lengths", finding.Message);
+
+		analyser.OnHealth(7, "servos", 3, TimeSpan.FromMinutes(17));
+		Assert.Empty(analyser.Findings);
 	}
 }

@@ -176,6 +176,7 @@ public sealed class BusAnalyser
                 At = at,
             });
         }
+        else { _findings.Remove($"busoff:{key}"); }
     }
 
     /// <summary>
