@@ -149,7 +149,7 @@ public static class BlockGroups
         var next = new JsonArray();
         for (var i = 0; i < groups.Count && i < MaxGroups; i++)
         {
-            var slot = remembered.TryGetValue(groups[i].Id, out var holder) ? holder : new JsonObject();
+            var slot = remembered.TryGetValue(groups[i].Id, out var holder) ? (JsonObject)holder.DeepClone() : new JsonObject();
             slot["id"] = i + 1;
             // Clamped rather than refused, so a table that would not load still loads.
             slot["first"] = Math.Clamp(groups[i].First, 0, MaxVPort);
