@@ -115,34 +115,45 @@ public static class FleetBackup {
       }
     }
     var wsWritten = 0;
+    string? wsFailed = null;
     if (schema.Ws is { } wsDoc && board.Ws != null) {
-      await using var session = await connectWs(target.Ip, cancellationToken).ConfigureAwait(false);
-      // The answer carries the prefix ahead of the document - strip it before comparing.
-      var liveWs = await session.RequestAsync(wsDoc.Request, wsDoc.Prefix, WsTimeout, cancellationToken).ConfigureAwait(false);
-      if (liveWs == null) return new BoardRestoreResult { CanId = board.CanId, Outcome = "failed", Detail = [..detail, $"{wsDoc.Request} went unanswered - WS document not restored"] };
-      var wantWs = new SettingsDocument(board.Ws);
-      var haveWs = new SettingsDocument(liveWs[wsDoc.Prefix.Length..]);
-      foreach (var group in schema.Groups.Where(g => g.Source == "ws")) {
-        foreach (var field in group.Fields.Where(f => f.WsSet != null)) {
-          for (var i = 0; i < (group.Repeat?.Count ?? 1); i++) {
-            var want = wantWs.Read(field, group, i);
-            if (want == null || Equals(want, haveWs.Read(field, group, i))) continue;
-            await session.SendNowAsync(Expand(field.WsSet!, i, want)).ConfigureAwait(false);
-            wsWritten++;
-            await Task.Delay(WsPace, cancellationToken).ConfigureAwait(false);
+      try {
+        await using var session = await connectWs(target.Ip, cancellationToken).ConfigureAwait(false);
+        // The answer carries the prefix ahead of the document - strip it before comparing.
+        var liveWs = await session.RequestAsync(wsDoc.Request, wsDoc.Prefix, WsTimeout, cancellationToken).ConfigureAwait(false);
+        if (liveWs == null) return new BoardRestoreResult { CanId = board.CanId, Outcome = "failed", Detail = [..detail, $"{wsDoc.Request} went unanswered - WS document not restored"] };
+        var wantWs = new SettingsDocument(board.Ws);
+        var haveWs = new SettingsDocument(liveWs[wsDoc.Prefix.Length..]);
+        foreach (var group in schema.Groups.Where(g => g.Source == "ws")) {
+          foreach (var field in group.Fields.Where(f => f.WsSet != null)) {
+            for (var i = 0; i < (group.Repeat?.Count ?? 1); i++) {
+              var want = wantWs.Read(field, group, i);
+              if (want == null || Equals(want, haveWs.Read(field, group, i))) continue;
+              await session.SendNowAsync(Expand(field.WsSet!, i, want)).ConfigureAwait(false);
+              wsWritten++;
+              await Task.Delay(WsPace, cancellationToken).ConfigureAwait(false);
+            }
           }
         }
-      }
-      if (wsWritten > 0) {
-        await session.SendNowAsync(wsDoc.Save).ConfigureAwait(false);
-        written = true; detail.Add(string.Create(CultureInfo.InvariantCulture, $"{wsWritten} ws fields written, {wsDoc.Save} sent"));
+        if (wsWritten > 0) {
+          await session.SendNowAsync(wsDoc.Save).ConfigureAwait(false);
+          written = true; detail.Add(string.Create(CultureInfo.InvariantCulture, $"{wsWritten} ws fields written, {wsDoc.Save} sent"));
+        }
+      } catch (Exception e) when ((e is System.Net.WebSockets.WebSocketException or IOException or InvalidOperationException or OperationCanceledException) && !cancellationToken.IsCancellationRequested) {
+        wsFailed = $"WS connect failed ({e.Message}) - WS document not restored";
+        detail.Add(wsFailed);
       }
     }
     // The board-side save is sent only when something was written.
     if (written && schema.SaveCommand is { } saveAfterWrite) {
-      await using var session = await connectWs(target.Ip, cancellationToken).ConfigureAwait(false);
-      await session.SendNowAsync(saveAfterWrite).ConfigureAwait(false);
-      detail.Add($"{saveAfterWrite} sent");
+      try {
+        await using var session = await connectWs(target.Ip, cancellationToken).ConfigureAwait(false);
+        await session.SendNowAsync(saveAfterWrite).ConfigureAwait(false);
+        detail.Add($"{saveAfterWrite} sent");
+      } catch (Exception e) when ((e is System.Net.WebSockets.WebSocketException or IOException or InvalidOperationException or OperationCanceledException) && !cancellationToken.IsCancellationRequested) {
+        wsFailed = $"WS connect failed ({e.Message}) - {saveAfterWrite} not sent";
+        detail.Add(wsFailed);
+      }
     }
     // What the board now reports is compared against what was written.
     var verify = await api.GetAsync(target.Ip, "/api/settings/export", cancellationToken).ConfigureAwait(false);
@@ -150,6 +161,7 @@ public static class FleetBackup {
     var normalized = string.Equals(verify, exportText, StringComparison.Ordinal);
     var differing = normalized ? Array.Empty<string>() : SettingsDocument.Diff(exportText, verify);
     if (differing.Count > 0) return new BoardRestoreResult { CanId = board.CanId, Outcome = "failed", Detail = [..detail, $"verify re-read differs: {string.Join(", ", differing.Take(3))}"] };
+    if (wsFailed != null) return new BoardRestoreResult { CanId = board.CanId, Outcome = "failed", Detail = detail };
     if (!written) return new BoardRestoreResult { CanId = board.CanId, Outcome = "already-exact", Detail = [..detail, "live settings already match the backup - nothing written"] };
     detail.Add(normalized ? "verified byte-identical" : "verified field-identical");
     return new BoardRestoreResult { CanId = board.CanId, Outcome = "restored", Detail = detail };
