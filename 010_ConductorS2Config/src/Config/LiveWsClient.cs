@@ -25,6 +25,7 @@ public sealed class LiveWsClient : IWsConfigSession
     readonly ClientWebSocket? _socket;
     readonly Task? _drain;
     readonly Func<string, ValueTask> _sender;
+    readonly SemaphoreSlim _sendLock = new(1, 1);
 
     readonly List<Waiter> _waiters = new();
     string? _latched;
@@ -50,7 +51,10 @@ public sealed class LiveWsClient : IWsConfigSession
         _sender = Wrap(async text =>
         {
             var bytes = Encoding.ASCII.GetBytes(text);
-            await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _stop.Token).ConfigureAwait(false);
+            // One send at a time: the socket does not allow overlapping sends.
+            await _sendLock.WaitAsync(_stop.Token).ConfigureAwait(false);
+            try { await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _stop.Token).ConfigureAwait(false); }
+            finally { _sendLock.Release(); }
         });
         _drain = Task.Run(async () =>
         {
@@ -92,7 +96,10 @@ public sealed class LiveWsClient : IWsConfigSession
         lock (_gate)
         {
             if (_latched is { } echo && echo.StartsWith(replyPrefix, StringComparison.Ordinal))
-                return echo;
+            {
+                _latched = null;
+                if (command.Length == 0) return echo;
+            }
         }
 
         var waiter = new Waiter(replyPrefix);
