@@ -23,8 +23,9 @@ public sealed record BootWitness
             return "No boot output was seen. Power-cycle the board and watch again, or capture a boot log for support.";
         }
 
-        var what = new StringBuilder("Verified: the board reset");
-        if (SawApplication) what.Append(" and the application started");
+        var what = new StringBuilder("Verified:");
+        if (SawRomBoot) what.Append(" the board reset");
+        if (SawApplication) what.Append(SawRomBoot ? " and the application started" : " the application is running");
         if (Version is { } v) what.Append($" (reports V{v})");
         what.Append('.');
         return what.ToString();
