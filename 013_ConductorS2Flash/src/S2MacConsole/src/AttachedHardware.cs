@@ -59,7 +59,8 @@ public sealed record AttachedHardware
 
         foreach (string port in canAdaptorPorts ?? Array.Empty<string>())
         {
-            if (canAdaptors.Any(a => string.Equals(a.Candidate.Port, port, StringComparison.OrdinalIgnoreCase)))
+            if (candidates.Any(c => string.Equals(c.Port, port, StringComparison.OrdinalIgnoreCase))
+                || canAdaptors.Any(a => string.Equals(a.Candidate.Port, port, StringComparison.OrdinalIgnoreCase)))
                 continue;
             var adaptor = new UsbSerialCandidate(port, "CH340", "VID_1A86&PID_7523", "");
             canAdaptors.Add(new RoledCandidate(adaptor, PortRole.CanAdaptor, Label(adaptor, PortRole.CanAdaptor)));
