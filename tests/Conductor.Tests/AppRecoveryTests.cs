@@ -4,7 +4,7 @@ public sealed class AppRecoveryTests : TempHome
 {
 	[Theory]
 	[InlineData("1536", "WipeStorage", "wipe all stored settings on this board", 0, "Done: WipeStorage on Servo-8 Driver.")]
-	[InlineData("legacy", "EraseEverything", null, 0, "Done: Servo-8 Driver is now blank.")]
+	[InlineData("legacy", "EraseEverything", "erase the entire flash on this board", 0, "Done: Servo-8 Driver is now blank.")]
 	[InlineData("1536", "WipeStorage", "wipe the board", 1, "Not confirmed. Nothing was written.")]
 	public void FlashRecoverOnAnEmulatedBoard(string board, string operation, string? sentence, int expected, string wording)
 	{

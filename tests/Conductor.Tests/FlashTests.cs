@@ -30,7 +30,7 @@ public sealed class FlashTests
 
 	[Theory]
 	[InlineData(RecoveryOperation.WipeStorage, "EraseRegion@9000 EraseRegion@310000", "wipe all stored settings on this board")]
-	[InlineData(RecoveryOperation.EraseEverything, "EraseAll@0", null)]
+	[InlineData(RecoveryOperation.EraseEverything, "EraseAll@0", "erase the entire flash on this board")]
 	[InlineData(RecoveryOperation.FactoryReset, "EraseAll@0 WriteArtefact@1000 WriteArtefact@8000 WriteArtefact@E000 WriteArtefact@10000 WriteArtefact@310000", "factory reset this Servo-8 Driver")]
 	[InlineData(RecoveryOperation.InstallVersion, "WriteArtefact@1000 WriteArtefact@8000 WriteArtefact@E000 WriteArtefact@10000 WriteArtefact@310000", null)]
 	public void ThePlannerPlansEachOperation(RecoveryOperation operation, string actions, string? sentence)

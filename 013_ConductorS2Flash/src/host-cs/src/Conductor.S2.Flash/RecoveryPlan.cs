@@ -161,7 +161,7 @@ public static class RecoveryPlanner
             Actions = new[] { new FlashAction { Kind = FlashActionKind.EraseAll } },
             PreservesSettings = false,
             LeavesBoardBlank = true,
-            ConfirmationSentence = null,
+            ConfirmationSentence = "erase the entire flash on this board",
         };
     }
 
