@@ -26,4 +26,31 @@ public sealed class FleetTests
 			changes.Select(c => c.Kind));
 		Assert.Equal(FleetBoard.SurrogateKeyBase, changes[2].Key);
 	}
+
+	[Fact]
+	public void AStatusOnAHostnameOnlyRecordLandsOnTheCanBoardThatAbsorbsIt()
+	{
+		var fleet = new FleetModel();
+		var changes = new List<FleetChange>();
+		fleet.ApplyAnnounce(214, new Announce(5, 192, 168, 1, 40, 27, 0), TimeSpan.FromSeconds(1));
+		fleet.ApplyStatus(214, """{"hostname":"servos"}""", TimeSpan.FromSeconds(2));
+		var surrogate = fleet.ApplyManualSighting("192.168.1.40", "192.168.1.40", TimeSpan.FromSeconds(3));
+		fleet.Changed += changes.Add;
+
+		fleet.ApplyStatus(surrogate, """{"hostname":"servos","mac":"AA:BB","betaBuild":2}""", TimeSpan.FromSeconds(4));
+
+		var board = Assert.Single(fleet.Boards);
+		Assert.Equal((214u, "AA:BB", 2), (board.Key, board.Mac, board.BetaBuild));
+		Assert.DoesNotContain(changes, c => c.Key == surrogate && c.Kind == FleetChangeKind.Updated);
+	}
+
+	[Fact]
+	public void ABodyOfTheWrongJsonShapeIsAFormatException()
+	{
+		var fleet = new FleetModel();
+		fleet.ApplyAnnounce(214, new Announce(5, 192, 168, 1, 40, 27, 0), TimeSpan.FromSeconds(1));
+
+		Assert.Throws<FormatException>(() => fleet.ApplyBoardsReport("""{"boards":[]}""", TimeSpan.Zero));
+		Assert.Throws<FormatException>(() => fleet.ApplyStatus(214, "[]", TimeSpan.FromSeconds(2)));
+	}
 }

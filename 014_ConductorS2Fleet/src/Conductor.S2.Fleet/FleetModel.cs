@@ -166,7 +166,7 @@ public sealed class FleetModel
                     ReadString(row, "type"), ReadNumber(row, "swVer"), ReadString(row, "location")));
             }
         }
-        catch (JsonException ex)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             throw new FormatException("/api/boards body is not the documented shape: " + ex.Message);
         }
@@ -231,6 +231,7 @@ public sealed class FleetModel
     public void ApplyStatus(uint key, string json, TimeSpan at)
     {
         FleetChange[] pending;
+        var updatedKey = key;
         try
         {
             using var doc = JsonDocument.Parse(json);
@@ -240,6 +241,8 @@ public sealed class FleetModel
                 if (!_boards.TryGetValue(key, out var b)) return;
                 var hostname = NullIfEmpty(ReadString(o, "hostname"));
                 pending = hostname is null ? [] : ReconcileHostname(b, hostname);
+                if (!_boards.ContainsKey(key)) b = _byHost[hostname!];
+                updatedKey = b.Key;
                 b.Location = NullIfEmpty(ReadString(o, "location")) ?? b.Location;
                 b.Protocol = NullIfEmpty(ReadString(o, "protocol")) ?? b.Protocol;
                 b.Mac = NullIfEmpty(ReadString(o, "mac")) ?? b.Mac;
@@ -260,12 +263,12 @@ public sealed class FleetModel
                 b.HttpReachable = true;
             }
         }
-        catch (JsonException ex)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             throw new FormatException("/api/status body is not the documented shape: " + ex.Message);
         }
         foreach (var change in pending) Changed?.Invoke(change);
-        Changed?.Invoke(new FleetChange(key, FleetChangeKind.Updated));
+        Changed?.Invoke(new FleetChange(updatedKey, FleetChangeKind.Updated));
     }
 
     /// <summary>
