@@ -46,7 +46,7 @@ public static class BoardAdder
             hostname = document.RootElement.TryGetProperty("hostname", out JsonElement h) ? h.GetString() : null;
             replied = document.RootElement.TryGetProperty("ip", out JsonElement ip) ? ip.GetString() : null;
         }
-        catch (JsonException)
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
         {
             return new AddBoardResult(false, $"Something answered at {address}, but it does not talk like a RenlaVex board.");
         }
