@@ -41,7 +41,7 @@ public sealed record CommissionOptions
     public required Func<string, CancellationToken, Task<IWsConfigSession>> Connect { get; init; }
 
     /// <summary>
-    /// The gate. Returns a decision for a descriptor's KahunaType.
+    /// The gate. Returns the decision for the named action.
     /// </summary>
     public required Func<string, GateDecision>? Gate { get; init; }
 }

@@ -55,15 +55,15 @@ public static class StraightToPoints
         bool left = how is PointsArrangement.FacingLeft or PointsArrangement.TrailingLeft;
         // Facing and Trailing differ only in which way round the main road
         // runs. Asking for a Trailing one turns the whole thing end for end.
-        bool turnend = how is PointsArrangement.TrailingRight or PointsArrangement.TrailingLeft;
+        bool endForEnd = how is PointsArrangement.TrailingRight or PointsArrangement.TrailingLeft;
 
         var target = Match(library, lengthMm, left);
         if (target is null)
             return new PointsSwap(null, NoTurnout(library, lengthMm, left));
 
-        var at = turnend ? TurnedEndForEnd(current, placed) : placed.At;
+        var at = endForEnd ? TurnedEndForEnd(current, placed) : placed.At;
 
-        int[] map = turnend ? [1, 0, 2] : [0, 1, 2];
+        int[] map = endForEnd ? [1, 0, 2] : [0, 1, 2];
         return new PointsSwap(
             new SwapPieceCommand(id, target.Code, at, left != (target.Hand < 0),
                 map, string.Create(CultureInfo.InvariantCulture,

@@ -72,14 +72,14 @@ public static class ParallelRun
         }
 
         // Laid at the same start as the original, running to the spacing's side of it.
-        var inAtLplan = at.ToLayout(new Point2(0, spacingMm));
-        var path2 = FlexPath.Of(builder.ToImmutable());
-        var note = path2.IsStraight
+        var start = at.ToLayout(new Point2(0, spacingMm));
+        var parallel = FlexPath.Of(builder.ToImmutable());
+        var note = parallel.IsStraight
             ? string.Create(CultureInfo.InvariantCulture,
-                $"A second line {Math.Abs(spacingMm):0} mm to the {Side(spacingMm)}: {path2.LengthMm:0} mm straight.")
+                $"A second line {Math.Abs(spacingMm):0} mm to the {Side(spacingMm)}: {parallel.LengthMm:0} mm straight.")
             : string.Create(CultureInfo.InvariantCulture,
-                $"A second line {Math.Abs(spacingMm):0} mm to the {Side(spacingMm)}: {path2.LengthMm:0} mm, tightest R{path2.MinimumRadiusMm:0}.");
-        return new ParallelOffer(path2, new Placement(inAtLplan, at.HeadingRadians), note);
+                $"A second line {Math.Abs(spacingMm):0} mm to the {Side(spacingMm)}: {parallel.LengthMm:0} mm, tightest R{parallel.MinimumRadiusMm:0}.");
+        return new ParallelOffer(parallel, new Placement(start, at.HeadingRadians), note);
     }
 
     /// <summary>"Left" or "right" for the line <paramref name="spacingMm"/> away from the

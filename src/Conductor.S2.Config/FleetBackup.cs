@@ -67,15 +67,15 @@ public static class FleetBackup {
     if (schema == null) return new BoardRestoreResult { CanId = board.CanId, Outcome = "skipped", Detail = [$"no schema for '{board.Product ?? "?"}' - captured verbatim, not restorable"] };
     var target = board.CanId != 0 ? live.FirstOrDefault(t => t.CanId is { } c && c != 0 && (c & 0x7FF) == (board.CanId & 0x7FF)) : live.FirstOrDefault(t => t.Hostname is { } liveHost && board.Hostname is { } backupHost && string.Equals(liveHost, backupHost, StringComparison.OrdinalIgnoreCase));
     if (target == null) return new BoardRestoreResult { CanId = board.CanId, Outcome = "absent", Detail = ["not on the bus now - nothing was written"] };
-    var live0 = await api.GetAsync(target.Ip, "/api/settings/export", cancellationToken).ConfigureAwait(false);
-    if (live0 == null) return new BoardRestoreResult { CanId = board.CanId, Outcome = "failed", Detail = [$"{target.Ip} did not answer /api/settings/export"] };
-    var liveProduct = ExportProduct(live0);
+    var liveExport = await api.GetAsync(target.Ip, "/api/settings/export", cancellationToken).ConfigureAwait(false);
+    if (liveExport == null) return new BoardRestoreResult { CanId = board.CanId, Outcome = "failed", Detail = [$"{target.Ip} did not answer /api/settings/export"] };
+    var liveProduct = ExportProduct(liveExport);
     // Never push a document at whatever happens to hold this id - that is how an address is handed to the wrong board.
     if (!string.Equals(liveProduct, board.Product, StringComparison.OrdinalIgnoreCase)) return new BoardRestoreResult { CanId = board.CanId, Outcome = "refused", Detail = [$"canId {board.CanId} is now a '{liveProduct ?? "?"}', the backup is a '{board.Product}' - identity is assigned, not restored"] };
     var detail = new List<string>();
     // Read-only fields keep the board's live values; only the board's own settings are written back.
     var exportText = board.Export;
-    var liveDoc = new SettingsDocument(live0);
+    var liveDoc = new SettingsDocument(liveExport);
     var wantedDoc = new SettingsDocument(board.Export);
     var kept = 0;
     foreach (var group in schema.Groups.Where(g => g.Source == "http")) {
@@ -92,10 +92,10 @@ public static class FleetBackup {
       }
     }
     if (kept > 0) exportText = wantedDoc.ToJson();
-    exportText = SettingsDocument.AlignBoardOwned(exportText, live0, out var ownDetail);
+    exportText = SettingsDocument.AlignBoardOwned(exportText, liveExport, out var ownDetail);
     detail.AddRange(ownDetail);
     var written = false;
-    if (!string.Equals(exportText, live0, StringComparison.Ordinal)) {
+    if (!string.Equals(exportText, liveExport, StringComparison.Ordinal)) {
       // A payload too large for a single import is replayed in route batches instead.
       bool needsBatching;
       try {

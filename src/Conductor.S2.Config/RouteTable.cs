@@ -37,10 +37,10 @@ public static class RouteTable
             var slots = new RouteSlot[Slots];
             for (int i = 0; i < Slots; i++) slots[i] = new RouteSlot { Index = i, Delay = BlankDelay };
 
-            if (held["slots"] is JsonArray held2)
+            if (held["slots"] is JsonArray heldSlots)
             {
                 int listed = 0;
-                foreach (JsonNode? entry in held2)
+                foreach (JsonNode? entry in heldSlots)
                 {
                     if (entry is not JsonObject s) { listed++; continue; }
 

@@ -121,11 +121,11 @@ public sealed class EmulatedReplaceableBoard
             try
             {
                 if (JsonNode.Parse(_running) is JsonObject o
-                    && o.TryGetPropertyValue("settings", out var stn)
-                    && stn is JsonObject s
-                    && s.TryGetPropertyValue("canId", out var idn)
-                    && idn is not null)
-                    return idn.GetValue<uint>();
+                    && o.TryGetPropertyValue("settings", out var settingsNode)
+                    && settingsNode is JsonObject s
+                    && s.TryGetPropertyValue("canId", out var canIdNode)
+                    && canIdNode is not null)
+                    return canIdNode.GetValue<uint>();
             }
             catch (System.Text.Json.JsonException)
             {

@@ -21,7 +21,7 @@ public static class FlashEngines
             return new EsptoolEngine(
                 new EsptoolInvocation(escapeHatch, Array.Empty<string>(), "override"),
                 new SystemProcessRunner(),
-                RomFlashEngine.EstateUploadBaud);
+                RomFlashEngine.UploadBaud);
         }
 
         description = "built-in loader engine (self-contained)";

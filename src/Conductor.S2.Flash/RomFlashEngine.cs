@@ -19,7 +19,7 @@ public sealed class RomFlashEngine : IFlashEngine
     /// <summary>
     /// The upload baud the loader is raised to after the handshake.
     /// </summary>
-    public const int EstateUploadBaud = 921600;
+    public const int UploadBaud = 921600;
 
     private const int LoaderBaud = 115200;
     private const uint ClassicEsp32Magic = 0x40001000;
@@ -27,7 +27,7 @@ public sealed class RomFlashEngine : IFlashEngine
 
     public RomFlashEngine(
         Func<string, ISerialLink>? linkFactory = null,
-        int fastBaud = EstateUploadBaud,
+        int fastBaud = UploadBaud,
         TimeSpan? wiredEntrySync = null,
         TimeSpan? buttonSync = null)
     {
