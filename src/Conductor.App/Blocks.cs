@@ -84,7 +84,7 @@ public static class BlockDivide
         var used = new HashSet<Joint>();
         for (var i = 1; i < blocks; i++)
         {
-            var wanted = length * i / (double)blocks;
+            var wanted = length * i / blocks;
             var at = Nearest(joints, used, wanted);
             if (at is null)
             {

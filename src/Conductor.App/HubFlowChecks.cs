@@ -75,7 +75,7 @@ public static class HubFlowChecks
 				""";
 			var flow = new FleetUpdateFlow(
 				new ScriptedFetcher(minimaUrl, minima),
-				new HubReadiness((IReadOnlyDictionary<string, HubMinimum>?)null),
+				new HubReadiness(),
 				null,
 				null);
 			var proposals = await flow.ProposeAsync(members, tag: null, CancellationToken.None);

@@ -116,8 +116,7 @@ public static class BoardSnap
         }
 
         var (from, to) = Edge(a, edgeA);
-        var result = Against(a, edgeA, from, to, b, edgeB, BoardId.None, toleranceMm);
-        return result is { } snapped && Length(snapped.Delta) <= toleranceMm;
+        return Against(a, edgeA, from, to, b, edgeB, BoardId.None, toleranceMm) is { } snapped && Length(snapped.Delta) <= toleranceMm;
     }
 
     private static (Point2 From, Point2 To) Edge(ImmutableArray<Point2> outline, int index)

@@ -65,8 +65,7 @@ public sealed class CustodyBackupScheduler
 
     public bool ScheduledDue(DateTimeOffset now)
     {
-        var last = LastCapture;
-        return last is not { } when || now - when >= _interval;
+        return LastCapture is not { } when || now - when >= _interval;
     }
 
     /// <summary>

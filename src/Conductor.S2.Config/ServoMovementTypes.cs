@@ -37,8 +37,7 @@ public static class ServoMovementTypes
     /// </remarks>
     public static ServoMovementType Describe(int id)
     {
-        var known = ById(id);
-        return known ?? new ServoMovementType(
+        return ById(id) ?? new ServoMovementType(
             id,
             string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Type {id}"),
             string.Create(System.Globalization.CultureInfo.InvariantCulture,

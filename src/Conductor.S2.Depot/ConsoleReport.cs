@@ -28,7 +28,7 @@ public sealed class ConsoleReport {
             ["console"] = ConsoleBlock(console),
             ["collectedAt"] = Iso(now),
             ["fleetComplete"] = complete,
-            ["boards"] = new JsonArray(boards.Select(b => (JsonNode)b.DeepClone()).ToArray()),
+            ["boards"] = new JsonArray(boards.Select(b => b.DeepClone()).ToArray()),
         };
         return new ConsoleReport { Json = envelope.ToJsonString(), CollectedAt = Iso(now), Boards = boards.Count, FleetComplete = complete };
     }

@@ -30,8 +30,8 @@ public static class OtaEventStream
     /// <param name="lines">Lines in board's own transmit order, without trailing newlines.</param>
     public static IEnumerable<OtaEvent> ParseLines(IEnumerable<string> lines)
     {
-        var name = (string?)null;
-        var payload = (string?)null;
+        string? name = null;
+        string? payload = null;
 
         foreach (var raw in lines)
         {
