@@ -36,7 +36,7 @@ public static class FloodFrames
         data[6] = (byte)sequence;
         data[7] = 0;
         data[7] = Xor(data);
-        var frame = CanFrame.Create(0x7FF, data, extended: false, remote: false);
+        var frame = CanFrame.Create(HostTxPolicy.HostId, data, extended: false, remote: false);
 
         // If this ever throws the wire classifies these bytes as state - and with no
         // board there is nothing else that would say so.
@@ -52,7 +52,7 @@ public static class FloodFrames
     public static uint? TryReadSequence(CanFrame frame, out bool corrupt)
     {
         corrupt = false;
-        if (frame.Id != 0x7FF || frame.Dlc != 8 ||
+        if (frame.Id != HostTxPolicy.HostId || frame.Dlc != 8 ||
             frame[0] != FloodType || frame[1] != (byte)'W' || frame[2] != (byte)'2')
             return null;
 

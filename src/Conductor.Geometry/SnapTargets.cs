@@ -10,7 +10,7 @@ namespace Conductor.Geometry;
 /// <param name="ToPorts">Whether the nearest free port within the radius is offered at all.</param>
 /// <param name="ToGrid">Whether the cursor falls to the nearest grid line when no port is in range.</param>
 /// <param name="GridMm">The grid spacing; the round lines on the board.</param>
-public readonly record struct SnapSettings(double RadiusPx = 34, bool ToPorts = true, bool ToGrid = false, double GridMm = 50)
+public readonly record struct SnapSettings(double RadiusPx = SnapSettings.DefaultRadiusPx, bool ToPorts = true, bool ToGrid = false, double GridMm = 50)
 {
     /// <summary>The radius at which a port tolerance is used unscaled.</summary>
     public const double DefaultRadiusPx = 34;

@@ -51,7 +51,7 @@ public static class FacePlans
         10 => Panel("Panel Controller", 16, inputs: true, outputs: true, width: 900),
         16 => Panel("Mini Panel", 8, inputs: true, outputs: true, width: 900),
         1 => Panel("IN-32", 32, inputs: true, outputs: false, width: 980, split: 16),
-        2 => Panel("OUT-32", 32, inputs: false, outputs: true, width: 880, split: 16),
+        2 => Panel("OUT-32", 32, inputs: false, outputs: true, width: Geometry.Portrait, split: 16),
         11 => Dcc(),
         23 => EtherBridge(),
         6 => RfidReader(),
@@ -73,7 +73,7 @@ public static class FacePlans
         Product = "Solenoid-4 Driver",
         Section = "Solenoid Configuration",
         Rows = 4,
-        Width = 880,
+        Width = Geometry.Portrait,
         Tables =
         [
             new()
@@ -108,7 +108,7 @@ public static class FacePlans
         Product = "Kato/Stall Driver",
         Section = "Channel Configuration",
         Rows = 8,
-        Width = 880,
+        Width = Geometry.Portrait,
         Tables =
         [
             new()
@@ -247,7 +247,7 @@ public static class FacePlans
         Product = "DCC Decoder",
         Section = "Network",
         Rows = 0,
-        Width = 880,
+        Width = Geometry.Portrait,
         BoardFields = ["location", .. Network],
         Absent = "This product has no per-channel settings: it forwards every DCC accessory address straight through to the vPort of the same number, so there is no table to show and nothing per-address to restore. Its live accessory and locomotive activity is on the board's own page."
     };
@@ -258,7 +258,7 @@ public static class FacePlans
         Product = "RFID Reader",
         Section = "RFID Readers",
         Rows = 2,
-        Width = 880,
+        Width = Geometry.Portrait,
         Tables =
         [
             new()
@@ -289,7 +289,7 @@ public static class FacePlans
         Product = "RFID Display",
         Section = "Display Configuration",
         Rows = 4,
-        Width = 880,
+        Width = Geometry.Portrait,
         Tables =
         [
             new()
@@ -318,7 +318,7 @@ public static class FacePlans
         Product = "EtherBridge",
         Section = "CAN Network",
         Rows = 0,
-        Width = 880,
+        Width = Geometry.Portrait,
         BoardFields = ["location", "settings.canId", "settings.autoCanId", "settings.wifiBootDelayEnabled", "settings.wifiBootDelaySec", "settings.wifiRoaming"],
         Absent = "This board's vPort address map - which vPort each DCC address drives - is a separate file on the board (vportmap.csv) with its own calls, so it is not on this page. A backup of this board carries the map alongside these settings rather than inside them."
     };

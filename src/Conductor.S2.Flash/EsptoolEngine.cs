@@ -16,7 +16,7 @@ public sealed partial class EsptoolEngine : IFlashEngine
     private readonly IProcessRunner _runner;
     private readonly int _baud;
 
-    public EsptoolEngine(EsptoolInvocation invocation, IProcessRunner runner, int baud = 921600)
+    public EsptoolEngine(EsptoolInvocation invocation, IProcessRunner runner, int baud = RomFlashEngine.UploadBaud)
     {
         _invocation = invocation;
         _runner = runner;

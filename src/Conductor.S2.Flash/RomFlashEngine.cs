@@ -50,7 +50,7 @@ public sealed class RomFlashEngine : IFlashEngine
         await PrepareFlashAsync(rom, ct).ConfigureAwait(false);
         progress.Report("  Reading the partition table at 0x8000...");
         byte[] sector = await rom.ReadFlashAsync(
-            0x8000u, 0x1000, progress, ct)
+            0x8000u, PartitionTable.SectorSize, progress, ct)
             .ConfigureAwait(false);
 
         return new FlashProbe

@@ -29,7 +29,7 @@ public sealed class FleetModel
     private readonly Lock _gate = new();
     private readonly Dictionary<uint, FleetBoard> _boards = [];
     private readonly Dictionary<string, FleetBoard> _byHost = new(StringComparer.OrdinalIgnoreCase);
-    private uint _nextSurrogate = 0x4000_0000;
+    private uint _nextSurrogate = FleetBoard.SurrogateKeyBase;
 
     /// <summary>A consistent point-in-time listing.</summary>
     public IReadOnlyList<FleetBoard> Boards

@@ -77,7 +77,7 @@ public static class WifiShare
             check ^= b;
         }
 
-        List<Link.CanFrame> frames = new(21) { Link.CanFrame.Create(2047, [8, 4, 0, check, 0, 0, 0, 0]) };
+        List<Link.CanFrame> frames = new(21) { Link.CanFrame.Create(HostTxPolicy.HostId, [8, 4, 0, check, 0, 0, 0, 0]) };
         for (int i = 0; i < 7; i++)
         {
             frames.Add(Frame(4, (byte)(i + 1), n, i * 5));
@@ -125,7 +125,7 @@ public static class WifiShare
     /// One data frame: <c>08</c>, the protocol, the index and five bytes of the field from the offset.
     /// </summary>
     private static Link.CanFrame Frame(byte protocol, byte index, byte[] field, int offset) =>
-        Link.CanFrame.Create(2047, [8, protocol, index, field[offset], field[offset + 1],
+        Link.CanFrame.Create(HostTxPolicy.HostId, [8, protocol, index, field[offset], field[offset + 1],
             field[offset + 2], field[offset + 3], field[offset + 4]]);
 
     /// <summary>The spacing the credential frames are sent at.</summary>

@@ -24,7 +24,7 @@ public sealed class ReservedHostIdIgnored : IConformanceCheck
         var identitiesBefore = context.Boards.Select(b => b.CanId).OrderBy(id => id).ToList();
         var exportsBefore = await ExportsAsync(context, cancellationToken).ConfigureAwait(false);
 
-        var frame = CanFrame.Create(2047u, [200, 0, 0, 0, 0, 0, 0, 0], false, false);
+        var frame = CanFrame.Create(HostTxPolicy.HostId, [200, 0, 0, 0, 0, 0, 0, 0], false, false);
 
         var sent = await bus.SendAndListenAsync(frame, context.ProbeWindow, cancellationToken).ConfigureAwait(false);
         var announcesAfter = SuiteA.AnnouncesIn(sent);
