@@ -8,7 +8,7 @@ namespace Conductor.App;
 
 /// <summary>
 /// One open design: the plan, the track graph built from it, the simulated railway running on
-/// that graph, the review's dismissals, and the history of plan commands (ADR 0004). Every
+/// that graph, the review's dismissals, and the history of plan commands. Every
 /// command lands on the history so it can be undone; a new command after an undo forks, dropping
 /// the steps that were undone.
 /// </summary>

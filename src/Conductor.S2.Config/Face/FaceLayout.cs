@@ -23,7 +23,7 @@ public sealed record FaceTable
 
     /// <summary>
     /// The columns, in draw order. They are contiguous — a table cannot skip one — but
-    /// may repeat a path two ways: the face's accepted overload (spike #28), "Play as"
+    /// may repeat a path two ways: the face's accepted overload, "Play as"
     /// on a demo line today, its next case the S4's routing template.
     /// </summary>
     public required IReadOnlyList<FaceColumn> Columns { get; init; }
@@ -90,7 +90,7 @@ public sealed record FaceColumn
     /// <summary>
     /// Underfills the row's height; the generator's Pattern subheadline. Static, or one
     /// starred name (schema <c>ui.fills</c>): the grid's name, until the element carries
-    /// that many repeats (spike #24).
+    /// that many repeats.
     /// </summary>
     public bool Fills { get; init; }
 

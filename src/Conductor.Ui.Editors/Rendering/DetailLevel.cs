@@ -1,6 +1,6 @@
 namespace Conductor.Ui.Editors.Rendering;
 
-/// <summary>How much of the track the canvas draws (section 8C.6), coarsest first.</summary>
+/// <summary>How much of the track the canvas draws, coarsest first.</summary>
 public enum DetailLevel
 {
     Schematic,

@@ -15,7 +15,7 @@ public sealed class SceneRenderer
     private static readonly SKColor Rail = new(0x3A, 0x3A, 0x3A);
 
     /// <summary>
-    /// The section 8A.11 budget for the p99 draw time at <paramref name="pieces"/>: one 60 Hz frame up to
+    /// The budget for the p99 draw time at <paramref name="pieces"/>: one 60 Hz frame up to
     /// 5,000 pieces, one 30 Hz frame for the larger layouts.
     /// </summary>
     public static double BudgetMsFor(int pieces) => pieces <= 5000 ? 16.0 : 33.0;
