@@ -53,8 +53,8 @@ public sealed class ConductorSession : IAsyncDisposable
     public async ValueTask AddDriverAsync(IDriver driver, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(driver);
-        _drivers.Add(driver);
         if (IsRunning) await driver.StartAsync(cancellationToken).ConfigureAwait(false);
+        _drivers.Add(driver);
     }
 
     public async ValueTask StopAsync(CancellationToken cancellationToken = default)

@@ -53,18 +53,18 @@ public sealed class UsbCanASerialAdaptor : AdaptorBase
             _stream = port.BaseStream;
         }
 
-        _clock.Start();
-
-        byte[] settings = UsbCanAFraming.EncodeSettings(CanBitrate.Rate125K, mode);
-        await _stream.WriteAsync(settings, cancellationToken).ConfigureAwait(false);
-        await _stream.FlushAsync(cancellationToken).ConfigureAwait(false);
-
         if (_port is not null)
         {
             // macOS tears the port's DTR out from under a pending write. Hold the first command
             // until the adaptor has had time to see a real DTR edge of its own.
             await Task.Delay(SettingsSettle, cancellationToken).ConfigureAwait(false);
         }
+
+        _clock.Start();
+
+        byte[] settings = UsbCanAFraming.EncodeSettings(CanBitrate.Rate125K, mode);
+        await _stream.WriteAsync(settings, cancellationToken).ConfigureAwait(false);
+        await _stream.FlushAsync(cancellationToken).ConfigureAwait(false);
 
         _reader = Task.Run(() => PumpAsync(_stream, _readerStop.Token), CancellationToken.None);
     }

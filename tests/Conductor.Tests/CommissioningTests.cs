@@ -3,11 +3,14 @@ namespace Conductor.Tests;
 using Conductor.App;
 using Conductor.Drivers.S2;
 using Conductor.Geometry;
+using Conductor.Hal;
+using Conductor.Model;
 using Conductor.Movement;
 using Conductor.Runtime;
 using Conductor.S2.Config;
 using Conductor.S2.Depot;
 using Conductor.S2.Protocol;
+using Conductor.Simulation;
 
 public sealed class CommissioningTests : TempHome
 {
@@ -92,5 +95,35 @@ public sealed class CommissioningTests : TempHome
 
 		Assert.Equal(2, code);
 		Assert.Contains("GATED", output);
+	}
+
+	[Fact]
+	public async Task ADriverWhoseStartFailsStaysOutOfTheRunningSession()
+	{
+		await using var session = new ConductorSession([]);
+		await session.StartAsync();
+
+		await Assert.ThrowsAsync<IOException>(() => session.AddDriverAsync(new StartsThenFails()).AsTask());
+
+		Assert.Empty(session.Drivers);
+		Assert.Null(session.FindDevice(DeviceId.Parse("sim:turnout:1")));
+	}
+
+	/// <summary>A driver whose devices are up when its start gives way.</summary>
+	private sealed class StartsThenFails : IDriver
+	{
+		private readonly SimulationDriver _devices = new();
+
+		public string Name => "Fails";
+		public DeviceCapabilities Capabilities => _devices.Capabilities;
+		public IReadOnlyCollection<IDevice> Devices => _devices.Devices;
+
+		public async ValueTask StartAsync(CancellationToken cancellationToken = default)
+		{
+			await _devices.StartAsync(cancellationToken);
+			throw new IOException("the adaptor went away");
+		}
+
+		public ValueTask StopAsync(CancellationToken cancellationToken = default) => _devices.StopAsync(cancellationToken);
 	}
 }

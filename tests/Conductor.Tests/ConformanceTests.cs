@@ -82,6 +82,27 @@ public sealed class ConformanceTests : TempHome
 		Assert.DoesNotContain("survived a power cycle", result.Sentence);
 	}
 
+	[Fact]
+	public async Task ABoardThatRefusesItsOwnExportFailsTheRoundTrip()
+	{
+		var fleet = new FleetModel();
+		fleet.ApplyAnnounce(214, new Announce(5, 10, 0, 0, 40, 38, 0), TimeSpan.Zero);
+
+		var result = await new SettingsRoundTrip().RunAsync(new ConformanceContext { Boards = fleet.Boards, Api = new RefusesImports() });
+
+		Assert.Equal(Verdict.Fail, result.Verdict);
+		Assert.Contains("refused its own export (HTTP 400)", result.Boards.Single().Detail);
+	}
+
+	private sealed class RefusesImports : IBoardApi
+	{
+		public Task<string?> GetAsync(string ip, string path, CancellationToken cancellationToken = default)
+			=> Task.FromResult<string?>(path == "/api/settings/export" ? "{\"product\":\"Servo-8\"}" : null);
+
+		public Task<BoardPostResult> PostDetailedAsync(string ip, string path, string body, CancellationToken cancellationToken = default)
+			=> Task.FromResult(new BoardPostResult(true, 400, "{\"error\":\"Wrong product type.\"}"));
+	}
+
 	private sealed class AnswersOnce : IBoardApi
 	{
 		private int _asked;

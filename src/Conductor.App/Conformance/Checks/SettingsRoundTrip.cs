@@ -43,6 +43,12 @@ public sealed class SettingsRoundTrip : IConformanceCheck
                 continue;
             }
 
+            if (imported.StatusCode is < 200 or >= 300)
+            {
+                rows.Add(new(name, Verdict.Fail, $"the board refused its own export (HTTP {imported.StatusCode})"));
+                continue;
+            }
+
             var second = await context.Api.GetAsync(ip, "/api/settings/export", cancellationToken).ConfigureAwait(false);
             if (string.Equals(first, second, StringComparison.Ordinal))
             {
